@@ -1,0 +1,6 @@
+internal class ChunkHeader
+{
+    public int pointsCount;
+    public long offset;
+    public int size;
+}

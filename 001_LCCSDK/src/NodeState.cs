@@ -1,0 +1,6 @@
+internal struct NodeState
+{
+    internal bool IsReady;
+
+    internal bool IsDirty;
+}

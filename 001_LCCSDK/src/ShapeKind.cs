@@ -1,0 +1,8 @@
+internal enum ShapeKind
+{
+    NULL,
+    Box,
+    Boxes,
+    Polygon,
+    Mix
+}

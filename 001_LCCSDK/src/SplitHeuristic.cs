@@ -1,0 +1,6 @@
+internal enum SplitHeuristic
+{
+    Center,
+    Average,
+    SAH
+}

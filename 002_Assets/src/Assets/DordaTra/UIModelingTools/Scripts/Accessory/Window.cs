@@ -1,0 +1,19 @@
+using UnityEngine;
+
+namespace DordaTra.SimpleDrawer
+{
+    public class Window : Accessory
+    {
+        protected override Color DefaultColor { get { return new Color( 1, 0.8078431f, 0.2392157f, 1 ); } }
+        protected override float MinThiness => 0.1f;
+
+        public Window( Vector3 position, Vector3 direction, Vector3 normal, float width, float height, float thiness, Figure figure ) : base( position, direction, normal, width, height, thiness, figure )
+        {
+            Up = position.y;
+        }
+        protected override Accessory NewInstance()
+        {
+            return new Window( Position, Direction, Normal, Width, Height, Thiness, Figure );
+        }
+    }
+}

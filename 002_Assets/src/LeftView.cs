@@ -1,0 +1,11 @@
+using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
+using Vector2 = UnityEngine.Vector2;
+using System.Runtime.CompilerServices;
+
+namespace DordaTra
+{
+    public class LeftView : ClipableView
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+using I2.Loc;
+using UnityEngine.UI;
+
+namespace DordaTra
+{
+    public class UIConstantLevel: MonoBehaviour
+    {
+        public Text Label;
+    }
+}

@@ -1,0 +1,17 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace DordaTra
+{
+    [Transaction(TransactionMode.Manual)]
+    public class EditLevels : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData revit, ref string message, ElementSet elements)
+        {
+            MainApplication.Instance.OnUICommand(EUICommand.ToolbarLevelClick, revit, ref message, elements);
+            return Result.Succeeded;
+        }
+    }
+
+}

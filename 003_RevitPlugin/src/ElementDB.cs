@@ -1,0 +1,5 @@
+namespace DordaTra;
+
+public static partial class ElementDB
+{
+}

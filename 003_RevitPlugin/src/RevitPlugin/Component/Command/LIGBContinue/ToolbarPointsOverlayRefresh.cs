@@ -1,0 +1,17 @@
+using System.Windows;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.Attributes;
+
+namespace DordaTra
+{
+    [Transaction(TransactionMode.Manual)]
+    public class ToolbarPointsOverlayRefresh : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData revit, ref string message, ElementSet elements)
+        {
+            MainApplication.Instance.OnUICommand(EUICommand.ToolbarPointsOverlayRefresh, revit, ref message, elements);
+            return Result.Succeeded;
+        }
+    }
+}
