@@ -10,31 +10,11 @@ public enum ELCCEvent
     StageChange,
 }
 
-public enum ENetworkRole
-{
-    Revit,
-    Viewer
-}
-public enum EWallCreationStatus
-{
-    Error_LevelMissing = 0,
-    Error_WallTypeMissing,
-    Error_TopLevelInvalid,
-    Error_NeedMorePoints,
-    OK
-}
-
 public enum ECustomOpeningType
 {
     Error = 0,
     Window = 1,
     Door = 2
-}
-
-public enum EFamilyInstanceType
-{
-    Door = 0,
-    Window = 1
 }
 
 public enum EBuildElementCreationStatus
@@ -53,25 +33,6 @@ public interface ICustomDockablePage
 }
 
 public delegate void TextBoxHandler(System.Windows.Controls.TextBox textBox);
-
-[Serializable]
-public enum ENetworkDataType
-{
-    Invalid = 0,
-    RevitPluginData,
-    ViewerData,
-    Ping,
-    Pong,
-}
-
-[Serializable]
-public enum ECameraSyncState
-{
-    Invalid = 0,
-    Start,
-    Syncing,
-    End,
-}
 
 public enum EUICommand
 {
@@ -95,30 +56,4 @@ public enum EUICommand
     ToolbarPointsOverlayRefresh,
     ToolbarTestClick,
     DebugStatusButtonClick,
-}
-
-public enum RemoteDataUpdateReason
-{
-    None = 0,
-    Init,
-    SyncCamera,
-    UpdateLevel,
-    DeleteLevel,
-    AILevelsCreationData,
-    DrawingWalls,
-    DrawSingleFamilyInstanceData,
-    DrawAIFamilyInstancesData,
-    Revit_UpdateDoorTypes,
-    Revit_OneClickRespond,
-    Revit_SyncCamera,
-    Revit_CommandClick,
-    Revit_InitViewer,
-    Revit_UpdateWindowTypes,
-    Revit_UpdateWallTypes,
-    Revit_UpdateLCCPath,
-    Revit_UpdateLevels,
-    Revit_UpdateDoorPositions,
-    Revit_ViewExported,
-    Revit_UpdateWindowPositions,
-    Revit_UpdateWallCorners,
 }

@@ -1,4 +1,3 @@
-using LCCLink;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using PushButton = Autodesk.Revit.UI.PushButton;

@@ -4,9 +4,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
-using ErrorHandle;
-using RevitEvent;
-using ViewerEvent;
+using static DordaTra.RevitEvent;
+using static DordaTra.ViewerEvent;
 using DordaTra.Resources;
 
 namespace DordaTra

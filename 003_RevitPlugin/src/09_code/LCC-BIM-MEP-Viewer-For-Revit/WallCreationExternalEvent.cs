@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using RevitEvent;
+using static DordaTra.RevitEvent;
 using DordaTra.Resources;
-using ErrorHandle;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 

@@ -1,4 +1,3 @@
-using LCCLink;
 using System.ComponentModel;
 
 namespace DordaTra

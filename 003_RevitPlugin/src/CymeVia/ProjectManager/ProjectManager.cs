@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI.Events;
-using ElementDB;
 using System;
 using System.IO;
 using System.Linq;

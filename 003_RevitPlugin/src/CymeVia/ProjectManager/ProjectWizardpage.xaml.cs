@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ElementDB;
-using LCCLink;
+using static DordaTra.ElementDB;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System;

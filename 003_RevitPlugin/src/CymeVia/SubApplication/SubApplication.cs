@@ -1,5 +1,3 @@
-using ElementDB;
-using LCCLink;
 using System.Text.Json;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;

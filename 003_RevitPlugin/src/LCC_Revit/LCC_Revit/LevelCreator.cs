@@ -10,8 +10,6 @@ using System.Windows.Controls;
 using System.Xaml;
 using Newtonsoft.Json.Linq;
 using DordaTra.Resources;
-using DordaTra.ViewModels;
-using DordaTra.Views;
 using Point = Autodesk.Revit.DB.Point;
 using Color = System.Windows.Media.Color;
 using TaskDialog = Autodesk.Revit.UI.TaskDialog;

@@ -10,7 +10,7 @@ namespace DordaTra {
   using Autodesk.Revit.UI;
   using Autodesk.Revit.UI.Events;
   using Autodesk.Revit.UI.Selection;
-  using ElementDB;
+  using static DordaTra.ElementDB;
   using DordaTra.Resources;
   using System.Windows;
 

@@ -65,9 +65,9 @@ namespace DordaTra
         public override void OnDocumentChanged(object sender, DocumentChangedEventArgs args)
         {
             base.OnDocumentChanged(sender, args);
-            if(SubApplication.RevitNetworking.LocalData!=null)
+            if(RevitNetworking.LocalData!=null)
             {
-                if (string.IsNullOrEmpty(SubApplication.RevitNetworking.LocalData.ExportedViewPath) || CanDocumentChangeCanExport(args))
+                if (string.IsNullOrEmpty(RevitNetworking.LocalData.ExportedViewPath) || CanDocumentChangeCanExport(args))
                 {
                     m_viewDirty = true;
                 }

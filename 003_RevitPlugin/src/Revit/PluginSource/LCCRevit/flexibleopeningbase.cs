@@ -53,14 +53,14 @@ namespace DordaTra
             if (evt is ViewerEvent.DrawSingleFamilyInstanceData)
             {
                 var e = evt as ViewerEvent.DrawSingleFamilyInstanceData;
-                if (e == null || e.Type != ViewerEvent.DrawSingleFamilyInstanceData.EFamilyType.Door)
+                if (e == null || e.Type != EFamilyInstanceType.Door)
                     return;
                 TryDrawSingleFamilyInstance(e);
             }
             else if (evt is ViewerEvent.DrawAIFamilyInstancesData)
             {
                 var e = evt as ViewerEvent.DrawAIFamilyInstancesData;
-                if (e == null || e.Type != ViewerEvent.DrawAIFamilyInstancesData.EFamilyType.Door)
+                if (e == null || e.Type != EFamilyInstanceType.Door)
                     return;
                 TryDrawFlexibleInstances(e);
             }

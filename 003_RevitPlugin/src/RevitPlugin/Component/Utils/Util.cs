@@ -200,7 +200,7 @@ namespace DordaTra
             );
         }
 
-        public static T GetCurrentSelectedItem<T>(this ComboBox comboBox) where T : class
+        public static T GetCurrentSelectedItem<T>(this System.Windows.Controls.ComboBox comboBox) where T : class
         {
             if(comboBox.Items.Count > 0 && comboBox.SelectedIndex >= 0 && comboBox.Items[comboBox.SelectedIndex] is T)
             {
@@ -208,6 +208,20 @@ namespace DordaTra
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// the element named <paramref name="name"/> in the item template of row <paramref name="index"/> of a list box
+        /// </summary>
+        public static FrameworkElement GetRowControl(ListBox listBox, int index, string name)
+        {
+            DependencyObject node = listBox?.ItemContainerGenerator.ContainerFromIndex(index);
+            while (node != null && !(node is ContentPresenter))
+            {
+                node = System.Windows.Media.VisualTreeHelper.GetChildrenCount(node) > 0 ? System.Windows.Media.VisualTreeHelper.GetChild(node, 0) : null;
+            }
+            var presenter = node as ContentPresenter;
+            return presenter?.ContentTemplate?.FindName(name, presenter) as FrameworkElement;
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace DordaTra
 
             if (command == EUICommand.ToolbarWallsClick)
             {
-                SubApplication.RevitNetworking.LocalData?.AddEvent(new RevitEvent.RevitCommand { Command = RevitEvent.ERevitCommandType.Wall });
+                RevitNetworking.LocalData?.AddEvent(new RevitEvent.RevitCommand { Command = RevitEvent.ERevitCommandType.Wall });
             }
         }
 
@@ -163,8 +163,8 @@ namespace DordaTra
                 Logger.Error(ex.Message);
             }
 
-            SubApplication.RevitNetworking.LocalData.WallPoints = cornerList;
-            SubApplication.RevitNetworking.LocalData.MarkDirty(RemoteDataUpdateReason.Revit_UpdateWallCorners);
+            RevitNetworking.LocalData.WallPoints = cornerList;
+            RevitNetworking.LocalData.MarkDirty(RemoteDataUpdateReason.Revit_UpdateWallCorners);
         }
 
         public override void OnDocumentChanged(object sender, DocumentChangedEventArgs args)
@@ -222,7 +222,7 @@ namespace DordaTra
             if (stackedWalltypes != null && stackedWalltypes.Count > 0)
                 allEffectiveWalltypes.AddRange(stackedWalltypes);
 
-            var dirtyPlugin = SubApplication.RevitNetworking.LocalData;
+            var dirtyPlugin = RevitNetworking.LocalData;
             if (dirtyPlugin.WallTypes == null)
                 dirtyPlugin.WallTypes = new List<WallTypeData>();
             else

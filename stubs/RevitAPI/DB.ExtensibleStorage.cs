@@ -1,0 +1,220 @@
+// Stand-in for Autodesk Revit API (Autodesk.Revit.DB.ExtensibleStorage): schemas built with SchemaBuilder, entities holding field values in internal units.
+using System;
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
+    public enum AccessLevel
+    {
+        Public,
+        Vendor,
+        Application,
+    }
+
+    public class Field
+    {
+        internal Field(string fieldName, Type valueType)
+        {
+            FieldName = fieldName;
+            ValueType = valueType;
+        }
+
+        public string FieldName { get; }
+        public Type ValueType { get; }
+
+        internal ForgeTypeId Spec { get; set; }
+    }
+
+    public class FieldBuilder
+    {
+        private readonly Field m_field;
+
+        internal FieldBuilder(Field field)
+        {
+            m_field = field;
+        }
+
+        public FieldBuilder SetSpec(ForgeTypeId specTypeId)
+        {
+            m_field.Spec = specTypeId;
+            return this;
+        }
+    }
+
+    public class Schema
+    {
+        private readonly Dictionary<string, Field> m_fields;
+
+        internal Schema(Guid guid, string name, string vendorId, AccessLevel readAccess, AccessLevel writeAccess, Dictionary<string, Field> fields)
+        {
+            GUID = guid;
+            SchemaName = name;
+            VendorId = vendorId;
+            ReadAccessLevel = readAccess;
+            WriteAccessLevel = writeAccess;
+            m_fields = fields;
+        }
+
+        public Guid GUID { get; }
+        public string SchemaName { get; }
+        public string VendorId { get; }
+        public AccessLevel ReadAccessLevel { get; }
+        public AccessLevel WriteAccessLevel { get; }
+
+        public Field GetField(string fieldName)
+        {
+            return m_fields.TryGetValue(fieldName, out Field field) ? field : null;
+        }
+
+        internal bool HasField(Field field)
+        {
+            return field != null && m_fields.TryGetValue(field.FieldName, out Field own) && ReferenceEquals(own, field);
+        }
+    }
+
+    public class SchemaBuilder
+    {
+        private readonly Guid m_guid;
+        private readonly Dictionary<string, Field> m_fields = new Dictionary<string, Field>();
+        private string m_name;
+        private string m_vendorId;
+        private AccessLevel m_readAccess;
+        private AccessLevel m_writeAccess;
+
+        public SchemaBuilder(Guid guid)
+        {
+            m_guid = guid;
+        }
+
+        public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel)
+        {
+            m_readAccess = readAccessLevel;
+            return this;
+        }
+
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel)
+        {
+            m_writeAccess = writeAccessLevel;
+            return this;
+        }
+
+        public SchemaBuilder SetVendorId(string vendorId)
+        {
+            m_vendorId = vendorId;
+            return this;
+        }
+
+        public SchemaBuilder SetSchemaName(string schemaName)
+        {
+            m_name = schemaName;
+            return this;
+        }
+
+        public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
+        {
+            if (m_fields.ContainsKey(fieldName))
+            {
+                throw new ArgumentException("The field already exists in the schema.", nameof(fieldName));
+            }
+            var field = new Field(fieldName, fieldType);
+            m_fields.Add(fieldName, field);
+            return new FieldBuilder(field);
+        }
+
+        public Schema Finish()
+        {
+            if (string.IsNullOrEmpty(m_name))
+            {
+                throw new InvalidOperationException("The schema has no name.");
+            }
+            if (m_readAccess == AccessLevel.Vendor || m_writeAccess == AccessLevel.Vendor)
+            {
+                if (string.IsNullOrEmpty(m_vendorId))
+                {
+                    throw new InvalidOperationException("A vendor schema needs a vendor id.");
+                }
+            }
+            return new Schema(m_guid, m_name, m_vendorId, m_readAccess, m_writeAccess, new Dictionary<string, Field>(m_fields));
+        }
+    }
+
+    // values of a schema's fields; values given in a unit are kept in internal units
+    public class Entity
+    {
+        private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
+
+        public Entity()
+        {
+        }
+
+        public Entity(Schema schema)
+        {
+            Schema = schema ?? throw new ArgumentNullException(nameof(schema));
+        }
+
+        public Schema Schema { get; }
+
+        public bool IsValid()
+        {
+            return Schema != null;
+        }
+
+        public bool RecognizedField(Field field)
+        {
+            return Schema != null && Schema.HasField(field);
+        }
+
+        public void Set<FieldType>(Field field, FieldType value)
+        {
+            CheckField(field, typeof(FieldType));
+            m_values[field.FieldName] = value;
+        }
+
+        public void Set<FieldType>(Field field, FieldType value, ForgeTypeId unitTypeId)
+        {
+            CheckField(field, typeof(FieldType));
+            m_values[field.FieldName] = Convert(value, v => UnitUtils.ConvertToInternalUnits(v, unitTypeId));
+        }
+
+        public FieldType Get<FieldType>(Field field)
+        {
+            CheckField(field, typeof(FieldType));
+            return m_values.TryGetValue(field.FieldName, out object value) ? (FieldType)value : default;
+        }
+
+        public FieldType Get<FieldType>(Field field, ForgeTypeId unitTypeId)
+        {
+            CheckField(field, typeof(FieldType));
+            if (!m_values.TryGetValue(field.FieldName, out object value))
+            {
+                return default;
+            }
+            return (FieldType)Convert(value, v => UnitUtils.ConvertFromInternalUnits(v, unitTypeId));
+        }
+
+        private void CheckField(Field field, Type valueType)
+        {
+            if (!RecognizedField(field))
+            {
+                throw new ArgumentException("The field does not belong to the entity's schema.", nameof(field));
+            }
+            if (field.ValueType != valueType)
+            {
+                throw new ArgumentException($"The field holds {field.ValueType.Name}, not {valueType.Name}.", nameof(field));
+            }
+        }
+
+        private static object Convert(object value, Func<double, double> convert)
+        {
+            if (value is XYZ xyz)
+            {
+                return new XYZ(convert(xyz.X), convert(xyz.Y), convert(xyz.Z));
+            }
+            if (value is double d)
+            {
+                return convert(d);
+            }
+            return value;
+        }
+    }
+}
