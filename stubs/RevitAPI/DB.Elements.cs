@@ -307,9 +307,12 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
+        // a perspective view is a camera: it gets the offsets of its near and far clip planes from the eye (feet)
         public void ToggleToPerspective()
         {
             IsPerspective = true;
+            SetParameter(BuiltInParameter.VIEWER_BOUND_OFFSET_NEAR, 1.0);
+            SetParameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR, 1000.0);
         }
 
         public ViewOrientation3D GetOrientation()

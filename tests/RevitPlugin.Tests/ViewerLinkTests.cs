@@ -1,67 +1,97 @@
-using System;
-using System.Globalization;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using DordaTra;
-using DordaTra.Resources;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace RevitPlugin.Tests
 {
+    [Collection(AddinSession.Name)]
     public class ViewerLinkTests
     {
+        private readonly AddinSession m_session;
+
+        public ViewerLinkTests(AddinSession session)
+        {
+            m_session = session;
+        }
+
         // The add-in's link to the viewer, as MainApplication.OnStartup starts it and its CustomIdleHandler pumps it:
         // a socket on 127.0.0.1 plays the viewer.
         [Fact]
-        public void ViewerDataIsDecodedAndAnsweredOnTheViewersPort()
+        public void ViewerDataIsDecodedHandedOverAndAnsweredOnTheViewersPort()
         {
-            using var viewer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            viewer.Client.ReceiveTimeout = 5000;
-            int viewerPort = ((IPEndPoint)viewer.Client.LocalEndPoint).Port;
-            ViewerData received = null;
-            using var arrived = new ManualResetEventSlim();
-            Networking<RevitPluginData, ViewerData>.RemoteDataChanged += data =>
-            {
-                received = data;
-                arrived.Set();
-            };
-            Strings.Culture = CultureInfo.CreateSpecificCulture("en-US");
-            RevitNetworking.Start(ENetworkRole.Revit);
-            RevitNetworking.LocalData.Language = Strings.Culture.Name;
+            using var viewer = AddinSession.NewViewerSocket();
+            int viewerPort = AddinSession.PortOf(viewer);
 
             // viewer -> Revit: int 2 (ViewerData), then the JSON; UpdateReason 66 = Init | DrawingWalls
             string walls = "{\"Positions\":[0.0,0.0,0.0,1.0,0.0,0.0],\"WallTypeId\":5,\"BottomLevelId\":1,\"TopLevelId\":2,"
                 + "\"BottomOffset\":0,\"TopOffset\":0,\"CloseWall\":false,\"AIDrawing\":false}";
             string json = "{\"Drawings\":null,\"Events\":[{\"EventType\":1004,\"Detail\":" + JsonConvert.ToString(walls) + "}],"
                 + "\"AIEnabled\":false,\"UDPPort\":" + viewerPort + ",\"UpdateReason\":66}";
-            byte[] datagram = BitConverter.GetBytes(2).Concat(Encoding.UTF8.GetBytes(json)).ToArray();
-            viewer.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, RevitNetworking.Instance.UDPPort));
-            Assert.True(arrived.Wait(5000), "the add-in got no ViewerData");
-
-            // the idle pump: the viewer's port from its data, Init marks Revit_InitViewer, then Updating sends
-            RevitNetworking.Instance.RemoteUDPPort = received.UDPPort;
+            AddinSession.Send(viewer, ENetworkDataType.ViewerData, json);
+            ViewerData received = m_session.NextViewerData();
             var events = received.GetEvents();
-            if (received.GetUpdateReasons().Contains(RemoteDataUpdateReason.Init))
-            {
-                RevitNetworking.LocalData.MarkDirty(RemoteDataUpdateReason.Revit_InitViewer);
-            }
-            RevitNetworking.Instance.Updating();
+
+            // the idle pump: the viewer's port, Init marks Revit_InitViewer, the sub-apps get the data (LevelCreator's
+            // OnViewerInit resends the levels), then Updating sends
+            m_session.Idle(received);
 
             var drawing = Assert.IsType<ViewerEvent.DrawingWallsData>(Assert.Single(events));
             Assert.Equal(new float[] { 0, 0, 0, 1, 0, 0 }, drawing.Positions.ToArray());
             Assert.Equal(5, drawing.WallTypeId);
-            IPEndPoint from = null;
-            byte[] answer = viewer.Receive(ref from);
-            Assert.Equal((int)ENetworkDataType.RevitPluginData, BitConverter.ToInt32(answer, 0));
-            var pluginData = JObject.Parse(Encoding.UTF8.GetString(answer, 4, answer.Length - 4));
+            Assert.Equal(viewerPort, RevitNetworking.Instance.RemoteUDPPort);
+            var pluginData = JObject.Parse(m_session.ReceiveWhileIdling(viewer, ENetworkDataType.RevitPluginData));
             Assert.Equal(RevitNetworking.Instance.UDPPort, (int)pluginData["UDPPort"]);
-            Assert.Equal(1u << (int)RemoteDataUpdateReason.Revit_InitViewer, (uint)pluginData["UpdateReason"]);
+            Assert.Equal((1u << (int)RemoteDataUpdateReason.Revit_InitViewer) | (1u << (int)RemoteDataUpdateReason.Revit_UpdateLevels),
+                (uint)pluginData["UpdateReason"]);
+            Assert.Contains(m_session.Level.Id.Value, pluginData["Levels"].Select(l => (long)l["Id"]));
             Assert.Equal("en-US", (string)pluginData["Language"]);
+
+            // a Ping raises the add-in's external event; the next idle answers with a Pong
+            AddinSession.Send(viewer, ENetworkDataType.Ping, "{\"Ticks\":1}");
+            Assert.True((long)JObject.Parse(m_session.ReceiveWhileIdling(viewer, ENetworkDataType.Pong))["Ticks"] > 1);
+        }
+
+        [Fact]
+        public void DatagramFromANonLoopbackSenderIsDropped()
+        {
+            IPAddress outsideAddress = NetworkInterface.GetAllNetworkInterfaces()
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+                .First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+            using var outside = new UdpClient(new IPEndPoint(outsideAddress, 0));
+            using var viewer = AddinSession.NewViewerSocket();
+
+            // sent first, it would be decoded first
+            AddinSession.Send(outside, ENetworkDataType.ViewerData, "{\"UDPPort\":" + AddinSession.PortOf(outside) + "}");
+            AddinSession.Send(viewer, ENetworkDataType.ViewerData, "{\"UDPPort\":" + AddinSession.PortOf(viewer) + "}");
+
+            Assert.Equal(AddinSession.PortOf(viewer), m_session.NextViewerData().UDPPort);
+        }
+
+        [Fact]
+        public void DatagramOfAnUnknownTypeIsPassedOnUndecoded()
+        {
+            using var viewer = AddinSession.NewViewerSocket();
+            var passed = new BlockingCollection<(int, string)>();
+            UDPJsonEvents.OnRawEventRecievedDelegate onRaw = (type, content) => passed.Add((type, content));
+            UDPJsonEvents.OnRawEventRecieved += onRaw;
+            try
+            {
+                AddinSession.Send(viewer, (ENetworkDataType)99, "{\"Ticks\":1}");
+
+                Assert.True(passed.TryTake(out (int, string) raw, 5000));
+                Assert.Equal((99, "{\"Ticks\":1}"), raw);
+                Assert.Empty(m_session.Received);
+            }
+            finally
+            {
+                UDPJsonEvents.OnRawEventRecieved -= onRaw;
+            }
         }
     }
 }

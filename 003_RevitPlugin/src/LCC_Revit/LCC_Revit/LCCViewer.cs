@@ -164,6 +164,7 @@ public class LCCViewer : SubApplication
                 m_process = new Process();
                 m_process.StartInfo.FileName = exePath;
                 m_process.StartInfo.Arguments += "-lang " + Strings.Culture.Name;
+                m_process.StartInfo.Arguments += " -revitUDPPort " + RevitNetworking.Instance.UDPPort;
                 m_process.EnableRaisingEvents = true;
                 m_process.Exited += OnViewerExit;
                 m_process.Start();

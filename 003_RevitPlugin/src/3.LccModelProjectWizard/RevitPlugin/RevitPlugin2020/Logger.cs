@@ -16,7 +16,7 @@ namespace DordaTra
             {
                 return;
             }
-            m_logFilePath = ProjectManager.AssemblePath + "\\..\\lcc.log.txt";
+            m_logFilePath = Path.Combine(Path.GetDirectoryName(typeof(Logger).Assembly.Location), "lcc.log.txt");
             m_logThreadRunning = true;
             Task.Run(() =>
             {

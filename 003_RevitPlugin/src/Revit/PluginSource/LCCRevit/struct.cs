@@ -5,7 +5,7 @@ namespace DordaTra
     /// </summary>
     public static class Constants
     {
-        public static string LCCViewerPath => ProjectManager.AssemblePath + @"\..\Viewer\LCCForRevit.exe";
+        public static string LCCViewerPath => System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(Constants).Assembly.Location), "Viewer", "LCCForRevit.exe");
         public static string VendorId = "DordaTra";
         public static string Schema_LCCPointCloudInfo = "866CB88C-3543-4FE0-8F57-B16D24C3B5F7";
         public static string FlexibleWindowUpdaterId = "B5B692C7-912A-10D6-2642-B128D6B94F07";
