@@ -19,6 +19,14 @@ namespace Autodesk.Revit.ApplicationServices
 
     public class ControlledApplication
     {
+        // the one Revit session of the process: its documents' transactions raise DocumentChanged on it when they commit
+        public ControlledApplication()
+        {
+            Session = this;
+        }
+
+        internal static ControlledApplication Session { get; private set; }
+
         public LanguageType Language { get; set; } = LanguageType.English_USA;
 
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;

@@ -189,14 +189,37 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<BuiltInParameter, Parameter> m_parameters = new Dictionary<BuiltInParameter, Parameter>();
         private readonly Dictionary<Guid, Entity> m_entities = new Dictionary<Guid, Entity>();
+        private string m_name = "";
+        private bool m_pinned;
 
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
-        public virtual string Name { get; set; } = "";
         public virtual Location Location { get; internal set; }
         public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
-        public bool Pinned { get; set; }
         public bool IsValidObject { get; internal set; } = true;
+
+        public virtual string Name
+        {
+            get => m_name;
+            set
+            {
+                string old = m_name;
+                Changing(() => m_name = old);
+                m_name = value;
+            }
+        }
+
+        public bool Pinned
+        {
+            get => m_pinned;
+            set
+            {
+                bool old = m_pinned;
+                Changing(() => m_pinned = old);
+                m_pinned = value;
+            }
+        }
+
         public ParameterSet Parameters => new ParameterSet(m_parameters.Values);
 
         internal ElementId TypeId { get; set; } = ElementId.InvalidElementId;
@@ -214,6 +237,12 @@ namespace Autodesk.Revit.DB
             m_parameters[parameterId] = new Parameter(parameterId, StorageType.Double, value);
         }
 
+        // a change of this element: recorded by the open transaction of its document, with how to undo it
+        internal void Changing(Action undo)
+        {
+            Document?.OpenTransaction?.Changes.Modify(this, undo);
+        }
+
         public ElementId GetTypeId()
         {
             return TypeId;
@@ -225,6 +254,7 @@ namespace Autodesk.Revit.DB
             {
                 throw new ArgumentNullException(nameof(schema));
             }
+            AddInManifests.CheckAccess(schema, schema.ReadAccessLevel, "Reading");
             return m_entities.TryGetValue(schema.GUID, out Entity entity) ? entity : new Entity();
         }
 
@@ -234,7 +264,21 @@ namespace Autodesk.Revit.DB
             {
                 throw new ArgumentException("The entity is not valid.", nameof(entity));
             }
-            m_entities[entity.Schema.GUID] = entity;
+            AddInManifests.CheckAccess(entity.Schema, entity.Schema.WriteAccessLevel, "Writing");
+            Guid guid = entity.Schema.GUID;
+            bool had = m_entities.TryGetValue(guid, out Entity old);
+            Changing(() =>
+            {
+                if (had)
+                {
+                    m_entities[guid] = old;
+                }
+                else
+                {
+                    m_entities.Remove(guid);
+                }
+            });
+            m_entities[guid] = entity;
         }
 
         public GeometryObject GetGeometryObjectFromReference(Reference reference)
@@ -299,6 +343,8 @@ namespace Autodesk.Revit.DB
         public DisplayUnit DisplayUnitSystem { get; set; } = DisplayUnit.METRIC;
 
         internal Transaction OpenTransaction { get; set; }
+        // what is selected in the document, shared by the Selection of every UIDocument of it
+        internal HashSet<ElementId> SelectedIds { get; } = new HashSet<ElementId>();
 
         internal IList<Element> Elements
         {
@@ -321,6 +367,7 @@ namespace Autodesk.Revit.DB
                 element.IsValidObject = true;
                 m_elements.Add(element.Id.Value, element);
             }
+            OpenTransaction?.Changes.Added.Add(element);
             return element;
         }
 
@@ -351,23 +398,56 @@ namespace Autodesk.Revit.DB
             return Delete(new List<ElementId> { elementId });
         }
 
+        // deletes the elements and what depends on them (the elements on a deleted level, the elements hosted by a deleted one)
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
         {
             var deleted = new List<ElementId>();
             lock (m_elements)
             {
+                var queue = new Queue<Element>();
                 foreach (ElementId id in elementIds)
                 {
                     if (!m_elements.TryGetValue(id.Value, out Element element))
                     {
                         throw new ArgumentException($"The element {id} does not exist in the document.", nameof(elementIds));
                     }
-                    m_elements.Remove(id.Value);
+                    queue.Enqueue(element);
+                }
+                while (queue.Count > 0)
+                {
+                    Element element = queue.Dequeue();
+                    if (!m_elements.Remove(element.Id.Value))
+                    {
+                        continue;
+                    }
                     element.IsValidObject = false;
-                    deleted.Add(id);
+                    deleted.Add(element.Id);
+                    OpenTransaction?.Changes.Deleted.Add(element);
+                    foreach (Element dependent in m_elements.Values.Where(e => e.LevelId == element.Id || (e as FamilyInstance)?.Host == element || (e as Opening)?.Host == element).ToList())
+                    {
+                        queue.Enqueue(dependent);
+                    }
                 }
             }
             return deleted;
+        }
+
+        // puts back elements a rolled-back transaction had deleted, and takes out those it had added
+        internal void Restore(IEnumerable<Element> deleted, IEnumerable<Element> added)
+        {
+            lock (m_elements)
+            {
+                foreach (Element element in added)
+                {
+                    m_elements.Remove(element.Id.Value);
+                    element.IsValidObject = false;
+                }
+                foreach (Element element in deleted)
+                {
+                    m_elements[element.Id.Value] = element;
+                    element.IsValidObject = true;
+                }
+            }
         }
 
         // writes <folder>/<name>.obj
@@ -401,6 +481,39 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    // what a transaction changed: reported when it commits, undone when it rolls back
+    internal class TransactionChanges
+    {
+        private readonly List<Action> m_undo = new List<Action>();
+
+        public List<Element> Added { get; } = new List<Element>();
+        public List<Element> Deleted { get; } = new List<Element>();
+        public List<Element> Modified { get; } = new List<Element>();
+
+        public void Modify(Element element, Action undo)
+        {
+            m_undo.Add(undo);
+            if (!Added.Contains(element) && !Modified.Contains(element))
+            {
+                Modified.Add(element);
+            }
+        }
+
+        // an element added and deleted in the same transaction is reported as neither
+        public ICollection<ElementId> AddedIds => Added.Except(Deleted).Select(e => e.Id).ToList();
+        public ICollection<ElementId> DeletedIds => Deleted.Except(Added).Select(e => e.Id).ToList();
+        public ICollection<ElementId> ModifiedIds => Modified.Except(Deleted).Select(e => e.Id).ToList();
+
+        public void Undo(Document document)
+        {
+            for (int i = m_undo.Count - 1; i >= 0; i--)
+            {
+                m_undo[i]();
+            }
+            document.Restore(Deleted.Except(Added), Added);
+        }
+    }
+
     public class Transaction : IDisposable
     {
         private readonly Document m_document;
@@ -413,6 +526,8 @@ namespace Autodesk.Revit.DB
         }
 
         public string Name { get; }
+
+        internal TransactionChanges Changes { get; private set; }
 
         public TransactionStatus GetStatus()
         {
@@ -429,21 +544,34 @@ namespace Autodesk.Revit.DB
             {
                 throw new InvalidOperationException("Another transaction is already open in the document.");
             }
+            Changes = new TransactionChanges();
             m_document.OpenTransaction = this;
             m_status = TransactionStatus.Started;
             return m_status;
         }
 
+        // the registered updaters run inside the transaction; once it is closed the application raises DocumentChanged
         public TransactionStatus Commit()
         {
+            if (m_status != TransactionStatus.Started)
+            {
+                throw new InvalidOperationException("The transaction has not been started.");
+            }
+            UpdaterRegistry.ExecuteUpdaters(m_document, Changes);
             End();
             m_status = TransactionStatus.Committed;
+            if (Changes.Added.Count + Changes.Deleted.Count + Changes.Modified.Count > 0)
+            {
+                ApplicationServices.ControlledApplication.Session?.RaiseDocumentChanged(
+                    new Events.DocumentChangedEventArgs(m_document, Changes.AddedIds, Changes.DeletedIds, Changes.ModifiedIds));
+            }
             return m_status;
         }
 
         public TransactionStatus RollBack()
         {
             End();
+            Changes.Undo(m_document);
             m_status = TransactionStatus.RolledBack;
             return m_status;
         }

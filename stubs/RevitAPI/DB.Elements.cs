@@ -1,6 +1,7 @@
 // Stand-in for Autodesk Revit API (Autodesk.Revit.DB elements): levels, walls, family types and instances, openings, direct shapes, materials, views, point clouds, and the creation calls that put them into a Document.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.DB.Structure;
 
@@ -75,6 +76,7 @@ namespace Autodesk.Revit.DB
     public enum ViewFamily
     {
         FloorPlan,
+        CeilingPlan,
         ThreeDimensional,
     }
 
@@ -95,6 +97,7 @@ namespace Autodesk.Revit.DB
 
         public void Activate()
         {
+            Changing(() => IsActive = false);
             IsActive = true;
         }
     }
@@ -205,7 +208,32 @@ namespace Autodesk.Revit.DB
 
     public class Level : Element
     {
-        public double Elevation { get; set; }
+        private double m_elevation;
+
+        public double Elevation
+        {
+            get => m_elevation;
+            set
+            {
+                double old = m_elevation;
+                Changing(() => m_elevation = old);
+                m_elevation = value;
+            }
+        }
+
+        // Revit requires the names of levels to be unique
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && Document.Elements.OfType<Level>().Any(l => l != this && l.Name == value))
+                {
+                    throw new ArgumentException($"The name \"{value}\" is already in use by another level.", nameof(value));
+                }
+                base.Name = value;
+            }
+        }
 
         public static Level Create(Document document, double elevation)
         {
@@ -235,15 +263,52 @@ namespace Autodesk.Revit.DB
             return shape;
         }
 
+        // the shape's solids bring their materials
         public void SetShape(IList<GeometryObject> shape)
         {
+            List<GeometryObject> old = Shape;
+            List<ElementId> oldMaterials = MaterialIds.ToList();
+            Changing(() =>
+            {
+                Shape = old;
+                MaterialIds.Clear();
+                MaterialIds.AddRange(oldMaterials);
+            });
             Shape = new List<GeometryObject>(shape);
+            MaterialIds.Clear();
+            MaterialIds.AddRange(shape.OfType<Solid>().Select(s => s.MaterialId).Where(id => id != ElementId.InvalidElementId).Distinct());
+        }
+
+        // the box around the corners of its solids
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            List<XYZ> corners = (Shape ?? new List<GeometryObject>()).OfType<Solid>().SelectMany(s => s.Vertices).ToList();
+            if (corners.Count == 0)
+            {
+                return null;
+            }
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), corners.Min(p => p.Z)),
+                Max = new XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), corners.Max(p => p.Z)),
+            };
         }
     }
 
     public class Material : Element
     {
-        public Color Color { get; set; }
+        private Color m_color;
+
+        public Color Color
+        {
+            get => m_color;
+            set
+            {
+                Color old = m_color;
+                Changing(() => m_color = old);
+                m_color = value;
+            }
+        }
 
         public Material Duplicate(string name)
         {

@@ -1,6 +1,11 @@
 // Stand-in for Autodesk Revit API (Autodesk.Revit.DB.ExtensibleStorage): schemas built with SchemaBuilder, entities holding field values in internal units.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Xml.Linq;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
@@ -215,6 +220,57 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
                 return convert(d);
             }
             return value;
+        }
+    }
+
+    // Revit knows each add-in's vendor from its manifest (.addin); entities of a Vendor schema are read and written
+    // only by add-ins of that vendor. Here an add-in's manifest lies beside its dll.
+    internal static class AddInManifests
+    {
+        private static readonly ConcurrentDictionary<Assembly, string> s_vendorIds = new ConcurrentDictionary<Assembly, string>();
+
+        public static void CheckAccess(Schema schema, AccessLevel accessLevel, string access)
+        {
+            if (accessLevel == AccessLevel.Vendor && !string.Equals(CallingVendorId(), schema.VendorId, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException($"{access} of entities of schema {schema.SchemaName} is not allowed to the current add-in.");
+            }
+        }
+
+        // the vendor of the first caller outside the API
+        private static string CallingVendorId()
+        {
+            Assembly api = typeof(AddInManifests).Assembly;
+            foreach (StackFrame frame in new StackTrace().GetFrames())
+            {
+                Assembly assembly = frame.GetMethod()?.DeclaringType?.Assembly;
+                if (assembly != null && assembly != api)
+                {
+                    return s_vendorIds.GetOrAdd(assembly, ReadVendorId);
+                }
+            }
+            return null;
+        }
+
+        private static string ReadVendorId(Assembly assembly)
+        {
+            string folder = Path.GetDirectoryName(assembly.Location);
+            string file = Path.GetFileName(assembly.Location);
+            if (string.IsNullOrEmpty(folder))
+            {
+                return null;
+            }
+            foreach (string manifest in Directory.GetFiles(folder, "*.addin"))
+            {
+                foreach (XElement addIn in XDocument.Load(manifest).Root.Elements("AddIn"))
+                {
+                    if (string.Equals(Path.GetFileName((string)addIn.Element("Assembly") ?? ""), file, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return (string)addIn.Element("VendorId");
+                    }
+                }
+            }
+            return null;
         }
     }
 }

@@ -116,22 +116,21 @@ namespace Autodesk.Revit.DB
     // the updaters registered in this session and the triggers added for them
     public static class UpdaterRegistry
     {
-        private static readonly Dictionary<UpdaterId, IUpdater> s_updaters = new Dictionary<UpdaterId, IUpdater>();
+        private static readonly List<IUpdater> s_updaters = new List<IUpdater>();
         private static readonly List<(UpdaterId, ElementFilter, ChangeType)> s_triggers = new List<(UpdaterId, ElementFilter, ChangeType)>();
 
         public static void RegisterUpdater(IUpdater updater)
         {
-            UpdaterId id = updater.GetUpdaterId();
-            if (s_updaters.ContainsKey(id))
+            if (s_updaters.Any(u => u.GetUpdaterId().Equals(updater.GetUpdaterId())))
             {
                 throw new ArgumentException("An updater with this id is already registered.", nameof(updater));
             }
-            s_updaters.Add(id, updater);
+            s_updaters.Add(updater);
         }
 
         public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change)
         {
-            if (!s_updaters.ContainsKey(id))
+            if (!s_updaters.Any(u => u.GetUpdaterId().Equals(id)))
             {
                 throw new ArgumentException("The updater is not registered.", nameof(id));
             }
@@ -140,11 +139,29 @@ namespace Autodesk.Revit.DB
 
         public static void UnregisterUpdater(UpdaterId id)
         {
-            if (!s_updaters.Remove(id))
+            if (s_updaters.RemoveAll(u => u.GetUpdaterId().Equals(id)) == 0)
             {
                 throw new ArgumentException("The updater is not registered.", nameof(id));
             }
             s_triggers.RemoveAll(t => t.Item1.Equals(id));
+        }
+
+        // at commit, in the order registered: each updater whose triggers match the transaction's changes so far (the
+        // deletions, and any other change of an element that was there before) runs; what it changes joins the transaction
+        internal static void ExecuteUpdaters(Document document, TransactionChanges changes)
+        {
+            foreach (IUpdater updater in s_updaters.ToList())
+            {
+                var triggers = s_triggers.Where(t => t.Item1.Equals(updater.GetUpdaterId())).ToList();
+                List<Element> deleted = changes.Deleted.Except(changes.Added)
+                    .Where(e => triggers.Any(t => t.Item3 == ChangeType.ElementDeletion && t.Item2.PassesElement(e))).ToList();
+                bool modified = changes.Modified.Except(changes.Deleted)
+                    .Any(e => triggers.Any(t => t.Item3 == ChangeType.Any && t.Item2.PassesElement(e)));
+                if (deleted.Count > 0 || modified)
+                {
+                    updater.Execute(new UpdaterData(document, deleted.Select(e => e.Id).ToList()));
+                }
+            }
         }
     }
 

@@ -123,7 +123,14 @@ namespace Autodesk.Revit.UI
             }
             foreach (ExternalEvent externalEvent in pending)
             {
-                externalEvent.m_handler.Execute(app);
+                // Revit catches what a handler throws (and reports it to the user)
+                try
+                {
+                    externalEvent.m_handler.Execute(app);
+                }
+                catch (Exception)
+                {
+                }
             }
             return pending.Length;
         }
@@ -178,7 +185,7 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document)
         {
             Document = document ?? throw new ArgumentNullException(nameof(document));
-            Selection = new global::Autodesk.Revit.UI.Selection.Selection();
+            Selection = new global::Autodesk.Revit.UI.Selection.Selection(document);
         }
 
         public Document Document { get; }
@@ -621,13 +628,15 @@ namespace Autodesk.Revit.UI.Selection
         public XYZ Max { get; }
     }
 
-    // the elements selected; no one picks on this machine, so a pick ends as a cancel does
+    // the elements selected in a document (every UIDocument of it shares them); no one picks on this machine, so a
+    // pick ends as a cancel does
     public class Selection
     {
-        private readonly HashSet<ElementId> m_selected = new HashSet<ElementId>();
+        private readonly HashSet<ElementId> m_selected;
 
-        internal Selection()
+        internal Selection(Document document)
         {
+            m_selected = document.SelectedIds;
         }
 
         public void SetElementIds(ICollection<ElementId> elementIds)

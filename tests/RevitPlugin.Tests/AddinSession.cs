@@ -24,8 +24,8 @@ namespace RevitPlugin.Tests
     }
 
     // The add-in as MainApplication.OnStartup sets it up, without what needs WPF (panes, ribbon icons, and the sub-apps
-    // that reach ProjectManager, whose base class is a WPF page host): networking, the viewer, level and point-cloud
-    // sub-apps, and one opened document with a loaded LCC.
+    // that reach ProjectManager, whose base class is a WPF page host): networking, the viewer, level, wall, door, window
+    // and point-cloud sub-apps, and one opened document with a loaded LCC and the types of a project template.
     public sealed class AddinSession : IDisposable
     {
         public const string Name = "Add-in session";
@@ -35,6 +35,10 @@ namespace RevitPlugin.Tests
         public readonly Document Document = new Document();
         public readonly View3D View;
         public readonly ViewFamilyType FloorPlanType;
+        public readonly ViewFamilyType CeilingPlanType;
+        public readonly WallType InteriorWall;
+        public readonly FamilySymbol DoorSymbol;
+        public readonly FamilySymbol WindowSymbol;
         public readonly Level Level;
         public readonly PointCloudInstance LccInstance;
         public readonly UIDocument UIDocument;
@@ -46,6 +50,8 @@ namespace RevitPlugin.Tests
         public readonly List<SubApplication> SubApps;
         public readonly BlockingCollection<ViewerData> Received = new BlockingCollection<ViewerData>();
         public readonly BlockingCollection<bool> Visibility = new BlockingCollection<bool>();
+        // the viewer's socket for the packets of ViewerSends: the add-in sends there what it has on each idle
+        private readonly UdpClient m_viewerSocket = NewViewerSocket();
 
         public AddinSession()
         {
@@ -56,7 +62,15 @@ namespace RevitPlugin.Tests
 
             View = Document.Add(new View3D());
             Document.ActiveView = View;
-            FloorPlanType = Document.Add(new ViewFamilyType());
+            FloorPlanType = Document.Add(new ViewFamilyType { ViewFamily = ViewFamily.FloorPlan });
+            CeilingPlanType = Document.Add(new ViewFamilyType { ViewFamily = ViewFamily.CeilingPlan });
+            Document.Add(new WallType { Name = "Curtain Wall", Function = WallFunction.Exterior, Kind = WallKind.Curtain });
+            Document.Add(new WallType { Name = "Exterior 300", Function = WallFunction.Exterior, Width = Feet(0.3) });
+            InteriorWall = Document.Add(new WallType { Name = "Interior 200", Function = WallFunction.Interior, Width = Feet(0.2) });
+            Document.Add(new WallType { Name = "Interior 100", Function = WallFunction.Interior, Width = Feet(0.1) });
+            DoorSymbol = AddSymbol("Single 900x2100", "Single Door", BuiltInCategory.OST_Doors, BuiltInParameter.GENERIC_WIDTH, 0.9, BuiltInParameter.GENERIC_HEIGHT, 2.1);
+            WindowSymbol = AddSymbol("Fixed 1200x1500", "Fixed Window", BuiltInCategory.OST_Windows, BuiltInParameter.FAMILY_WIDTH_PARAM, 1.2, BuiltInParameter.FAMILY_HEIGHT_PARAM, 1.5);
+            Document.Add(new Material { Name = "Default" });
             Level = Level.Create(Document, 0);
             LccInstance = PointCloudInstance.Create(Document, PointCloudType.Create(Document, "rcp", "/scan/semantic-result/map.rcp").Id, Transform.Identity);
             // the list the document's open fills from ElementDB.LCCPointCloud
@@ -65,7 +79,9 @@ namespace RevitPlugin.Tests
 
             ViewerButton = Revit.CreateRibbonPanel("LCC Model").AddItem(new PushButtonData("cmdViewer", "Viewer", "", "DordaTra.ToolbarViewer")) as PushButton;
             Viewer = new LCCViewer(new Toolbar.CustomButton(ViewerButton, "Viewer"));
-            SubApps = new List<SubApplication> { Viewer, new LevelCreator() };
+            // OnStartup's "Application = application", which the door and window updater ids take the add-in id from
+            typeof(MainApplication).GetProperty(nameof(MainApplication.Application)).SetValue(null, Revit);
+            SubApps = new List<SubApplication> { Viewer, new LevelCreator(), new WallCreation(), new DoorCreation(), new WindowCreation() };
             LCCViewer.OnLCCViewerVisibilityChanged += Visibility.Add;
 
             // OnStartup's subscriptions; MainApplication's own fan-out list is filled by OnStartup only, so the
@@ -74,6 +90,9 @@ namespace RevitPlugin.Tests
             Revit.ControlledApplication.DocumentOpened += (s, a) => SubApps.ForEach(app => app.OnDocumentOpenOrCreate(s, a));
             Revit.ControlledApplication.DocumentChanged += (s, a) => SubApps.ForEach(app => app.OnDocumentChanged(s, a));
             Revit.ViewActivated += (s, a) => SubApps.Prepend(PointClouds).ToList().ForEach(app => app.OnViewActivated(s, a));
+            Revit.SelectionChanged += (s, a) => SubApps.ForEach(app => app.OnSelectionChanged(a));
+            // OnStartup's last step: the door and window updaters are registered
+            SubApps.ForEach(app => app.OnStartup());
             Revit.ControlledApplication.RaiseDocumentOpened(Document);
 
             Directory.CreateDirectory(ViewerFolder);
@@ -83,6 +102,52 @@ namespace RevitPlugin.Tests
         }
 
         public string ViewerFolder => Path.GetDirectoryName(Constants.LCCViewerPath);
+
+        public static double Feet(double metres)
+        {
+            return UnitUtils.ConvertToInternalUnits(metres, UnitTypeId.Meters);
+        }
+
+        // a family type of the template with its width and height (metres)
+        private FamilySymbol AddSymbol(string name, string family, BuiltInCategory category, BuiltInParameter width, double w, BuiltInParameter height, double h)
+        {
+            var symbol = Document.Add(new FamilySymbol { Name = name, FamilyName = family, CategoryId = new ElementId(category) });
+            symbol.SetParameter(width, Feet(w));
+            symbol.SetParameter(height, Feet(h));
+            return symbol;
+        }
+
+        // what the user does in Revit: one committed transaction
+        public T Change<T>(Func<T> change)
+        {
+            using (var transaction = new Transaction(Document, "user change"))
+            {
+                transaction.Start();
+                T result = change();
+                transaction.Commit();
+                return result;
+            }
+        }
+
+        // the viewer's events in one packet, handed over by the idle pump; what the add-in had to send goes out first,
+        // so RevitNetworking.LocalData then holds what came of these events
+        public void ViewerSends(params object[] viewerEvents)
+        {
+            var data = new ViewerData { UDPPort = PortOf(m_viewerSocket) };
+            foreach (dynamic viewerEvent in viewerEvents)
+            {
+                data.AddEvent(viewerEvent);
+            }
+            Idle(data);
+        }
+
+        // the event the add-in added last to what it sends the viewer
+        public static object LastSent => RevitNetworking.LocalData.GetEvents()?.LastOrDefault();
+
+        public List<T> All<T>() where T : Element
+        {
+            return new FilteredElementCollector(Document).OfClass(typeof(T)).Cast<T>().ToList();
+        }
 
         // Revit's idle: MainApplication's private CustomIdleHandler.Execute step by step, then the other external events
         public void Idle(ViewerData remoteData = null)
@@ -113,7 +178,17 @@ namespace RevitPlugin.Tests
                 }
             }
             RevitNetworking.Instance.Updating();
-            SubApps.ForEach(app => app.OnIdling());
+            // each sub-app's idle in its own try/catch, as CustomIdleHandler does
+            foreach (SubApplication subApp in SubApps)
+            {
+                try
+                {
+                    subApp.OnIdling();
+                }
+                catch (Exception)
+                {
+                }
+            }
             ExternalEvent.RunPendingEvents(new UIApplication(UIDocument));
         }
 
@@ -197,7 +272,8 @@ namespace RevitPlugin.Tests
 
         public void Dispose()
         {
-            Viewer.OnExit();
+            SubApps.ForEach(app => app.OnExit());
+            m_viewerSocket.Dispose();
         }
     }
 }

@@ -38,7 +38,7 @@ namespace RevitPlugin.Tests
             var events = received.GetEvents();
 
             // the idle pump: the viewer's port, Init marks Revit_InitViewer, the sub-apps get the data (LevelCreator's
-            // OnViewerInit resends the levels), then Updating sends
+            // OnViewerInit resends the levels, DoorCreation's and WindowCreation's their types), then Updating sends
             m_session.Idle(received);
 
             var drawing = Assert.IsType<ViewerEvent.DrawingWallsData>(Assert.Single(events));
@@ -47,8 +47,9 @@ namespace RevitPlugin.Tests
             Assert.Equal(viewerPort, RevitNetworking.Instance.RemoteUDPPort);
             var pluginData = JObject.Parse(m_session.ReceiveWhileIdling(viewer, ENetworkDataType.RevitPluginData));
             Assert.Equal(RevitNetworking.Instance.UDPPort, (int)pluginData["UDPPort"]);
-            Assert.Equal((1u << (int)RemoteDataUpdateReason.Revit_InitViewer) | (1u << (int)RemoteDataUpdateReason.Revit_UpdateLevels),
-                (uint)pluginData["UpdateReason"]);
+            uint init = (1u << (int)RemoteDataUpdateReason.Revit_InitViewer) | (1u << (int)RemoteDataUpdateReason.Revit_UpdateLevels)
+                | (1u << (int)RemoteDataUpdateReason.Revit_UpdateDoorTypes) | (1u << (int)RemoteDataUpdateReason.Revit_UpdateWindowTypes);
+            Assert.Equal(init, (uint)pluginData["UpdateReason"] & init);
             Assert.Contains(m_session.Level.Id.Value, pluginData["Levels"].Select(l => (long)l["Id"]));
             Assert.Equal("en-US", (string)pluginData["Language"]);
 

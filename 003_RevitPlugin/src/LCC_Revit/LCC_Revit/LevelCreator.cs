@@ -19,6 +19,7 @@ namespace DordaTra;
 public class LevelCreator : SubApplication
 {
     ExternalLevelEvent m_levelEvent;
+    ExternalLevelEvent m_deleteEvent;
     private Toolbar.CustomButton m_levelButton;
     ExternalAILevelAutoCreationEvent m_aiEvent;
 
@@ -36,6 +37,7 @@ public class LevelCreator : SubApplication
         base.OnDocumentOpenOrCreate(sender, e);
         m_aiEvent = new ExternalAILevelAutoCreationEvent(Document);
         m_levelEvent = new ExternalLevelEvent(Document);
+        m_deleteEvent = new ExternalLevelEvent(Document);
         FilteredElementCollector viewFamilyTypeFilter = new FilteredElementCollector(Document);
         var viewFamilyTypes = viewFamilyTypeFilter.OfClass(typeof(ViewFamilyType))?.ToElements();
         if (viewFamilyTypes != null)
@@ -46,8 +48,9 @@ public class LevelCreator : SubApplication
                 if (type != null && type.ViewFamily == ViewFamily.FloorPlan)
                 {
                     FloorPlanId = item.Id;
-                    CeilingPlanId = item.Id;
                 }
+                else if (type != null && type.ViewFamily == ViewFamily.CeilingPlan)
+                    CeilingPlanId = item.Id;
             }
         }
     }
@@ -97,10 +100,10 @@ public class LevelCreator : SubApplication
         else if (evt is ViewerEvent.DeleteLevel)
         {
             var evtDel = evt as ViewerEvent.DeleteLevel;
-            if (evtDel != null && m_levelEvent != null)
+            if (evtDel != null && m_deleteEvent != null)
             {
-                m_levelEvent.LevelId = evtDel.Id;
-                m_levelEvent.Raise(ExternalLevelEvent.ELevelEventType.DeleteLevel);
+                m_deleteEvent.LevelId = evtDel.Id;
+                m_deleteEvent.Raise(ExternalLevelEvent.ELevelEventType.DeleteLevel);
             }
 
             Logger.Debug($"delete level {evtDel.Id}");

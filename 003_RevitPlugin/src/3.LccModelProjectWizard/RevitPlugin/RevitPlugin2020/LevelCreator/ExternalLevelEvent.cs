@@ -61,7 +61,9 @@ namespace DordaTra
                     Level level = null;
                     if (EventType == ELevelEventType.UpdateName)
                     {
-                        foreach (var levelData in LevelDatas)
+                        var levelDatas = new List<LevelData>(LevelDatas);
+                        LevelDatas.Clear();
+                        foreach (var levelData in levelDatas)
                         {
                             LevelId = levelData.Id;
                             LevelName = levelData.Name;
@@ -99,7 +101,6 @@ namespace DordaTra
                                 Logger.Debug("level " + LevelName + " create failed or not found.");
                             }
                         }
-                        LevelDatas.Clear();
                     }
                     else if (EventType == ELevelEventType.DeleteLevel)
                     {

@@ -22,7 +22,7 @@ namespace DordaTra
 		private Level m_level;
 		private ExternalEvent m_externalEvent;
 		private List<CustomeOpening> m_currentFlexibleElements;
-		private ISet<ElementId> m_currentSelection;
+		private static ISet<ElementId> m_currentSelection;
 		private bool m_selectionDirty;
 		protected UpdaterId m_updaterId;
 		private bool m_updatingFlexibleElements;
@@ -229,6 +229,7 @@ namespace DordaTra
 					uidoc = new UIDocument(SubApplication.Document);
 				}
 				uidoc.Selection.SetElementIds(selectionItems);
+				m_currentSelection = selectionItems;
 			}
 			catch (Exception ex)
 			{
