@@ -370,14 +370,14 @@ namespace Autodesk.Revit.DB
             return deleted;
         }
 
-        // writes <folder>/<name>.obj
+        // writes <folder>/<name>.obj and its .mtl
         public bool Export(string folder, string name, OBJExportOptions options)
         {
             if (!Directory.Exists(folder))
             {
                 return false;
             }
-            File.WriteAllText(Path.Combine(folder, name + ".obj"), "# exported view " + options?.ViewId + "\n");
+            ObjExport.Write(this, Path.Combine(folder, name), options);
             return true;
         }
 

@@ -1,5 +1,10 @@
 // Stand-in for Autodesk Revit API (Autodesk.Revit.DB export and import): custom export contexts, OBJ export and import options.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
 
 namespace Autodesk.Revit.DB
 {
@@ -150,6 +155,70 @@ namespace Autodesk.Revit.DB
             m_context.OnViewBegin(new ViewNode(view));
             m_context.OnViewEnd(view.Id);
             m_context.Finish();
+        }
+    }
+
+    // Document.Export to OBJ: the walls not hidden in the exported view as boxes (location line, width, height above
+    // their level), each with its first material; OBJ is Y-up, so Revit (x, y, z) is written as (x, z, -y)
+    internal static class ObjExport
+    {
+        internal static void Write(Document document, string basePath, OBJExportOptions options)
+        {
+            var view = options == null ? null : document.GetElement(options.ViewId) as View;
+            double scale = options?.TargetUnit == ExportUnit.Meter ? 0.3048 : 1;
+            var obj = new StringBuilder("mtllib " + Path.GetFileName(basePath) + ".mtl\n");
+            var materials = new Dictionary<string, Material>();
+            int vertexCount = 0;
+            foreach (Wall wall in document.Elements.OfType<Wall>())
+            {
+                BoundingBoxXYZ box = wall.get_BoundingBox(view);
+                if (box == null || (view != null && view.IsElementHidden(wall.Id)))
+                {
+                    continue;
+                }
+                obj.Append("o Wall_" + wall.Id + "\n");
+                var material = wall.GetMaterialIds(false).Select(id => document.GetElement(id) as Material).FirstOrDefault(m => m != null);
+                if (material != null)
+                {
+                    // OBJ names hold no spaces
+                    string materialName = material.Name.Replace(" ", "_");
+                    materials[materialName] = material;
+                    obj.Append("usemtl " + materialName + "\n");
+                }
+                Curve curve = ((LocationCurve)wall.Location).Curve;
+                XYZ side = (curve.GetEndPoint(1) - curve.GetEndPoint(0)).Normalize().CrossProduct(XYZ.BasisZ) * (wall.Width / 2);
+                var corners = new[] { curve.GetEndPoint(0) - side, curve.GetEndPoint(1) - side, curve.GetEndPoint(1) + side, curve.GetEndPoint(0) + side };
+                foreach (double z in new[] { box.Min.Z, box.Max.Z })
+                {
+                    foreach (XYZ corner in corners)
+                    {
+                        obj.Append("v " + Number(corner.X * scale) + " " + Number(z * scale) + " " + Number(-corner.Y * scale) + "\n");
+                    }
+                }
+                // bottom, top and the four sides, counter-clockwise seen from outside
+                foreach (int[] face in new[] { new[] { 1, 2, 3, 4 }, new[] { 5, 8, 7, 6 }, new[] { 1, 5, 6, 2 }, new[] { 2, 6, 7, 3 }, new[] { 3, 7, 8, 4 }, new[] { 4, 8, 5, 1 } })
+                {
+                    obj.Append("f " + string.Join(" ", face.Select(i => i + vertexCount)) + "\n");
+                }
+                vertexCount += 8;
+            }
+            var mtl = new StringBuilder();
+            foreach (var material in materials)
+            {
+                Color color = material.Value.Color;
+                mtl.Append("newmtl " + material.Key + "\n");
+                if (color != null)
+                {
+                    mtl.Append("Kd " + Number(color.Red / 255.0) + " " + Number(color.Green / 255.0) + " " + Number(color.Blue / 255.0) + "\n");
+                }
+            }
+            File.WriteAllText(basePath + ".obj", obj.ToString());
+            File.WriteAllText(basePath + ".mtl", mtl.ToString());
+        }
+
+        private static string Number(double value)
+        {
+            return value.ToString("0.######", CultureInfo.InvariantCulture);
         }
     }
 }

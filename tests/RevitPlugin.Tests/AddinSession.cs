@@ -24,7 +24,7 @@ namespace RevitPlugin.Tests
     }
 
     // The add-in as MainApplication.OnStartup sets it up, without what needs WPF (panes, ribbon icons, and the sub-apps
-    // that reach ProjectManager, whose base class is a WPF page host): networking, the viewer, level and point-cloud
+    // that reach ProjectManager, whose base class is a WPF page host): networking, the point-cloud, viewer and level
     // sub-apps, and one opened document with a loaded LCC.
     public sealed class AddinSession : IDisposable
     {
@@ -41,8 +41,7 @@ namespace RevitPlugin.Tests
         public readonly PushButton ViewerButton;
         public readonly LCCViewer Viewer;
         public readonly PointCloudManager PointClouds = new PointCloudManager();
-        // the sub-apps whose open, change, viewer and idle handlers run here (PointCloudManager's reach
-        // ElementDB.LCCPointCloud, whose folder comes from ProjectManager: only its view handler runs)
+        // the sub-apps whose open, change, view, viewer and idle handlers run here
         public readonly List<SubApplication> SubApps;
         public readonly BlockingCollection<ViewerData> Received = new BlockingCollection<ViewerData>();
         public readonly BlockingCollection<bool> Visibility = new BlockingCollection<bool>();
@@ -59,13 +58,13 @@ namespace RevitPlugin.Tests
             FloorPlanType = Document.Add(new ViewFamilyType());
             Level = Level.Create(Document, 0);
             LccInstance = PointCloudInstance.Create(Document, PointCloudType.Create(Document, "rcp", "/scan/semantic-result/map.rcp").Id, Transform.Identity);
-            // the list the document's open fills from ElementDB.LCCPointCloud
-            PointCloudManager.GetLoadedLCCs().Add(new ElementDB.LCCPointCloud.InstanceData { Name = "scan", LCCPath = "/scan/meta.lcc", InstanceId = LccInstance.Id.Value });
+            // the LCC list saved for the document by an earlier session; its instance id was never set (-1)
+            ElementDB.LCCPointCloud.Save(Document, new ElementDB.LCCPointCloud.InstanceData { Name = "scan", LCCPath = "/scan/meta.lcc", RCPPath = "/scan/semantic-result/map.rcp", InstanceId = -1 });
             UIDocument = new UIDocument(Document);
 
             ViewerButton = Revit.CreateRibbonPanel("LCC Model").AddItem(new PushButtonData("cmdViewer", "Viewer", "", "DordaTra.ToolbarViewer")) as PushButton;
             Viewer = new LCCViewer(new Toolbar.CustomButton(ViewerButton, "Viewer"));
-            SubApps = new List<SubApplication> { Viewer, new LevelCreator() };
+            SubApps = new List<SubApplication> { PointClouds, Viewer, new LevelCreator() };
             LCCViewer.OnLCCViewerVisibilityChanged += Visibility.Add;
 
             // OnStartup's subscriptions; MainApplication's own fan-out list is filled by OnStartup only, so the
@@ -73,7 +72,7 @@ namespace RevitPlugin.Tests
             Revit.ControlledApplication.DocumentOpened += Main.OnDocumentOpened;
             Revit.ControlledApplication.DocumentOpened += (s, a) => SubApps.ForEach(app => app.OnDocumentOpenOrCreate(s, a));
             Revit.ControlledApplication.DocumentChanged += (s, a) => SubApps.ForEach(app => app.OnDocumentChanged(s, a));
-            Revit.ViewActivated += (s, a) => SubApps.Prepend(PointClouds).ToList().ForEach(app => app.OnViewActivated(s, a));
+            Revit.ViewActivated += (s, a) => SubApps.ForEach(app => app.OnViewActivated(s, a));
             Revit.ControlledApplication.RaiseDocumentOpened(Document);
 
             Directory.CreateDirectory(ViewerFolder);
@@ -198,6 +197,7 @@ namespace RevitPlugin.Tests
         public void Dispose()
         {
             Viewer.OnExit();
+            File.Delete(Path.Combine(Path.GetDirectoryName(typeof(PointCloudManager).Assembly.Location), "lcc_project_data", Document.CreationGUID.ToString()));
         }
     }
 }

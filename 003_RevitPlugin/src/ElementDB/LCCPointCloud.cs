@@ -41,7 +41,7 @@ public static partial class ElementDB
 
         internal static string GetDataFolderPath()
         {
-            string folderPath = ProjectManager.AssemblePath + @"\..\lcc_project_data";
+            string folderPath = Path.Combine(Path.GetDirectoryName(typeof(LCCPointCloud).Assembly.Location), "lcc_project_data");
             if (!Directory.Exists(folderPath))
             {
                 Directory.CreateDirectory(folderPath);
@@ -56,7 +56,7 @@ public static partial class ElementDB
             {
                 return;
             }
-            string filePath = m_dataFolder + @"\" + doc.CreationGUID.ToString();
+            string filePath = Path.Combine(m_dataFolder, doc.CreationGUID.ToString());
             var all = Get(doc, true);
             if (all != null && all.Count > 0)
             {
@@ -95,7 +95,7 @@ public static partial class ElementDB
             {
                 return;
             }
-            string filePath = m_dataFolder + @"\" + doc.CreationGUID.ToString();
+            string filePath = Path.Combine(m_dataFolder, doc.CreationGUID.ToString());
             try
             {
                 InstanceDataCollection collection = new InstanceDataCollection();
@@ -119,7 +119,7 @@ public static partial class ElementDB
             {
                 return;
             }
-            string filePath = m_dataFolder + @"\" + doc.CreationGUID.ToString();
+            string filePath = Path.Combine(m_dataFolder, doc.CreationGUID.ToString());
             InstanceDataCollection collection = new InstanceDataCollection();
             collection.All = new List<InstanceData>();
             var all = Get(doc, true);
@@ -156,7 +156,7 @@ public static partial class ElementDB
             {
                 return null;
             }
-            string filePath = m_dataFolder + @"\" + doc.CreationGUID.ToString();
+            string filePath = Path.Combine(m_dataFolder, doc.CreationGUID.ToString());
 
             try
             {

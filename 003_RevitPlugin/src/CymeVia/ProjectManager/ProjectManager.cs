@@ -23,7 +23,7 @@ namespace DordaTra
                 if (string.IsNullOrEmpty(m_tempPath) && !string.IsNullOrEmpty(tempPath))
                 {
                     m_tempPath = Directory.GetParent(tempPath)?.FullName;
-                    m_tempPath += "\\dordatra";
+                    m_tempPath = Path.Combine(m_tempPath, "dordatra");
                     if (!Directory.Exists(m_tempPath))
                     {
                         Directory.CreateDirectory(m_tempPath);

@@ -118,7 +118,7 @@ namespace DordaTra
             {
                 //update plugin data
                 LocalData.ExportedViewID = exportedViewId;
-                LocalData.ExportedViewPath = $"{m_outputPath}\\{exportedFileName}.obj";
+                LocalData.ExportedViewPath = Path.Combine(m_outputPath, exportedFileName + ".obj");
                 m_currentExportedPath = LocalData.ExportedViewPath;
 
                 //sync wall materials
