@@ -24,8 +24,8 @@ namespace RevitPlugin.Tests
     }
 
     // The add-in as MainApplication.OnStartup sets it up, without what needs WPF (panes, ribbon icons, and the sub-apps
-    // that reach ProjectManager, whose base class is a WPF page host): networking, the viewer, level, wall, door, window
-    // and point-cloud sub-apps, and one opened document with a loaded LCC and the types of a project template.
+    // that reach ProjectManager, whose base class is a WPF page host): networking, the point-cloud, viewer, level, wall,
+    // door and window sub-apps, and one opened document with a loaded LCC and the types of a project template.
     public sealed class AddinSession : IDisposable
     {
         public const string Name = "Add-in session";
@@ -45,8 +45,7 @@ namespace RevitPlugin.Tests
         public readonly PushButton ViewerButton;
         public readonly LCCViewer Viewer;
         public readonly PointCloudManager PointClouds = new PointCloudManager();
-        // the sub-apps whose open, change, viewer and idle handlers run here (PointCloudManager's reach
-        // ElementDB.LCCPointCloud, whose folder comes from ProjectManager: only its view handler runs)
+        // the sub-apps whose open, change, view, viewer and idle handlers run here
         public readonly List<SubApplication> SubApps;
         public readonly BlockingCollection<ViewerData> Received = new BlockingCollection<ViewerData>();
         public readonly BlockingCollection<bool> Visibility = new BlockingCollection<bool>();
@@ -73,15 +72,15 @@ namespace RevitPlugin.Tests
             Document.Add(new Material { Name = "Default" });
             Level = Level.Create(Document, 0);
             LccInstance = PointCloudInstance.Create(Document, PointCloudType.Create(Document, "rcp", "/scan/semantic-result/map.rcp").Id, Transform.Identity);
-            // the list the document's open fills from ElementDB.LCCPointCloud
-            PointCloudManager.GetLoadedLCCs().Add(new ElementDB.LCCPointCloud.InstanceData { Name = "scan", LCCPath = "/scan/meta.lcc", InstanceId = LccInstance.Id.Value });
+            // the LCC list saved for the document by an earlier session; its instance id was never set (-1)
+            ElementDB.LCCPointCloud.Save(Document, new ElementDB.LCCPointCloud.InstanceData { Name = "scan", LCCPath = "/scan/meta.lcc", RCPPath = "/scan/semantic-result/map.rcp", InstanceId = -1 });
             UIDocument = new UIDocument(Document);
 
             ViewerButton = Revit.CreateRibbonPanel("LCC Model").AddItem(new PushButtonData("cmdViewer", "Viewer", "", "DordaTra.ToolbarViewer")) as PushButton;
             Viewer = new LCCViewer(new Toolbar.CustomButton(ViewerButton, "Viewer"));
             // OnStartup's "Application = application", which the door and window updater ids take the add-in id from
             typeof(MainApplication).GetProperty(nameof(MainApplication.Application)).SetValue(null, Revit);
-            SubApps = new List<SubApplication> { Viewer, new LevelCreator(), new WallCreation(), new DoorCreation(), new WindowCreation() };
+            SubApps = new List<SubApplication> { PointClouds, Viewer, new LevelCreator(), new WallCreation(), new DoorCreation(), new WindowCreation() };
             LCCViewer.OnLCCViewerVisibilityChanged += Visibility.Add;
 
             // OnStartup's subscriptions; MainApplication's own fan-out list is filled by OnStartup only, so the
@@ -89,7 +88,7 @@ namespace RevitPlugin.Tests
             Revit.ControlledApplication.DocumentOpened += Main.OnDocumentOpened;
             Revit.ControlledApplication.DocumentOpened += (s, a) => SubApps.ForEach(app => app.OnDocumentOpenOrCreate(s, a));
             Revit.ControlledApplication.DocumentChanged += (s, a) => SubApps.ForEach(app => app.OnDocumentChanged(s, a));
-            Revit.ViewActivated += (s, a) => SubApps.Prepend(PointClouds).ToList().ForEach(app => app.OnViewActivated(s, a));
+            Revit.ViewActivated += (s, a) => SubApps.ForEach(app => app.OnViewActivated(s, a));
             Revit.SelectionChanged += (s, a) => SubApps.ForEach(app => app.OnSelectionChanged(a));
             // OnStartup's last step: the door and window updaters are registered
             SubApps.ForEach(app => app.OnStartup());
@@ -274,6 +273,7 @@ namespace RevitPlugin.Tests
         {
             SubApps.ForEach(app => app.OnExit());
             m_viewerSocket.Dispose();
+            File.Delete(Path.Combine(Path.GetDirectoryName(typeof(PointCloudManager).Assembly.Location), "lcc_project_data", Document.CreationGUID.ToString()));
         }
     }
 }
