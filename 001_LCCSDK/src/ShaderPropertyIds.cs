@@ -1,6 +1,6 @@
 using UnityEngine;
 
-internal class ShaderPropertyIds {
+internal partial class ShaderPropertyIds {
     internal static int PropertyId01;
     internal static int PropertyId02;
     internal static int PropertyId03;

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace RensaVia
 {
-    public class Sphere
+    public partial class Sphere
     {
         internal Vector3 Center;
 

@@ -66,10 +66,10 @@ namespace RensaVia
                 }
                 else
                 {
-                    collidessf = SourcePath.Substring(0, SourcePath.LastIndexOf('\\'));
+                    collidessf = Path.GetDirectoryName(SourcePath);
                     if (!collidessf.EndsWith("\\"))
                     {
-                        collidessf += "\\";
+                        collidessf += Path.DirectorySeparatorChar;
                     }
                     collidessf += "collision.lci";
                 }
@@ -110,7 +110,7 @@ namespace RensaVia
                     }
                     else
                     {
-                        oldfile = Path.Combine(SourcePath.Substring(0, SourcePath.LastIndexOf('\\')), "environment.bin");
+                        oldfile = Path.Combine(Path.GetDirectoryName(SourcePath), "environment.bin");
                     }
                     string newfile = Path.Combine(_mapPath, "environment.bin");
                     if (File.Exists(oldfile))

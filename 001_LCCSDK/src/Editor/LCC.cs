@@ -430,13 +430,13 @@ namespace RensaVia
                 highlightData[i].Index = n;
             }
 
-            if (HighlightType != RenderSettings.Data3D)
+            if (HighlightType != ClipKind.Data3D)
             {
                 Shader.DisableKeyword("_H2D");
                 Shader.DisableKeyword("_HNULL");
                 Shader.DisableKeyword("_HMIX");
                 Shader.EnableKeyword("_H3D");
-                HighlightType = RenderSettings.Data3D;
+                HighlightType = ClipKind.Data3D;
             }
 
             if (FrustumDisabled)

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace RensaVia
 {
-    public class Utils
+    public partial class Utils
     {
         private const int BlockCount = 8;
         private const float ShC0 = 0.2820948f;

@@ -9,7 +9,7 @@ namespace RensaVia
 {
     [ExecuteInEditMode]
     [DefaultExecutionOrder(5)]
-    public class LCCManager : MonoBehaviour
+    public partial class LCCManager : MonoBehaviour
     {
         [SerializeField, TextArea(3, 5)] private string m_AppKey;
         AssetBundle bundle;

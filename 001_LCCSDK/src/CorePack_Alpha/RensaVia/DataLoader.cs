@@ -9,7 +9,7 @@ using Unity.Mathematics;
 
 namespace RensaVia
 {
-    public class DataLoader
+    public partial class DataLoader
     {
         const int TIMEOUT = 15000; //->ReadTimeOut: The length of time until 
                                    //timeout, in milliseconds, of a synchronous 
@@ -71,10 +71,10 @@ namespace RensaVia
 
                 else
                 {
-                    Path_ = FilePath.Substring(0, FilePath.LastIndexOf('\\'));
+                    Path_ = Path.GetDirectoryName(FilePath);
                     if (!FilePath.EndsWith("\\"))
                     {
-                        Path_ = Path_ + "\\";
+                        Path_ = Path_ + Path.DirectorySeparatorChar;
                     }
                 }
             }

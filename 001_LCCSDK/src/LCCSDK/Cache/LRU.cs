@@ -5,7 +5,7 @@ using UnityEngine;
 /// <summary>
 /// least recently used cache container
 /// </summary>
-class LruCache
+partial class LruCache
 {
     LinkedNode m_Head;
     Dictionary<object, LinkedNode> m_Map;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace RensaVia
 {
-    public class CollisionHandler
+    public partial class CollisionHandler
     {
         private static CollisionHandler instance;
 

@@ -89,7 +89,7 @@ namespace RensaVia
         bool FrustumDisabled = false;
 
         ClipType CurrentClipType;
-        RenderSettings HighlightType;
+        ClipKind HighlightType;
         SourceType SourceFormat;
         string SourcePath;
         Action LoadCompleted = null;

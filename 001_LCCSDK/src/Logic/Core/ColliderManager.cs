@@ -3,7 +3,7 @@ using UnityEngine;
 namespace RensaVia
 {
     //所有碰撞查询入口
-    public class ColliderManager
+    public partial class ColliderManager
     {
         //当前Mesh的ID
         private uint _curVailedMeshID;//当前meshid

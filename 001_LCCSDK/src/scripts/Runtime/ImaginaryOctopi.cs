@@ -1,6 +1,6 @@
 using UnityEngine;
 
-internal class LineSegment {
+internal partial class LineSegment {
     internal UnityEngine.Vector3 Start;
     internal UnityEngine.Vector3 End;
 

@@ -80,7 +80,7 @@ namespace RensaVia
     }
 }
 
-class BoundingNode
+partial class BoundingNode
 {
     internal int Offset;
     internal int Length;

@@ -1,6 +1,6 @@
 namespace RensaVia
 {
-    public abstract class AbstractTraversal
+    public abstract partial class AbstractTraversal
     {
         internal abstract void VisitNode(int nodeIndex);
 

@@ -6,7 +6,7 @@ using Unity.Collections;
 
 namespace RensaVia
 {
-    public class DataAssemblyThread
+    public partial class DataAssemblyThread
     {
         object m_lock = new object();
         bool bThreadRunning = true;

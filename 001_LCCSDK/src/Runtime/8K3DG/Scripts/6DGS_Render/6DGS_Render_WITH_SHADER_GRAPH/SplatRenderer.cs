@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.XR;
 
-internal class SplatRenderer
+internal partial class SplatRenderer
 {
 	internal uint instanceId;
 
@@ -294,7 +294,7 @@ internal class SplatRenderer
 	}
 
 	internal unsafe HitResult FindNearestSplat(Ray ray) {
-		HitResult result = new HitResult(what: false);
+		HitResult result = new HitResult(_isHit: false);
 		fixed (byte* bytePtr = rawSplatData)
 		{
 			float* ptr = (float*)bytePtr;
@@ -606,7 +606,7 @@ internal class SplatRenderer
 
 	internal unsafe HitResult CollectHitSplats(Ray ray) {
 		Ray pickRay = ray;
-		HitResult result = new HitResult(what: false);
+		HitResult result = new HitResult(_isHit: false);
 		List<(float, Vector3)> _hitInfos = new List<(float, Vector3)>();
 		float rMax = Config.MinWeight;
 		List<(int, Vector3)> _splats = new List<(int, Vector3)>(100);

@@ -11,7 +11,7 @@ namespace RensaVia
     /// The main manager class responsible for handling and rendering splat structures.
     /// This class manages the core rendering pipeline for Gaussian splatting operations.
     /// </summary>
-    public class NodeManager
+    public partial class NodeManager
     {
         /// <summary>
         /// Number of grid cells along X.
