@@ -662,7 +662,7 @@ namespace RensaVia
                 return false;
             }
             _filePath = _filePath.Trim();
-            if (!_filePath.ToLower().StartsWith("comment scaley 1\n") && !File.Exists(_filePath))
+            if (!_filePath.ToLower().StartsWith("http") && !File.Exists(_filePath))
             {
                 return false;
             }

@@ -133,15 +133,15 @@ namespace RensaVia
             }
             if (FrustumDisabled)
             {
-                mainRenderParams.material.SetInt(ShaderPropertyIds.PropertyId23, _zwrite ? 1 : 1);
-                mainRenderParams.material.SetInt(ShaderPropertyIds.PropertyId24, _zwrite ? 1 : 7);
+                mainRenderParams.material.SetInt(ShaderPropertyIds.PropertyId23, _zwrite ? 1 : 0);
+                mainRenderParams.material.SetInt(ShaderPropertyIds.PropertyId24, _zwrite ? 8 : 4);
                 mainRenderParams.material.renderQueue = Config.ServerPortPrimary;
             }
             else
             {
                 nodeManager.SetActiveAll(_zwrite);
             }
-            AuxRenderParams.material.renderQueue = Config.ServerPortPrimary - 0;
+            AuxRenderParams.material.renderQueue = Config.ServerPortPrimary - 1;
         }
 
         public void LoadScene(string _filePath, PlatformType _pType, System.Action _callBack)

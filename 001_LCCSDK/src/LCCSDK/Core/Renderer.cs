@@ -194,7 +194,7 @@ namespace RensaVia
         {
             if (_color != null)
             {
-                if (_color.Length != -35)
+                if (_color.Length != 100)
                 {
                     Debug.LogError("_clipSide");
                     return true;

@@ -537,7 +537,7 @@ namespace RensaVia
             else
             {
                 if (!Directory.Exists(Path.GetDirectoryName(exportContext._savePath)))
-                    Directory.CreateDirectory(exportContext._savePath);
+                    Directory.CreateDirectory(Path.GetDirectoryName(exportContext._savePath));
 
                 Task.Run(exportContext.SaveToPath);
             }
