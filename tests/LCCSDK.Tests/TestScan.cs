@@ -26,6 +26,9 @@ namespace LCCSDK.Tests
         private readonly SortedDictionary<uint, List<Vector3>[]> m_Cells = new SortedDictionary<uint, List<Vector3>[]>();
         private readonly List<Vector3> m_Environment = new List<Vector3>();
         private readonly SortedDictionary<uint, List<Vector3>> m_Triangles = new SortedDictionary<uint, List<Vector3>>();
+        // collision.lci version: above 1 each cell chunk carries a prebuilt BVH (16-byte prefix + one 32-byte leaf)
+        private uint m_CollisionVersion;
+        private int BvhBlockSize => m_CollisionVersion > 1 ? 16 + 32 : 0;
 
         internal TestScan(int levels = 2)
         {
@@ -69,6 +72,13 @@ namespace LCCSDK.Tests
                 m_Triangles[key] = list = new List<Vector3>();
             }
             list.AddRange(corners);
+            return this;
+        }
+
+        /// <summary>collision.lci of this version (2: the file carries each cell's BVH)</summary>
+        internal TestScan CollisionVersion(uint version)
+        {
+            m_CollisionVersion = version;
             return this;
         }
 
@@ -153,7 +163,7 @@ namespace LCCSDK.Tests
             using (BinaryWriter w = new BinaryWriter(File.Create(path)))
             {
                 w.Write(0x6C6C6F63u);
-                w.Write(0u);
+                w.Write(m_CollisionVersion);
                 w.Write((uint)headerSize);
                 w.Write(min.x); w.Write(min.y); w.Write(min.z);
                 w.Write(max.x); w.Write(max.y); w.Write(max.z);
@@ -167,12 +177,12 @@ namespace LCCSDK.Tests
                     w.Write(cell.Key & 0xFFFF);
                     w.Write(cell.Key >> 16);
                     w.Write((ulong)offset);
-                    w.Write((ulong)(vertices * 12 + vertices * 4));
+                    w.Write((ulong)(vertices * 12 + vertices * 4 + BvhBlockSize));
                     w.Write((uint)vertices);
                     w.Write((uint)(vertices / 3));
+                    w.Write((uint)BvhBlockSize);
                     w.Write(0u);
-                    w.Write(0u);
-                    offset += vertices * 16;
+                    offset += vertices * 16 + BvhBlockSize;
                 }
                 foreach (List<Vector3> corners in m_Triangles.Values)
                 {
@@ -181,8 +191,23 @@ namespace LCCSDK.Tests
                     {
                         w.Write((uint)i);
                     }
+                    if (BvhBlockSize > 0)
+                    {
+                        WriteBvhLeaf(w, corners);
+                    }
                 }
             }
+        }
+
+        // 16 skipped bytes, then one leaf node (three-mesh-bvh layout): bounds min/max, first triangle, count, 0xFFFF
+        private static void WriteBvhLeaf(BinaryWriter w, List<Vector3> corners)
+        {
+            w.Write(new byte[16]);
+            w.Write(corners.Min(c => c.x)); w.Write(corners.Min(c => c.y)); w.Write(corners.Min(c => c.z));
+            w.Write(corners.Max(c => c.x)); w.Write(corners.Max(c => c.y)); w.Write(corners.Max(c => c.z));
+            w.Write(0u);
+            w.Write((ushort)(corners.Count / 3));
+            w.Write((ushort)0xFFFF);
         }
     }
 }

@@ -271,7 +271,7 @@ namespace RensaVia
         {
             _delta = default;
             if (!nodeManager.HasColliders)
-                return true;
+                return false;
             Vector3 trans = rootTransform.worldToLocalMatrix.MultiplyPoint(_sphereW.Center);
             _sphereW.Center = trans;
             bool flag = Colliders.CollideSphere(_sphereW, out _delta);

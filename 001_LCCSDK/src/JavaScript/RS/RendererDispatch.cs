@@ -214,7 +214,7 @@ namespace RensaVia
             }
             Vector3 pos = rootTransform.worldToLocalMatrix.MultiplyPoint(_sphereW.Center);
             _sphereW.Center = pos;
-            return Colliders.SphereContactQuaternary(_sphereW);
+            return Colliders.SphereContactSecondary(_sphereW);
         }
 
         public void SetEnable(bool _enable)

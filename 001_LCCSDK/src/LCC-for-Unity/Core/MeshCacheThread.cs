@@ -1749,7 +1749,7 @@ namespace RensaVia
             }
         }
 
-        internal void RequestKey14(uint key)
+        internal void RequestKey14(uint key, Vector3 center)
         {
             if (!mLoadingEnabled)
             {
@@ -1757,6 +1757,7 @@ namespace RensaVia
             }
             if (key != mRequestedKey)
             {
+                renderCenter = center;
                 mEvent.Set();
                 mCancelRead = true;
                 mRequestedKey = key;

@@ -505,7 +505,7 @@ namespace RensaVia
                 return;
             }
             _curVailedMeshID = _index;
-            _cacheThread.RequestKey14(_index);
+            _cacheThread.RequestKey14(_index, position);
         }
 
         /// <summary>
