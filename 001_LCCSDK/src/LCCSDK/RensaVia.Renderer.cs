@@ -595,10 +595,9 @@ namespace RensaVia
 				{
 					if (HasPendingData)
 					{
-						PendingNodes = RetiredNodes;
+						lock (PendingLock) { PendingNodes = RetiredNodes; HasPendingData = false; } // taken with its flag: a queue handed meanwhile stays pending
 						DispatchRenderables();
 						IsSwitchingMode = false;
-						HasPendingData = false;
 						LoadCompleted?.Invoke();
 					}
 				}
@@ -609,8 +608,7 @@ namespace RensaVia
 						PendingNodes.Clear();
 					}
 					PendingNodes = null;
-					PendingNodes = RetiredNodes;
-					HasPendingData = false;
+					lock (PendingLock) { PendingNodes = RetiredNodes; HasPendingData = false; }
 					DispatchRenderables();
 				}
 				else if (_CameraVector.IsVisible)
@@ -742,6 +740,7 @@ namespace RensaVia
 		{
 			max = rootTransform.localToWorldMatrix.MultiplyPoint(BoundsMax);
 			min = rootTransform.localToWorldMatrix.MultiplyPoint(BoundsMin);
+			Vector3 corner = max; max = math.max(corner, min); min = math.min(corner, min);
 		}
 
 		public void SetBlendAlpha(float _alpha)
@@ -849,8 +848,7 @@ namespace RensaVia
 
 		internal bool SetRenderQueue2(ref Queue<SplatRenderer> _node)
 		{
-			RetiredNodes = _node;
-			HasPendingData = true;
+			lock (PendingLock) { RetiredNodes = _node; HasPendingData = true; } // the traversal's thread hands over; the frame takes both under the same lock
 			return true;
 		}
 	}

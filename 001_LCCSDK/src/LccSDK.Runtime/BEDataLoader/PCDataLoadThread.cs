@@ -103,6 +103,7 @@ namespace RensaVia
                         threadQueue = null;
                         threadRunning = false;
                     }
+                    threadRunning = false; // also after a second signal found no queue: else it stays busy and refuses every batch
                 }
             }
             catch (Exception e)

@@ -1749,7 +1749,7 @@ namespace RensaVia
         {
             splatMeta = newMeta;
             GridCountX = (uint)Mathf.Floor((splatMeta.boundingBox.max[0] - splatMeta.boundingBox.min[0]) / splatMeta.cellLengthX);
-            GridCountY = (uint)Mathf.Floor((splatMeta.boundingBox.max[0] - splatMeta.boundingBox.min[0]) / splatMeta.cellLengthX);
+            GridCountY = (uint)Mathf.Floor((splatMeta.boundingBox.max[1] - splatMeta.boundingBox.min[1]) / splatMeta.cellLengthY);
 
             this.ConfigureAttributes();
             if (newMeta.fversion >= 4 && newMeta.fileType.Trim().ToLower().Equals("portable"))
