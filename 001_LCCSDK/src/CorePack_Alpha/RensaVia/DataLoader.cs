@@ -134,7 +134,7 @@ namespace RensaVia
 
                 using (Stream reader = response.GetResponseStream())
                 {
-                    reader.ReadTimeout = TIMEOUT;
+                    if (reader.CanTimeout) reader.ReadTimeout = TIMEOUT;
                     fileSize = response.ContentLength;
                     int len = (int)fileSize;
                     allIndexBuffer = new byte[len];
@@ -306,7 +306,7 @@ namespace RensaVia
             request.Timeout = TIMEOUT;
             request.CookieContainer = new CookieContainer();
             request.CookieContainer.Add(new Cookie(
-                "AspxAutoDetectCookieSupport", "1") { Domain = request.Host });
+                "AspxAutoDetectCookieSupport", "1") { Domain = request.RequestUri.Host });
             request.Proxy = null;
             request.ContentType = "application/octet-stream";
             request.AddRange("bytes", offset, offset + size - 1);
@@ -317,7 +317,7 @@ namespace RensaVia
                 {
                     using (Stream reader = response.GetResponseStream())
                     {
-                        reader.ReadTimeout = TIMEOUT;
+                        if (reader.CanTimeout) reader.ReadTimeout = TIMEOUT;
                         int len = (int)response.ContentLength;
                         buf = new byte[len];
 
@@ -360,12 +360,12 @@ namespace RensaVia
             request.Timeout = TIMEOUT;
             request.CookieContainer = new CookieContainer();
             request.CookieContainer.Add(new Cookie(
-                "AspxAutoDetectCookieSupport", "1") { Domain = request.Host });
+                "AspxAutoDetectCookieSupport", "1") { Domain = request.RequestUri.Host });
 
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             using (Stream reader = response.GetResponseStream())
             {
-                reader.ReadTimeout = TIMEOUT;
+                if (reader.CanTimeout) reader.ReadTimeout = TIMEOUT;
                 int len = (int)response.ContentLength;
                 byte[] buf = new byte[len];
 
@@ -468,7 +468,7 @@ namespace RensaVia
                     {
                         using (Stream reader = response.GetResponseStream())
                         {
-                            reader.ReadTimeout = TIMEOUT;
+                            if (reader.CanTimeout) reader.ReadTimeout = TIMEOUT;
                             int len = (int)response.ContentLength;
                             byte[] buf = new byte[len];
 
@@ -668,7 +668,7 @@ namespace RensaVia
                 request.Timeout = TIMEOUT;
                 request.CookieContainer = new CookieContainer();
                 request.CookieContainer.Add(new Cookie(
-                    "AspxAutoDetectCookieSupport", "1") { Domain = request.Host });
+                    "AspxAutoDetectCookieSupport", "1") { Domain = request.RequestUri.Host });
                 request.Proxy = null;
                 request.ContentType = "application/octet-stream";
                 request.AddRange("bytes", 0, 4000);
@@ -681,7 +681,7 @@ namespace RensaVia
                     {
                         using (Stream reader = response.GetResponseStream())
                         {
-                            reader.ReadTimeout = TIMEOUT;
+                            if (reader.CanTimeout) reader.ReadTimeout = TIMEOUT;
                             int len = (int)response.ContentLength;
                             byte[] buf = new byte[len];
 
@@ -797,7 +797,7 @@ namespace RensaVia
             request.ReadWriteTimeout = TIMEOUT;
             request.Timeout = TIMEOUT;
             request.CookieContainer = new CookieContainer();
-            request.CookieContainer.Add(new Cookie("AspxAutoDetectCookieSupport", "1") { Domain = request.Host });
+            request.CookieContainer.Add(new Cookie("AspxAutoDetectCookieSupport", "1") { Domain = request.RequestUri.Host });
             request.Proxy = null;
             request.ContentType = "application/octet-stream";
             request.AddRange("bytes", 0L, (long)uHeaderSize);
@@ -809,7 +809,7 @@ namespace RensaVia
                 {
                     using (Stream reader = response.GetResponseStream())
                     {
-                        reader.ReadTimeout = TIMEOUT;
+                        if (reader.CanTimeout) reader.ReadTimeout = TIMEOUT;
                         int len = (int)response.ContentLength;
                         byte[] buf = new byte[len];
 

@@ -386,10 +386,9 @@ namespace RensaVia
             {
                 if (HasPendingData)
                 {
-                    PendingNodes = RetiredNodes;
+                    lock (PendingLock) { PendingNodes = RetiredNodes; HasPendingData = false; } // taken with its flag (SetRenderQueue2)
                     UpdateNodeVisibility();
                     IsSwitchingMode = false;
-                    HasPendingData = false;
                     LoadCompleted?.Invoke();
                 }
             }
@@ -397,8 +396,7 @@ namespace RensaVia
             {
                 PendingNodes?.Clear();
                 PendingNodes = null;
-                PendingNodes = RetiredNodes;
-                HasPendingData = false;
+                lock (PendingLock) { PendingNodes = RetiredNodes; HasPendingData = false; }
 
                 UpdateNodeVisibility();
             }
@@ -443,6 +441,7 @@ namespace RensaVia
 
             if (ActiveLoad != null)
                 return;
+            cacheThread = new DataCacheThread(this, Loader);
             ActiveLoad = new AndroidDataLoadThread(AssemblyThread);
             Traversal = new AndroidTraversal(ActiveLoad, AssemblyThread, this, ActiveCamera.pixelRect.height, ActiveCamera.fieldOfView);
             cacheThread.StartDelayedWorker3();
