@@ -9,7 +9,7 @@ public class OneClickHoverTip : IHoverTip
     private I2.Loc.LocalizedString m_errorTip;
     public override string GetHoverTip()
     {
-        if (AIInteract.AIInteractManager.AIDataValid)
+        if (DordaTra.AIInteract.AIInteractManager.AIDataValid)
         {
             return m_normalTip;
         }

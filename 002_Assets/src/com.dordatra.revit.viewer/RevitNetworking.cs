@@ -47,7 +47,7 @@ namespace DordaTra
             {
                 m_pingData.Ticks = DateTime.Now.Ticks;
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(m_pingData);
-                UDPJsonEvents.Send((int)EDataRequestEvent.PING_PONG, json, RemoteUDPPort);
+                UDPJsonEvents.Send((int)ENetworkDataType.Ping, json, RemoteUDPPort);
                 m_lastPingTime = now;
             }
 

@@ -325,7 +325,7 @@ namespace DordaTra
             max = Vector3.zero;
             if (m_lccRenderer == null || !HasLoadedLCC) { return false; }
 
-            m_lccRenderer.GetBounds(out min, out max);
+            m_lccRenderer.GetBounds(out max, out min);
 
             return true;
         }

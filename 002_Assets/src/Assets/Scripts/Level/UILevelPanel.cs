@@ -8,7 +8,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using static DordaTra.UIModelingTools;
 using DordaTra.AIInteract;
-using ViewerEvent;
+using static DordaTra.ViewerEvent;
 
 
 namespace DordaTra

@@ -19,7 +19,7 @@ namespace DordaTra
             UIEditingCanvas.Figure.StartEditWindow();
         }
 
-        protected override List<(Vector3 position0, Vector3 position1, float height)> GetAICreationData()
+        protected override List<(Vector3 pos, Vector3 rot, float height)> GetAICreationData()
         {
             var windows = new List<(Vector3 position0, Vector3 position1, float height)>();
             UIEditingCanvas.Figure.ForEachWindow((window) =>

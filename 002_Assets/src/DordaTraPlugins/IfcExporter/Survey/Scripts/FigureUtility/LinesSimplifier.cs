@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
-using static DordaTra.SimpleDrawer;
+using DordaTra.SimpleDrawer;
 
 namespace DordaTra
 {
@@ -16,7 +16,7 @@ namespace DordaTra
         {
             record.ForEachLine(new UnityAction<SimpleDrawer.Line>((data) =>
             {
-                data.GetEndpoint(out var start,out var end);
+                data.GetEndpoint(out Vector3 start,out Vector3 end);
                 Line line = new Line()
                 {
                     Start = start,

@@ -1,0 +1,12 @@
+namespace DordaTra
+{
+    public enum ECameraType
+    {
+        None,
+        MainCameraPerspective,
+        TopCameraOrth,
+        FrontCameraOrth,
+        LeftCameraOrth,
+        FreeSideCameraOrth
+    }
+}
