@@ -19,7 +19,7 @@ namespace DordaTra
 
         public void Show(string tipTittle, string tipContent, float autoCloseDuration = -1f)
         {
-            m_tittleLabel.text = m_defaultTittleText;
+            m_tittleLabel.text = tipTittle;
             m_tipContent.text = tipContent;
             m_buttonLabel.text = m_closeText;
             m_autoClose = autoCloseDuration > 0f;

@@ -76,6 +76,7 @@ namespace DordaTra
         public static void Stop()
         {
             Instance?.Dipose();
+            Instance = null;
         }
     }
 }

@@ -67,7 +67,7 @@ namespace DordaTra
         public static async void Dispose()
         {
             m_running = false;
-            await m_thread;
+            m_thread.Wait();
         }
 
         private static List<SendPackage> m_sendPackages = new List<SendPackage>();
