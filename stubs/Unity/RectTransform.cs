@@ -167,8 +167,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>No canvas scaler: one UI unit is one pixel.</summary>
-        public float scaleFactor => 1f;
+        /// <summary>The factor the code reads for its screen conversions: 1 unless set (as a canvas scaler sets it); the stand-in's rects stay in pixels.</summary>
+        public float scaleFactor { get; set; } = 1f;
     }
 
     public sealed class CanvasGroup : Behaviour
