@@ -121,13 +121,13 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        /// <summary>The last (topmost) active graphic, under a visible canvas group, containing the point.</summary>
+        /// <summary>The last (topmost) active graphic of a canvas, under a visible canvas group, containing the point.</summary>
         private static Graphic TopmostGraphic(Vector2 screenPoint)
         {
             Graphic found = null;
             foreach (GameObject root in ObjectRegistry.GameObjectsSnapshot())
             {
-                if (root.transform.parent == null && root.activeInHierarchy)
+                if (root.transform.parent == null && root.activeInHierarchy && root.GetComponent<Canvas>() != null)
                 {
                     Search(root.transform, screenPoint, ref found);
                 }

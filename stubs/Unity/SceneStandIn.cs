@@ -222,7 +222,10 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Object.Instantiate: a new GameObject with the same component types, filled as AddComponent fills.</summary>
+    /// <summary>
+    /// Object.Instantiate: a copy of the object and its children with the same component types, values and references
+    /// (to the copies inside the hierarchy); what is still empty is filled as AddComponent fills.
+    /// </summary>
     internal static class Instantiation
     {
         private static readonly Assembly s_EngineAssembly = typeof(Object).Assembly;
@@ -252,7 +255,35 @@ namespace UnityEngine
 
         private static GameObject CloneGameObject(GameObject original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
         {
-            GameObject go = new GameObject(original.name + "(Clone)");
+            // the whole hierarchy is copied; references to objects inside it point to their copies
+            Dictionary<Object, Object> copies = new Dictionary<Object, Object>();
+            List<(Component source, Component copy)> pairs = new List<(Component, Component)>();
+            GameObject go = CopyTree(original, parent, worldPositionStays, position, rotation, copies, pairs);
+            go.name = original.name + "(Clone)";
+            foreach ((Component source, Component copy) in pairs)
+            {
+                CopyValues(source, copy, copies);
+                if (copy is Behaviour b && source is Behaviour sb)
+                {
+                    b.m_Enabled = sb.m_Enabled;
+                }
+            }
+            foreach ((Component source, Component copy) in pairs)
+            {
+                if (copy is MonoBehaviour mb)
+                {
+                    SerializedFieldFiller.Fill(mb);
+                }
+            }
+            go.SetActive(original.activeSelf);
+            return go;
+        }
+
+        /// <summary>A copy of the object and its children with the same component types; the root stays inactive.</summary>
+        private static GameObject CopyTree(GameObject original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation,
+            Dictionary<Object, Object> copies, List<(Component source, Component copy)> pairs)
+        {
+            GameObject go = new GameObject(original.name);
             go.layer = original.layer;
             go.tag = original.tag;
             // build inactive so that no message runs before every component is there
@@ -282,7 +313,8 @@ namespace UnityEngine
             {
                 tr.rotation = rotation.Value;
             }
-            List<(Component source, Component copy)> pairs = new List<(Component, Component)>();
+            copies[original] = go;
+            copies[original.transform] = tr;
             foreach (Component c in original.ComponentsSnapshot())
             {
                 if (c is Transform || c.m_Destroyed)
@@ -294,38 +326,41 @@ namespace UnityEngine
                     ? existing
                     : go.AddComponentNoMessages(c.GetType());
                 pairs.Add((c, copy));
+                copies[c] = copy;
             }
-            foreach ((Component source, Component copy) in pairs)
+            foreach (Transform child in original.transform.ChildrenSnapshot())
             {
-                CopyValues(source, copy);
-                if (copy is Behaviour b && source is Behaviour sb)
+                if (!child.gameObject.m_Destroyed)
                 {
-                    b.m_Enabled = sb.m_Enabled;
-                }
-                if (copy is MonoBehaviour mb)
-                {
-                    SerializedFieldFiller.Fill(mb);
+                    CopyTree(child.gameObject, tr, false, null, null, copies, pairs).SetActive(child.gameObject.activeSelf);
                 }
             }
-            go.SetActive(original.activeSelf);
             return go;
         }
 
-        /// <summary>Copies the plain values (numbers, strings, colours, vectors...) of the serialized state.</summary>
-        private static void CopyValues(Component source, Component copy)
+        /// <summary>
+        /// Copies the plain values (numbers, strings, colours, vectors...) of the serialized state, and the serialized
+        /// object references of the project's components (to the copy where the object is inside the copied hierarchy).
+        /// </summary>
+        private static void CopyValues(Component source, Component copy, Dictionary<Object, Object> copies)
         {
             for (Type t = source.GetType(); t != null && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 bool engine = t.Assembly == s_EngineAssembly;
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || !IsPlain(f.FieldType))
+                    if (f.IsInitOnly)
                     {
                         continue;
                     }
-                    if (engine || f.IsPublic || f.IsDefined(typeof(SerializeField), true))
+                    bool serialized = f.IsPublic || f.IsDefined(typeof(SerializeField), true);
+                    if (IsPlain(f.FieldType) && (engine || serialized))
                     {
                         f.SetValue(copy, f.GetValue(source));
+                    }
+                    else if (!engine && serialized && f.GetValue(source) is Object reference && !Object.IsNullOrDestroyed(reference))
+                    {
+                        f.SetValue(copy, copies.TryGetValue(reference, out Object inside) ? inside : reference);
                     }
                 }
             }

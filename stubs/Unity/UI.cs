@@ -254,6 +254,33 @@ namespace UnityEngine.UI
     {
     }
 
+    /// <summary>
+    /// Places its active children one under another from its top, each at its own height, spacing apart (the
+    /// engine's layout pass runs after LateUpdate; the stand-in lays out in its LateUpdate).
+    /// </summary>
+    [RequireComponent(typeof(RectTransform))]
+    public class VerticalLayoutGroup : UIBehaviour
+    {
+        public float spacing { get; set; }
+
+        private void LateUpdate()
+        {
+            float y = rectTransform.rect.yMax;
+            foreach (Transform child in transform.ChildrenSnapshot())
+            {
+                if (child is RectTransform rt && child.gameObject.activeSelf)
+                {
+                    float height = rt.rect.height;
+                    Vector3 p = rt.localPosition;
+                    rt.localPosition = new Vector3(p.x, y - (1f - rt.pivot.y) * height, p.z);
+                    y -= height + spacing;
+                }
+            }
+        }
+
+        private RectTransform rectTransform => (RectTransform)transform;
+    }
+
     public class Dropdown : Selectable
     {
         public class OptionData

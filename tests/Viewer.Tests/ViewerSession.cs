@@ -173,6 +173,27 @@ namespace Viewer.Tests
             Frames(2);
         }
 
+        /// <summary>A left click at a point of the screen (on the scan or the UI), with the frames of <see cref="Click"/>.</summary>
+        public void ClickAt(Vector3 screenPoint)
+        {
+            FrameDriver.SetMousePosition(screenPoint);
+            Frames(1);
+            FrameDriver.PressMouseButton(0);
+            Frames(1);
+            FrameDriver.ReleaseMouseButton(0);
+            Frames(2);
+        }
+
+        /// <summary>The events of the next ViewerData that carries events (frames run until it comes).</summary>
+        public List<object> ReceiveViewerEvents()
+        {
+            List<object> events;
+            while ((events = ReceiveViewerData().GetEvents()) == null)
+            {
+            }
+            return events;
+        }
+
         public void Dispose()
         {
             // the player ends: every object is destroyed (Main stops the networking)
