@@ -31,26 +31,18 @@ namespace ViewerHost
             for (int i = 0; i < views.Length; i++)
             {
                 views[i].transform.SetParent(miniWindows, false);
-                Place(views[i].transform, 0f, 180f * i, 320f, 180f);
+                PlaceInParent(views[i].transform, 0f, 180f * i, 320f, 180f);
                 Stretch(Child(views[i].transform, "m_drawArea"), 0f);
                 Stretch(Child(views[i].transform, "m_renderArea"), 0f);
                 Serialized(views[i], "m_clipEnabled", true);
             }
 
-            var modelingTools = UIPanel.GetPanel<UIModelingTools>();
-            string[] sliceCommands = { "m_sliceCommand", "m_sliceResetCommand" };
-            for (int i = 0; i < sliceCommands.Length; i++)
-            {
-                var button = Child(Child(modelingTools.transform, sliceCommands[i]), "m_button");
-                Place(button, 48f * i, 0f, 40f, 40f);
-                button.gameObject.AddComponent<Image>();
-            }
 
             var filter = Child(canvas.transform, "FilterPanel");
-            Place(filter, 10f, 90f, 300f, 400f);
-            Place(Child(filter, "m_lccToggleAll"), 10f, 10f, 24f, 24f).gameObject.AddComponent<Image>();
-            Place(Child(filter, "m_lccLayerContainer"), 10f, 40f, 280f, 200f);
-            Place(Child(filter, "m_bimToggleAll"), 10f, 250f, 24f, 24f).gameObject.AddComponent<Image>();
+            PlaceInParent(filter, 10f, 90f, 300f, 400f);
+            PlaceInParent(Child(filter, "m_lccToggleAll"), 10f, 10f, 24f, 24f).gameObject.AddComponent<Image>();
+            PlaceInParent(Child(filter, "m_lccLayerContainer"), 10f, 40f, 280f, 200f);
+            PlaceInParent(Child(filter, "m_bimToggleAll"), 10f, 250f, 24f, 24f).gameObject.AddComponent<Image>();
             // one row per BIM layer: its toggle and its colour button (the button's image shows the colour)
             var bimLayerType = typeof(UIFilterPanel).GetNestedType("BIMLayer", BindingFlags.NonPublic);
             var bimLayers = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(bimLayerType));
@@ -58,12 +50,12 @@ namespace ViewerHost
             for (int i = 0; i < bimTypes.Length; i++)
             {
                 var row = UIObject(bimTypes[i] + "Layer", filter.gameObject);
-                Place(row.transform, 10f, 280f + 30f * i, 280f, 24f);
+                PlaceInParent(row.transform, 10f, 280f + 30f * i, 280f, 24f);
                 var toggle = UIObject("Toggle", row);
-                Place(toggle.transform, 0f, 0f, 24f, 24f);
+                PlaceInParent(toggle.transform, 0f, 0f, 24f, 24f);
                 toggle.AddComponent<Image>();
                 var colorButton = UIObject("Color", row);
-                Place(colorButton.transform, 30f, 0f, 24f, 24f);
+                PlaceInParent(colorButton.transform, 30f, 0f, 24f, 24f);
                 var layer = Activator.CreateInstance(bimLayerType, true);
                 Serialized(layer, "Type", bimTypes[i]);
                 Serialized(layer, "Toggle", toggle.AddComponent<Toggle>());
@@ -72,27 +64,27 @@ namespace ViewerHost
                 bimLayers.Add(layer);
             }
             Serialized(filter.GetComponent<UIFilterPanel>(), "m_bimLayers", bimLayers);
-            Place(Child(filter, "m_bimAlphaSlider"), 10f, 374f, 200f, 16f);
-            Place(Child(filter, "m_bimAlphaDisplay"), 220f, 372f, 70f, 20f);
+            PlaceInParent(Child(filter, "m_bimAlphaSlider"), 10f, 374f, 200f, 16f);
+            PlaceInParent(Child(filter, "m_bimAlphaDisplay"), 220f, 372f, 70f, 20f);
 
             var colorPicker = Child(filter, "m_colorPicker").GetComponent<UIColorPicker>();
-            Place(colorPicker.transform, 310f, 0f, 260f, 330f);
+            PlaceInParent(colorPicker.transform, 310f, 0f, 260f, 330f);
             // a click in the S/V area picks saturation and value there
-            var pickArea = Place(Child(colorPicker.transform, "m_pickArea"), 10f, 10f, 200f, 200f);
+            var pickArea = PlaceInParent(Child(colorPicker.transform, "m_pickArea"), 10f, 10f, 200f, 200f);
             pickArea.gameObject.AddComponent<Image>();
             pickArea.gameObject.AddComponent<Button>().onClick.AddListener(colorPicker.SetChooser);
             Child(colorPicker.transform, "m_pickerHandler").SetParent(pickArea, false);
-            Place(Child(colorPicker.transform, "m_colorDisplayImage"), 220f, 10f, 30f, 200f);
-            Place(Child(colorPicker.transform, "m_colorHueSlider"), 10f, 220f, 240f, 16f);
-            Place(Child(colorPicker.transform, "m_colorAlphaSlider"), 10f, 242f, 240f, 16f);
-            Place(Child(colorPicker.transform, "m_colorTextDisplay"), 10f, 264f, 180f, 20f);
-            var displayType = Place(Child(colorPicker.transform, "m_colorDisplayType"), 190f, 264f, 60f, 20f).GetComponent<Dropdown>();
+            PlaceInParent(Child(colorPicker.transform, "m_colorDisplayImage"), 220f, 10f, 30f, 200f);
+            PlaceInParent(Child(colorPicker.transform, "m_colorHueSlider"), 10f, 220f, 240f, 16f);
+            PlaceInParent(Child(colorPicker.transform, "m_colorAlphaSlider"), 10f, 242f, 240f, 16f);
+            PlaceInParent(Child(colorPicker.transform, "m_colorTextDisplay"), 10f, 264f, 180f, 20f);
+            var displayType = PlaceInParent(Child(colorPicker.transform, "m_colorDisplayType"), 190f, 264f, 60f, 20f).GetComponent<Dropdown>();
             displayType.options = new List<Dropdown.OptionData> { new Dropdown.OptionData("HEX"), new Dropdown.OptionData("RGB") };
             var presets = new[] { Color.red, Color.green, Color.white };
             for (int i = 0; i < presets.Length; i++)
             {
                 var preset = UIObject("Preset" + i, colorPicker.gameObject);
-                Place(preset.transform, 10f + 30f * i, 294f, 24f, 24f);
+                PlaceInParent(preset.transform, 10f + 30f * i, 294f, 24f, 24f);
                 var image = preset.AddComponent<Image>();
                 image.color = presets[i];
                 preset.AddComponent<Button>().onClick.AddListener(() => colorPicker.OnColorPresetClick(image));
@@ -100,7 +92,7 @@ namespace ViewerHost
         }
 
         /// <summary>A UI element at x, y from its parent's top left corner, w x h pixels.</summary>
-        static RectTransform Place(Transform element, float x, float y, float w, float h)
+        static RectTransform PlaceInParent(Transform element, float x, float y, float w, float h)
         {
             var rect = (RectTransform)element;
             rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
