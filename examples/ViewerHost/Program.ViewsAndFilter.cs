@@ -12,8 +12,7 @@ namespace ViewerHost
     {
         /// <summary>
         /// What the scene holds for the views and the filter: the camera manager's editing canvas under the toolbar with
-        /// its top, front and left views as mini windows in a column on the right (each may clip), the modeling tools'
-        /// slice commands, the filter panel on the left (LCC layers, the BIM wall, door and window layers with their
+        /// its top, front and left views as mini windows in a column on the right (each may clip), the filter panel on the left (LCC layers, the BIM wall, door and window layers with their
         /// colour buttons, the BIM alpha slider) and its colour picker beside it (S/V area, sliders, text, presets).
         /// </summary>
         static void BuildViewsAndFilter(GameObject canvas)
