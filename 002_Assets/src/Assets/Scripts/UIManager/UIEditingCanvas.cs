@@ -137,7 +137,7 @@ namespace DordaTra
             var fpath = Path.GetDirectoryName(m_aiLinePath);
             if (Directory.Exists(fpath))
             {
-                return fpath + "\\" + m_aiDataSaveName + ".json";
+                return Path.Combine(fpath, m_aiDataSaveName + ".json");
             }
             return "";
         }
@@ -169,10 +169,10 @@ namespace DordaTra
 
             var checkFolders = new List<string>()
             {
-                Main.LCCPath+ "\\..\\..\\semantic_result",
-                Main.LCCPath+ "\\..\\..\\semantic-result",
-                Main.LCCPath+ "\\..\\semantic_result",
-                Main.LCCPath+ "\\..\\semantic-result",
+                Path.Combine(Path.GetDirectoryName(Main.LCCPath), "..", "semantic_result"),
+                Path.Combine(Path.GetDirectoryName(Main.LCCPath), "..", "semantic-result"),
+                Path.Combine(Path.GetDirectoryName(Main.LCCPath), "semantic_result"),
+                Path.Combine(Path.GetDirectoryName(Main.LCCPath), "semantic-result"),
             };
             m_aiFolderPath = "";
             foreach (var f in checkFolders)
@@ -190,7 +190,7 @@ namespace DordaTra
             }
 
             m_drawerLoading = true;
-            var lineJsonPath = m_aiFolderPath + "\\wall_seg\\line_result_list.json";
+            var lineJsonPath = Path.Combine(m_aiFolderPath, "wall_seg", "line_result_list.json");
             if (!File.Exists(lineJsonPath))
             {
                 Debug.Log("line_result_list.json not found!");
@@ -199,7 +199,7 @@ namespace DordaTra
             }
             m_aiLinePath = lineJsonPath;
 
-            var windowdoorPath = m_aiFolderPath + "\\wall_seg\\window_door_candidate_list.json";
+            var windowdoorPath = Path.Combine(m_aiFolderPath, "wall_seg", "window_door_candidate_list.json");
             if (!File.Exists(windowdoorPath))
             {
                 Debug.Log("window_door_candidate_list.json not found!");
