@@ -170,6 +170,7 @@ namespace DordaTra
         }
         void OnAIClick()
         {
+            UpdateStatus(); // the offsets as the panel shows them now
             //AI绘制墙
             var wallType = m_selectedWallTypeData;
             if (m_currentWallTypes != null && m_currentWallTypes.Count > 0)
@@ -218,6 +219,7 @@ namespace DordaTra
 
         void OnFinishDrawing()
         {
+            UpdateStatus(); // the offsets as the panel shows them now
             if (CameraManager.isMainCameraPerspectiveView)
             {
                 if (m_wallPointSymbles.Count >= 2 && m_selectedBottomlevel != null && m_selectedUplevel != null && m_selectedWallTypeData != null && m_localData != null)
