@@ -135,7 +135,7 @@ namespace DordaTra
             UIPanel.GetPanel<UIEditingCanvas>().SetViewMode(ECameraType.FrontCameraOrth);
 
             OnDrawButtonClick();
-            UIEditingCanvas.Figure.StopAllEditing();
+            UIEditingCanvas.Figure?.StopAllEditing();
             m_holdingPoint = null;
         }
 

@@ -165,7 +165,6 @@ namespace DordaTra
         {
             if (Figure != null)
                 yield break;
-            Figure = new Figure(UIManager.Canvas, CameraManager.OrthTopCamera);
 
             var checkFolders = new List<string>()
             {
@@ -188,6 +187,7 @@ namespace DordaTra
                 Debug.LogError("ai data folder not found!");
                 yield break;
             }
+            Figure = new Figure(UIManager.Canvas, CameraManager.OrthTopCamera);
 
             m_drawerLoading = true;
             var lineJsonPath = Path.Combine(m_aiFolderPath, "wall_seg", "line_result_list.json");
@@ -283,7 +283,7 @@ namespace DordaTra
                 if (point0 != null && point1 != null && point0 != point1)
                 {
                     var line0 = Figure.ConnectPoint(point0, point1);
-                    line0.SetThiness(line.thiness);
+                    line0?.SetThiness(line.thiness);
                 }
             }
 

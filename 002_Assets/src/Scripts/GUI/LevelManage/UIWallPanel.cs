@@ -155,6 +155,8 @@ namespace DordaTra
         }
         void OnCanvasClick()
         {
+            if (UIEditingCanvas.Figure == null)
+                return;
             Visible = false;
             UIModelingTools.SetDrawing(this, OnCancelDrawing, OnFinishDrawing);
             UIPanel.GetPanel<UIEditingCanvas>().SetViewMode(ECameraType.TopCameraOrth);

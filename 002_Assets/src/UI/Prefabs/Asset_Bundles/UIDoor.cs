@@ -14,6 +14,8 @@ namespace DordaTra
 
         protected override void OnCanvasClick()
         {
+            if (UIEditingCanvas.Figure == null)
+                return;
             base.OnCanvasClick();
             UIEditingCanvas.Figure.StartEditDoor();
         }

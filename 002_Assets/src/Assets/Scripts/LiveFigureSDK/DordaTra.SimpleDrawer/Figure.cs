@@ -70,7 +70,7 @@ namespace DordaTra.SimpleDrawer
                 figure_data.Accesories.Add(new AccesoryCreationData()
                 {
                     Type = type,
-                    Position = Utils.Utils.ToArray(accessory.Position),
+                    Position = Utils.Utils.ToArray(accessory_position),
                     Direction = Utils.Utils.ToArray(accessory.Direction),
                     Normal = Utils.Utils.ToArray(accessory.Normal),
                     Width = accessory.Width,

@@ -121,7 +121,7 @@ namespace DordaTra.SimpleDrawer
                     Position += Vector3.Project( diff, CameraLeftDir ) - diff;
                 }
                 //线段方向与相机前方向平行
-                Vector3 CameraPositiveDir = Figure.Camera.transform.forward;
+                Vector3 CameraPositiveDir = Figure.Camera.transform.up;
                 line = lines.OrderByDescending( line => { return Mathf.Abs( Vector3.Dot( line.GetNormalizedDirection(), CameraPositiveDir ) ); } ).First();
                 vcos = Vector3.Dot( line.GetNormalizedDirection(), CameraPositiveDir );
                 if( 1 - Mathf.Abs( vcos ) < DivRadius )

@@ -1064,7 +1064,7 @@ namespace DordaTra
                 if (startPoint != endPoint)
                 {
                     var newLine = record.ConnectPoint(startPoint, endPoint);
-                    if (l.Thiness > 0.0f) newLine.SetThiness(l.Thiness);
+                    if (l.Thiness > 0.0f) newLine?.SetThiness(l.Thiness);
                 }
             }
         }
