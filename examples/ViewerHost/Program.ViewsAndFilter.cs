@@ -26,13 +26,17 @@ namespace ViewerHost
             miniWindows.sizeDelta = new Vector2(320f, 0f);
             miniWindows.anchoredPosition = new Vector2(-160f, 0f);
             // the grid lays the views out one under the other; each shows its camera over the whole window
+            var grid = miniWindows.GetComponent<GridLayoutGroup>();
+            grid.cellSize = new Vector2(320f, 180f);
+            grid.spacing = new Vector2(0f, 4f);
             var views = new ClipableView[] { editingCanvas.FrontView, editingCanvas.LeftView, editingCanvas.TopView };
             for (int i = 0; i < views.Length; i++)
             {
                 views[i].transform.SetParent(miniWindows, false);
-                PlaceInParent(views[i].transform, 0f, 180f * i, 320f, 180f);
                 Stretch(Child(views[i].transform, "m_drawArea"), 0f);
                 Stretch(Child(views[i].transform, "m_renderArea"), 0f);
+                // the render area's size that Awake read from the scene, which it restores when the view leaves full screen
+                Serialized(views[i], "m_renderAreaDefaultSize", Vector2.zero);
                 Serialized(views[i], "m_clipEnabled", true);
             }
 
@@ -40,7 +44,15 @@ namespace ViewerHost
             var filter = Child(canvas.transform, "FilterPanel");
             PlaceInParent(filter, 10f, 90f, 300f, 400f);
             PlaceInParent(Child(filter, "m_lccToggleAll"), 10f, 10f, 24f, 24f).gameObject.AddComponent<Image>();
-            PlaceInParent(Child(filter, "m_lccLayerContainer"), 10f, 40f, 280f, 200f);
+            // the LCC layers' rows one under the other, each its toggle at the left and its name beside it
+            var lccLayers = PlaceInParent(Child(filter, "m_lccLayerContainer"), 10f, 40f, 280f, 200f);
+            lccLayers.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 2f;
+            var lccLayer = SerializedValue<LCCLayersResource>(filter.GetComponent<UIFilterPanel>(), "m_lccLayerResource").UILCCLayerPrefab;
+            lccLayer.gameObject.AddComponent<RectTransform>().sizeDelta = new Vector2(280f, 22f);
+            Place(lccLayer.Toggle.transform, -128f, 0f, 22f, 22f);
+            lccLayer.Toggle.gameObject.AddComponent<Image>();
+            Place(lccLayer.Icon.transform, -100f, 0f, 22f, 22f);
+            Place(lccLayer.Label.transform, 30f, 0f, 200f, 22f);
             PlaceInParent(Child(filter, "m_bimToggleAll"), 10f, 250f, 24f, 24f).gameObject.AddComponent<Image>();
             // one row per BIM layer: its toggle and its colour button (the button's image shows the colour)
             var bimLayerType = typeof(UIFilterPanel).GetNestedType("BIMLayer", BindingFlags.NonPublic);

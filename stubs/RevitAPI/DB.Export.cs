@@ -159,7 +159,7 @@ namespace Autodesk.Revit.DB
     }
 
     // Document.Export to OBJ: the walls not hidden in the exported view as boxes (location line, width, height above
-    // their level), each with its first material; OBJ is Y-up, so Revit (x, y, z) is written as (x, z, -y)
+    // their level), each with its first material, in Revit's own axes (x y z, Z up)
     internal static class ObjExport
     {
         internal static void Write(Document document, string basePath, OBJExportOptions options)
@@ -192,7 +192,7 @@ namespace Autodesk.Revit.DB
                 {
                     foreach (XYZ corner in corners)
                     {
-                        obj.Append("v " + Number(corner.X * scale) + " " + Number(z * scale) + " " + Number(-corner.Y * scale) + "\n");
+                        obj.Append("v " + Number(corner.X * scale) + " " + Number(corner.Y * scale) + " " + Number(z * scale) + "\n");
                     }
                 }
                 // bottom, top and the four sides, counter-clockwise seen from outside

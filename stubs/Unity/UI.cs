@@ -249,9 +249,33 @@ namespace UnityEngine.UI
     {
     }
 
+    /// <summary>
+    /// Places its active children in cells of cellSize, spacing apart, rows filled left to right from its top left
+    /// corner, as many columns as fit its width (at least one); like VerticalLayoutGroup, in its LateUpdate.
+    /// </summary>
     [RequireComponent(typeof(RectTransform))]
     public class GridLayoutGroup : UIBehaviour
     {
+        public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
+        public Vector2 spacing { get; set; }
+
+        private void LateUpdate()
+        {
+            Rect area = ((RectTransform)transform).rect;
+            int columns = Math.Max(1, (int)((area.width + spacing.x) / (cellSize.x + spacing.x)));
+            int index = 0;
+            foreach (Transform child in transform.ChildrenSnapshot())
+            {
+                if (child is RectTransform rt && child.gameObject.activeSelf)
+                {
+                    rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
+                    rt.sizeDelta = cellSize;
+                    rt.anchoredPosition = new Vector2((index % columns) * (cellSize.x + spacing.x) + rt.pivot.x * cellSize.x,
+                        -(index / columns) * (cellSize.y + spacing.y) - (1f - rt.pivot.y) * cellSize.y);
+                    index++;
+                }
+            }
+        }
     }
 
     /// <summary>

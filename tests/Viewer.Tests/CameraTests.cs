@@ -46,6 +46,24 @@ namespace Viewer.Tests
             Assert.Equal(0, FrameDriver.ExceptionCount);
         }
 
+        // A scan made around the origin, as a scanner starts there: a wall of splats 3 m ahead along the world's z (LCC y -3),
+        // x -4..3, rows at 1.1 and 1.6 m. The camera starts over the origin at eye height, so Measure hits the wall at once.
+        [Fact]
+        public void MainCamera_StartsAtEyeHeightOverTheOriginLookingAlongZ_ACentreClickMeasuresTheScan()
+        {
+            using var session = new ViewerSession();
+            session.LoadScan(i => new Vector3(i % 8 - 3f, -3f, 1.1f + i / 8 % 2 * 0.5f));
+            Transform camera = CameraManager.MainCameraControl.transform;
+            Views.Near(new Vector3(0f, 1.6f, 0f), camera.position);
+            Views.Near(Vector3.forward, camera.forward);
+
+            session.Click(ViewerSession.Find<Button>("Canvas/m_toolBar/MeasureCommand/m_button"));
+            session.ClickAt(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f));
+            Vector3 hit = Assert.Single(ViewerSession.Find<Measurement>("Canvas/Measurement").GetComponentsInChildren<MeasurePoint>()).transform.position;
+            Views.Near(new Vector3(0f, 1.6f, 3f), hit, 0.01f);
+            Assert.Equal(0, FrameDriver.ExceptionCount);
+        }
+
         [Fact]
         public void ViewTypes_ShowTheirCameras_FrontAndLeftTagTheTopCameraPoints_NoneGoesBackToPerspective()
         {

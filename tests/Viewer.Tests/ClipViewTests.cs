@@ -76,5 +76,39 @@ namespace Viewer.Tests
             Assert.False(UIModelingTools.Slicing);
             Assert.Equal(0, FrameDriver.ExceptionCount);
         }
+
+        [Fact]
+        public void AViewBackFromFullScreen_TakesItsCellInTheMiniWindowGrid_WhereARectangleSlices()
+        {
+            using var session = new ViewerSession();
+            // the windows' Canvas edits the AI figure's windows of a chosen type
+            WallPanelTests.WriteAIFigure(session);
+            session.LoadScan();
+            session.AddIn.Send(FamilySymbolPanelTests.FamilyData(session));
+            Assert.True(session.RunUntil(() => UIEditingCanvas.Figure != null && Main.RevitPlugnData?.WindowTypes != null));
+            Button Command(string name) => ViewerSession.Find<Button>("Canvas/ModelingTools/" + name + "/m_button");
+            // the levels' Canvas shows the front view full screen, Cancel goes back to 3D
+            session.Click(ViewerSession.Find<Button>("Canvas/m_toolBar/ModelingToolsToggleCommand/m_button"));
+            session.Click(Command("m_levelCommand"));
+            session.Click(ViewerSession.Find<Button>("Canvas/ModelingTools/m_levelPanel/m_canvasButton"));
+            Assert.True(CameraManager.FrontView.isFullScreen);
+            session.Click(ViewerSession.Find<Button>("Canvas/ModelingTools/m_drawingStateCommands/CancelCommand"));
+            // the windows' Canvas shows the top view full screen: the front view goes back to the grid's first cell
+            session.Click(Command("m_windowCommand"));
+            WallPanelTests.Choose(session, "Canvas/ModelingTools/m_windowPanel/m_familySymbols", 1);
+            session.Click(ViewerSession.Find<Button>("Canvas/ModelingTools/m_windowPanel/m_canvasButton"));
+            Assert.Equal((true, false), (CameraManager.TopView.isFullScreen, CameraManager.FrontView.isFullScreen));
+
+            // the first cell is 1600..1920 x 820..1000: a rectangle over the middle half of it
+            session.Click(Command("m_sliceCommand"));
+            FloorPlan.Drag(session, new Vector3(1680f, 865f, 0f), new Vector3(1840f, 955f, 0f));
+
+            // the slice's box over the middle half of the front view, beside the ceiling's, which the top view always clips
+            Camera front = CameraManager.OrthFrontCamera;
+            Vector3 At(float x, float y) => front.ViewportToWorldPoint(new Vector3(x, y, 10f));
+            Assert.True(Shader.IsKeywordEnabled("_CLIP3D"));
+            Assert.Contains(Views.ClipBoxes(), box => Views.Inside(box, At(0.3f, 0.3f)) && Views.Inside(box, At(0.7f, 0.7f)) && !Views.Inside(box, At(0.2f, 0.5f)) && !Views.Inside(box, At(0.5f, 0.8f)));
+            Assert.Equal(0, FrameDriver.ExceptionCount);
+        }
     }
 }

@@ -110,7 +110,7 @@ namespace Viewer.Tests
         }
 
         /// <summary>The add-in's data with its door and window types.</summary>
-        static RevitPluginData FamilyData(ViewerSession session)
+        internal static RevitPluginData FamilyData(ViewerSession session)
         {
             var data = session.PluginData();
             data.DoorTypes = new List<FamilySymbolData> { new FamilySymbolData { Id = 21, Name = "Single 900", Family = "Single-Flush", Width = 900, Height = 2100 } };

@@ -53,6 +53,26 @@ namespace Viewer.Tests
         }
 
         [Fact]
+        public void TheWallsLayersToggle_ClickedHidesTheAIWalls_ClickedAgainShowsThem()
+        {
+            using var session = new ViewerSession();
+            session.WriteAIFile("limit_z.json", "{\"z_ground\":0,\"z_ceiling\":3}");
+            session.WriteAIFile("line_result_list.json", "[{\"color\":[255,0,0],\"line_from\":[1,1,0],\"line_to\":[8,1,0]}]");
+            session.LoadScan();
+            session.Click(ViewerSession.Find<Button>("Canvas/m_toolBar/FilterCommand/m_button"));
+            Toggle walls = ViewerSession.Find<RectTransform>("Canvas/FilterPanel/m_lccLayerContainer").GetComponentsInChildren<UILCCLayer>()
+                .Single(layer => layer.Label.text == "Walls").Toggle;
+
+            session.Click(walls);
+            Assert.False(walls.isOn);
+            Assert.True(Views.Inside(Assert.Single(Views.ClipBoxes()), new Vector3(-4.5f, 1.5f, -1f)));
+            session.Click(walls);
+            Assert.True(walls.isOn);
+            Assert.Empty(Views.ClipBoxes());
+            Assert.Equal(0, FrameDriver.ExceptionCount);
+        }
+
+        [Fact]
         public void MoreThan128FilterBoxes_OnlyTheFirst128Clip()
         {
             using var session = new ViewerSession();

@@ -134,9 +134,9 @@ namespace Viewer.Tests
         }
 
         /// <summary>Writes the test scan (<see cref="TestScan"/>), the add-in names it, frames run until it is loaded.</summary>
-        public string LoadScan()
+        public string LoadScan(Func<int, Vector3> splat = null)
         {
-            Scan = TestScan.Write(Path.Combine(Folder, "scan"));
+            Scan = TestScan.Write(Path.Combine(Folder, "scan"), splat);
             AddIn.Send(PluginData());
             Assert.True(RunUntil(() => Log.Contains(Scan + " loaded!")), "scan not loaded\n" + Log);
             return Scan;
