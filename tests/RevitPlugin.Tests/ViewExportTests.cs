@@ -42,8 +42,8 @@ namespace RevitPlugin.Tests
         public void TheExportedViewHoldsTheWallsInRevitAxesInMetres()
         {
             Document document = m_session.Document;
-            Wall wall = m_session.Change(() => Wall.Create(document, Line.CreateBound(new XYZ(AddinSession.Feet(2), AddinSession.Feet(2), 0),
-                new XYZ(AddinSession.Feet(8), AddinSession.Feet(2), 0)), m_session.InteriorWall.Id, m_session.Level.Id, AddinSession.Feet(3), 0, false, false));
+            Wall wall = m_session.Change(() => Wall.Create(document, Line.CreateBound(WallTests.Revit(2, 2, 0), WallTests.Revit(8, 2, 0)),
+                m_session.InteriorWall.Id, m_session.Level.Id, AddinSession.Feet(3), 0, false, false));
             string folder = Directory.CreateTempSubdirectory().FullName;
             try
             {
