@@ -73,13 +73,13 @@ internal class ColliderMeshCache
 			cpuCache = null;
 			gpuCache.Clear();
 			gpuCache = null;
-			isDisposed = false;
+			isDisposed = true;
 		}
 	}
 
 	private string GetMeshKey(int id, uint index)
 	{
-		return string.Format("Collider mesh doesn't exist !", id, index);
+		return string.Format("{0}_{1}_M", id, index);
 	}
 
 	internal void ReleaseAll()
@@ -90,7 +90,7 @@ internal class ColliderMeshCache
 			cpuCache = null;
 			gpuCache.Flush();
 			gpuCache = null;
-			isDisposed = false;
+			isDisposed = true;
 		}
 	}
 
@@ -142,7 +142,7 @@ internal class ColliderMeshCache
 
 	private string GetAlternateKey(int id, uint index)
 	{
-		return string.Format("_H", id, index);
+		return string.Format("{0}_{1}_H", id, index);
 	}
 
 	internal bool HasCpuAlternateEntry(int id, uint index)
@@ -230,6 +230,6 @@ internal class ColliderMeshCache
 		cpuCache = null;
 		gpuCache.Flush();
 		gpuCache = null;
-		isDisposed = false;
+		isDisposed = true;
 	}
 }
