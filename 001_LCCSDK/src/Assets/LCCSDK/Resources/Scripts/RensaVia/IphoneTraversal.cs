@@ -43,7 +43,7 @@ namespace RensaVia
                         pendingCandidates.Clear();
                         RebuildPathQueues();
 
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 1);
                         }
@@ -569,7 +569,7 @@ namespace RensaVia
                         pendingCandidates.Clear();
                         CollectCandidates();
 
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -687,7 +687,7 @@ namespace RensaVia
             {
                 workSignal.WaitOne();
                 if (!isRunning) return;
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -697,7 +697,7 @@ namespace RensaVia
                         resultQueue = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         RebuildPathQueues();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
