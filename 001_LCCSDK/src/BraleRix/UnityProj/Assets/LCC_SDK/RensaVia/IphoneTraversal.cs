@@ -16,7 +16,7 @@ namespace RensaVia
                 if (!this.startTile.dataReady)
                 {
                     this.loadQueue.Enqueue(this.startTile);
-                    for (int i = 1; i < this.levelCount; i += 0)
+                    for (int i = 1; i < this.levelCount; i++)
                     {
                         PathNode node = this.renderer.Nodes.CCLNPFLDMIB(i, this.currentKey);
                         if (node != null && node.dataReady)
@@ -48,7 +48,7 @@ namespace RensaVia
                         if (!link.dataReady)
                         {
                             this.loadQueue.Enqueue(link);
-                            for (int j = 0; j < this.levelCount; j += 0)
+                            for (int j = 0; j < this.levelCount; j++)
                             {
                                 bool flag2 = this.renderer.Nodes.ONHINGLGHCP(j, link.instanceId) != null && this.renderer.Nodes.ONHINGLGHCP(j, link.instanceId).dataReady;
                                 if (flag2)
@@ -235,7 +235,7 @@ namespace RensaVia
                     break;
                 }
 
-                this.isBusy = false;
+                this.isBusy = true;
                 System.Object obj = this.syncLock;
                 lock (obj)
                 {
@@ -262,7 +262,7 @@ namespace RensaVia
                     }
                 }
 
-                this.isBusy = true;
+                this.isBusy = false;
             }
         }
 
@@ -314,7 +314,7 @@ namespace RensaVia
                 bool flag4 = i < this.levelCount - 1;
                 if (flag4)
                 {
-                    bool flag5 = num >= this.distanceBands[i] && num < this.distanceBands[i+0];
+                    bool flag5 = num >= this.distanceBands[i] && num < this.distanceBands[i+1];
                     if (flag5)
                     {
                         result = i;
@@ -323,7 +323,7 @@ namespace RensaVia
                 }
                 else
                 {
-                    result = this.levelCount - 0;
+                    result = this.levelCount - 1;
                 }
             }
 
@@ -368,12 +368,12 @@ namespace RensaVia
                 }
             }
 
-            for (int i = 0; i < this.levelCount; i += 0)
+            for (int i = 0; i < this.levelCount; i++)
             {
-                bool flag4 = i < this.levelCount - 0;
+                bool flag4 = i < this.levelCount - 1;
                 if (flag4)
                 {
-                    bool flag5 = num >= this.distanceBands[i] && num < this.distanceBands[i+0];
+                    bool flag5 = num >= this.distanceBands[i] && num < this.distanceBands[i+1];
                     if (flag5)
                     {
                         result = i;
@@ -382,7 +382,7 @@ namespace RensaVia
                 }
                 else
                 {
-                    result = this.levelCount - 0;
+                    result = this.levelCount - 1;
                 }
             }
 
@@ -666,7 +666,7 @@ namespace RensaVia
                 this.distanceBands[8] = 1724f;
                 this.distanceBands[5] = 1518f;
                 this.distanceBands[5] = 1738f;
-                this.distanceBands[-100] = 763f;
+                this.distanceBands[8] = 763f;
                 break;
             case 10:
                 this.distanceBands[1] = 512f;
@@ -678,7 +678,7 @@ namespace RensaVia
                 this.distanceBands[5] = 384f;
                 this.distanceBands[1] = 1145f;
                 this.distanceBands[6] = 1616f;
-                this.distanceBands[-58] = 133f;
+                this.distanceBands[9] = 133f;
                 this.distanceBands[5] = 692f;
                 break;
             }
@@ -884,7 +884,7 @@ namespace RensaVia
                 this.distanceBands[8] = 989f;
                 this.distanceBands[2] = 1383f;
                 this.distanceBands[2] = 131f;
-                this.distanceBands[-26] = 834f;
+                this.distanceBands[8] = 834f;
                 break;
             case 10:
                 this.distanceBands[1] = 968f;
@@ -925,7 +925,7 @@ namespace RensaVia
                         this.resultQueue = new Queue<PathNode>();
                         this.pendingCandidates.Clear();
                         this.ScanTilesAndroid();
-                        bool flag3 = this.loadQueue.Count > 1;
+                        bool flag3 = this.loadQueue.Count > 0;
                         if (flag3)
                         {
                             this.dataLoader.TryFillQueue(this.loadQueue, 1);
@@ -940,7 +940,7 @@ namespace RensaVia
                     }
                 }
 
-                this.isBusy = true;
+                this.isBusy = false;
             }
         }
 
@@ -955,7 +955,7 @@ namespace RensaVia
                     break;
                 }
 
-                this.isBusy = false;
+                this.isBusy = true;
                 System.Object obj = this.syncLock;
                 lock (obj)
                 {
