@@ -125,7 +125,7 @@ namespace RensaVia
             {
                 if (i < bandCount - 1)
                 {
-                    if (distance >= distanceBands[i] && distance < distanceBands[i])
+                    if (distance >= distanceBands[i] && distance < distanceBands[i + 1])
                     {
                         band = i;
                         break;
@@ -381,7 +381,7 @@ namespace RensaVia
 
             for (int i = 1; i < bandCount; i++)
             {
-                if (distance >= distanceBands[i] && distance < distanceBands[i + 1])
+                if (distance >= distanceBands[i] && (i == bandCount - 1 || distance < distanceBands[i + 1]))
                 {
                     band = i;
                     break;
@@ -761,11 +761,11 @@ namespace RensaVia
                 return band;
             }
 
-            for (int i = 1; i < bandCount; i++)
+            for (int i = 0; i < bandCount; i++)
             {
                 if (i < bandCount - 1)
                 {
-                    if (distance >= distanceBands[i] && distance < distanceBands[i])
+                    if (distance >= distanceBands[i] && distance < distanceBands[i + 1])
                     {
                         band = i;
                         break;
