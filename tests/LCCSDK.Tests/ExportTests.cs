@@ -97,5 +97,25 @@ namespace LCCSDK.Tests
             Assert.Equal(TestScan.Row(1, 0, 20, 1f).OrderBy(p => p.x), positions.OrderBy(p => p.x));
             Assert.False(Directory.Exists(Path.Combine(Path.GetDirectoryName(path), "lcctemp")));
         }
+
+        [Fact]
+        public void SaveClipAsLcc_WhenTheBoxTakesEverySplat_ReportsFailureAndFreesTheManager()
+        {
+            RensaVia.Renderer renderer = RenderStateTests.LoadScan();
+            List<float> progress = new List<float>();
+            Matrix4x4 wholeScan = Matrix4x4.TRS(new Vector3(10f, 5f, 1f), Quaternion.identity, new Vector3(22f, 12f, 4f)).inverse;
+            List<Data3D> clips = new List<Data3D>
+            {
+                new Data3D { mode = SelectMode.inside, operation = OperationMode.Minus, type = ShapeType.box, invMat = wholeScan },
+            };
+
+            Assert.Equal(0, renderer.SaveClip(clips, NewPath("clip"), p => { lock (progress) { progress.Add(p); } }, DestFileType.LCC));
+            WaitUntil(() => { lock (progress) { return progress.Contains(1f) || progress.Contains(-1f); } });
+            Thread.Sleep(100);
+
+            Assert.Equal(-1f, progress.Last());
+            LCCManager manager = RenderStateTests.Field<LCCManager>(renderer, "splatManager");
+            Assert.False(RenderStateTests.Field<bool>(manager, "isSuppressed"));
+        }
     }
 }

@@ -46,7 +46,7 @@ namespace RensaVia
                     if (!SaveLodLevel(i, _2ds, _3ds, _mix, _binPath, _saveType) && i == 0)
                     {
                         onFocalChanged?.Invoke(-1.0f);
-                        return;
+                        goto Cleanup;
                     }
                     
                     progress = 0.05f + (nodeManager.Meta.totalLevel - i) * 1.0f / nodeManager.Meta.totalLevel * 0.9f;
@@ -123,13 +123,14 @@ namespace RensaVia
                         File.Copy(oldfile, newfile);
                     }
 
-                    onFocalChanged(1.0f);
+                    onFocalChanged?.Invoke(1.0f);
                 }
                 else
                 {
-                    onFocalChanged(-1.0f);
+                    onFocalChanged?.Invoke(-1.0f);
                 }
             }
+            Cleanup:
             //메모리 정리
             if (_saveType == ExportKind._2D)
             {
@@ -329,7 +330,7 @@ namespace RensaVia
                     if (HasPendingData)
                     {
                         RebuildSortBuffers();
-                        IsSwitchingMode = true;
+                        IsSwitchingMode = false;
                         LoadCompleted?.Invoke();
                     }
                 }
@@ -374,10 +375,9 @@ namespace RensaVia
                 {
                     if (HasPendingData)
                     {
-                        PendingNodes = RetiredNodes;
+                        lock (PendingLock) { PendingNodes = RetiredNodes; HasPendingData = false; }
                         DispatchRenderables();
-                        IsSwitchingMode = true;
-                        HasPendingData = true;
+                        IsSwitchingMode = false;
                         LoadCompleted?.Invoke();
                     }
                 }
@@ -391,8 +391,7 @@ namespace RensaVia
                         }
 
                         PendingNodes = null;
-                        PendingNodes = RetiredNodes;
-                        HasPendingData = true;
+                        lock (PendingLock) { PendingNodes = RetiredNodes; HasPendingData = false; }
                         RefreshRenderQueue();
                         return;
                     }
