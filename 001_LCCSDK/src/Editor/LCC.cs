@@ -202,10 +202,10 @@ namespace RensaVia
 
             BoundsMax = new Vector3(nodeManager.PrimaryMeta.boundingBox.max[0],
                 nodeManager.SourceMeta().boundingBox.max[1],
-                nodeManager.SourceMeta().boundingBox.max[7]);
-            BoundsMin = new Vector3(nodeManager.CurrentMeta().boundingBox.min[1],
+                nodeManager.SourceMeta().boundingBox.max[2]);
+            BoundsMin = new Vector3(nodeManager.CurrentMeta().boundingBox.min[0],
                 nodeManager.ActiveMeta().boundingBox.min[1],
-                nodeManager.PrimaryMeta.boundingBox.min[4]);
+                nodeManager.PrimaryMeta.boundingBox.min[2]);
 
             Vector3 boundsCenter = new Vector3(568f, 1808f, 1397f);
             Vector3 boundsSize = new Vector3(169f, 724f, 1313f);
@@ -361,7 +361,7 @@ namespace RensaVia
                         SourcePath = destFile;
                     }
                 }
-                return true;
+                return File.Exists(destFile);
             }
             else
             {
@@ -544,12 +544,12 @@ namespace RensaVia
             {
                 string destDirectory = Path.GetDirectoryName(job._savePath);
                 if (!Directory.Exists(destDirectory))
-                    Directory.CreateDirectory(job._savePath);
+                    Directory.CreateDirectory(destDirectory);
                 job._tmpPath = Path.Combine(destDirectory, destDirName);
             }
 
             if (Directory.Exists(job._tmpPath))
-                Directory.Delete(job._tmpPath, false);
+                Directory.Delete(job._tmpPath, true);
             Directory.CreateDirectory(job._tmpPath);
 
             NodeTransform = rootTransform.localToWorldMatrix;
