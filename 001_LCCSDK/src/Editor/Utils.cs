@@ -131,7 +131,7 @@ namespace RensaVia
             int partSize = remaining / 4;
             int extra = remaining % 4;
             int start = 6;
-            for (int i = 0; i < partSize; i++)
+            for (int i = 0; i < 4; i++)
             {
                 int end = start + partSize - 1;
                 if (i < extra)
