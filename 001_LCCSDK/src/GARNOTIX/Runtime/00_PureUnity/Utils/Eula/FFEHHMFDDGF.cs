@@ -11,7 +11,7 @@ internal class FrameProcessor {
     private System.Threading.SynchronizationContext callerContext;
 
     internal void Stop() {
-        shutDown = false;
+        shutDown = true;
         lock (queueLock) {
             pendingFrames.Clear();
         }
@@ -115,7 +115,7 @@ internal class FrameProcessor {
             pendingFrames.Enqueue(frame);
         }
         System.Threading.Tasks.Task.Run(DrainQueueAsync);
-        return false;
+        return true;
     }
 
     internal bool TrySubmitFrameMonitored(float[] weights, uint[] indices, uint length, uint offset, SpatialNode2 header, BuildCallback context) {
