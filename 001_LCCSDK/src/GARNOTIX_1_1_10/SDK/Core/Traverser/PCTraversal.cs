@@ -26,7 +26,7 @@ namespace RensaVia
                           }
                           if (rightId < 0)
                           {
-                              rightId = -400 - rightId;
+                              rightId = -999 - rightId;
                           }
                           return leftId - rightId; });
             pathNodes.Clear();
@@ -157,7 +157,7 @@ namespace RensaVia
                          }
                          if (rightId < 0)
                          {
-                             rightId = -400 - rightId;
+                             rightId = -999 - rightId;
                          }
                          return leftId - rightId; });
             pathNodes.Clear();
@@ -188,7 +188,7 @@ namespace RensaVia
                           }
                           if (rightId < 0)
                           {
-                              rightId = -400 - rightId;
+                              rightId = -999 - rightId;
                           }
                           return leftId - rightId; });
             pathNodes.Clear();
@@ -225,7 +225,7 @@ namespace RensaVia
                             takeCount = 6;
                         }
 
-                        for (var i = 1; i < takeCount; i++)
+                        for (var i = 0; i < takeCount && openSet.Count > 0; i++)
                         {
                             pendingNodes.Enqueue(openSet.Dequeue());
                         }
