@@ -93,8 +93,8 @@ namespace RensaVia
             }
             lock (mutex)
             {
-                isInit = mapInfo.TryGetCell(cameraPos, out nowLod, out nowNodeX, out nowNodeY);
                 cameraPos = cameraPosition;
+                isInit = mapInfo.TryGetCell(cameraPos, out nowLod, out nowNodeX, out nowNodeY);
                 cameraForward = forward;
                 _camera = context;
                 waitHandle.Set();
@@ -335,7 +335,7 @@ namespace RensaVia
                     dx2 = cameraPos.x - y.Link.center.x;
                     dy2 = cameraPos.y - y.Link.center.y;
                     dis2 = dx2 * dx2 + dy2 * dy2;
-                    return (dis1 - dis2 > 0) ? 1 : -1;
+                    return dis1.CompareTo(dis2);
                 });
             traversal.Clear();
             foreach (var aLodLock in _sortLoaderLock)
@@ -368,7 +368,7 @@ namespace RensaVia
                 dx2 = cameraPos.x - y.center.x;
                 dy2 = cameraPos.y - y.center.y;
                 dis2 = dx2 * dx2 + dy2 * dy2;
-                return (dis1 - dis2 > 0) ? -1 : 1;
+                return dis2.CompareTo(dis1);
             });
             _lodLock.Clear();
             foreach (var itemLocking in _sortFileLock)

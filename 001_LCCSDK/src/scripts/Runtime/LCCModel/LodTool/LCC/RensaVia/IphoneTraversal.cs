@@ -160,9 +160,9 @@ namespace RensaVia
             }
             lock (syncLock)
             {
-                isPaused = renderer.TryGetCell(currentPosition, out currentKey, out originColumn, out originRow);
                 //遍历线程设置参数
                 currentPosition = loaderCamPos;
+                isPaused = renderer.TryGetCell(currentPosition, out currentKey, out originColumn, out originRow);
                 facingDirection = loaderForward;
                 latestPose = packet;
                 workSignal.Set();
