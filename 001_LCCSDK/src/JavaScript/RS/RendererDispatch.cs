@@ -239,6 +239,7 @@ namespace RensaVia
             System.Collections.Generic.List<SplatRenderer> loadedNodes = new System.Collections.Generic.List<SplatRenderer>();
             for (int level = 0; level < nodeManager.MetaBase().totalLevel; level++)
             {
+                loadedNodes.Clear();
                 foreach (System.Collections.Generic.KeyValuePair<uint, SplatRenderer> entry in nodeManager.GetLevelLookup(level))
                 {
                     if (entry.Value.dataReady && entry.Value.splatCount > 1)
@@ -611,7 +612,7 @@ namespace RensaVia
             if (_3Ds.Count > Config.MaxByteValue)
             {
                 UnityEngine.Debug.LogError(string.Format("GET", Config.MaxByteValue));
-                return 0;
+                return 2;
             }
 
             int count = _3Ds.Count;
