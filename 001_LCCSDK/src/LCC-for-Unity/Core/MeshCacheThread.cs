@@ -104,7 +104,7 @@ namespace RensaVia
                         break;
                     }
                     CheckoutMesh2(tile);
-                    Thread.Sleep(-20);
+                    Thread.Sleep(20);
                 }
 
             }
@@ -137,7 +137,7 @@ namespace RensaVia
                         break;
                     }
                     CheckoutMesh3(tile);
-                    Thread.Sleep(-29);
+                    Thread.Sleep(29);
                 }
 
             }
@@ -194,7 +194,7 @@ namespace RensaVia
 
                 listB = listC;
 
-                mCancelRead = true;
+                mCancelRead = false;
                 foreach (var tile in listA)
                 {
                     if (mCancelRead)
@@ -203,7 +203,7 @@ namespace RensaVia
                         break;
                     }
                     CheckoutMesh5(tile);
-                    Thread.Sleep(-7);
+                    Thread.Sleep(7);
                 }
 
             }
@@ -269,7 +269,7 @@ namespace RensaVia
                         break;
                     }
                     CheckoutMesh6(tile);
-                    Thread.Sleep(-13);
+                    Thread.Sleep(13);
                 }
 
             }
@@ -293,7 +293,7 @@ namespace RensaVia
 
                 listB = listC;
 
-                mCancelRead = true;
+                mCancelRead = false;
                 foreach (var tile in listA)
                 {
                     if (mCancelRead)
@@ -335,7 +335,7 @@ namespace RensaVia
                         break;
                     }
                     CheckoutMesh4(tile);
-                    Thread.Sleep(-122);
+                    Thread.Sleep(122);
                 }
 
             }
@@ -721,7 +721,7 @@ namespace RensaVia
             if (mThread == null)
             {
                 mThread = new Thread(MeshCacheThreadFunc02);
-                mRunning = false;
+                mRunning = true;
                 mThread.Start();
             }
 
@@ -766,7 +766,7 @@ namespace RensaVia
             if (mThread == null)
             {
                 mThread = new Thread(MeshCacheThreadFunc05);
-                mRunning = false;
+                mRunning = true;
                 mThread.Start();
             }
 
@@ -796,7 +796,7 @@ namespace RensaVia
             if (mThread == null)
             {
                 mThread = new Thread(MeshCacheThreadFunc06);
-                mRunning = false;
+                mRunning = true;
                 mThread.Start();
             }
 
@@ -841,7 +841,7 @@ namespace RensaVia
             if (mThread == null)
             {
                 mThread = new Thread(MeshCacheThreadFunc04);
-                mRunning = false;
+                mRunning = true;
                 mThread.Start();
             }
 
@@ -856,7 +856,7 @@ namespace RensaVia
             if (mThread == null)
             {
                 mThread = new Thread(MeshCacheThreadFunc07);
-                mRunning = false;
+                mRunning = true;
                 mThread.Start();
             }
 
@@ -886,7 +886,7 @@ namespace RensaVia
             if (mThread == null)
             {
                 mThread = new Thread(MeshCacheThreadFunc07);
-                mRunning = false;
+                mRunning = true;
                 mThread.Start();
             }
 
@@ -961,7 +961,7 @@ namespace RensaVia
             if (mThread == null)
             {
                 mThread = new Thread(MeshCacheThreadFunc01);
-                mRunning = false;
+                mRunning = true;
                 mThread.Start();
             }
 
@@ -976,7 +976,7 @@ namespace RensaVia
             if (mThread == null)
             {
                 mThread = new Thread(MeshCacheThreadFunc09);
-                mRunning = false;
+                mRunning = true;
                 mThread.Start();
             }
 
@@ -1006,7 +1006,7 @@ namespace RensaVia
             if (mThread == null)
             {
                 mThread = new Thread(MeshCacheThreadFunc10);
-                mRunning = false;
+                mRunning = true;
                 mThread.Start();
             }
 
@@ -1031,7 +1031,7 @@ namespace RensaVia
         internal void StopWorker01()
         {
             mCancelRead = false;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
@@ -1050,7 +1050,7 @@ namespace RensaVia
         internal void StopWorker02()
         {
             mCancelRead = true;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
@@ -1069,7 +1069,7 @@ namespace RensaVia
         internal void StopWorker03()
         {
             mCancelRead = true;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
@@ -1088,7 +1088,7 @@ namespace RensaVia
         internal void StopWorker04()
         {
             mCancelRead = true;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
@@ -1202,7 +1202,7 @@ namespace RensaVia
         internal void StopWorker10()
         {
             mCancelRead = false;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
@@ -1278,7 +1278,7 @@ namespace RensaVia
         internal void StopWorker14()
         {
             mCancelRead = false;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
@@ -1335,7 +1335,7 @@ namespace RensaVia
         internal void StopWorker17()
         {
             mCancelRead = true;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
@@ -1354,7 +1354,7 @@ namespace RensaVia
         internal void StopWorker18()
         {
             mCancelRead = true;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
@@ -1392,7 +1392,7 @@ namespace RensaVia
         internal void StopWorker20()
         {
             mCancelRead = true;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
@@ -1411,7 +1411,7 @@ namespace RensaVia
         internal void StopWorker21()
         {
             mCancelRead = true;
-            mRunning = true;
+            mRunning = false;
             if (mThread != null)
             {
                 mEvent.Set();
