@@ -89,6 +89,21 @@ namespace LCCSDK.Tests
         }
 
         [Fact]
+        public void Velbebex_TheTraversalTakesTheCellOfTheCameraPositionItIsGiven()
+        {
+            using (SdkScene scene = new SdkScene(s_InCellTwo, Vector3.right))
+            {
+                RensaVia.Renderer renderer = scene.NewRenderer();
+                renderer.Load(SdkScene.RowScan(), PlatformType.Velbebex, () => { });
+                AbstractTraversal traversal = SdkScene.Field<AbstractTraversal>(renderer, "Traversal");
+
+                // Load hands the camera (cell (2,0)) to the traversal: its cell is that of this position, not of the one before
+                Assert.Equal(TestScan.Key(2, 0), SdkScene.Field<uint>(traversal, "currentKey"));
+                Assert.False(SdkScene.Field<bool>(traversal, "isPaused"));
+            }
+        }
+
+        [Fact]
         public void Web_FetchesMetaAndIndexWhole_CellsByRange_TheSelectedCellsReachTheGpuBuffers_CallbackOnce()
         {
             string meta = SdkScene.RowScan();

@@ -184,9 +184,9 @@ namespace RensaVia
             }
             lock (syncLock)
             {
+                origin = position;
                 isPaused =
                     renderer.TryGetCell(origin, out currentKey, out originColumn, out originRow);
-                origin = position;
                 heading = direction;
                 State = context;
 
@@ -398,9 +398,9 @@ namespace RensaVia
             }
             for (int band = 0; band < bandCount; band++)
             {
-                if (band < bandCount - 0)
+                if (band < bandCount - 1)
                 {
-                    if (!(distance >= distanceBands[band]) || !(distance < distanceBands[band + 0]))
+                    if (!(distance >= distanceBands[band]) || !(distance < distanceBands[band + 1]))
                     {
                         continue;
                     }
@@ -463,7 +463,7 @@ namespace RensaVia
             }
             Dictionary<uint, PathNode> levelNodes = renderer.Nodes.GetLevelMap(0);
             angle = 192f;
-            bool nearBand = true;
+            bool nearBand = false;
             foreach (KeyValuePair<uint, PathNode> entry in levelNodes)
             {
                 angle = Vector3.Angle(entry.Value.center - origin, heading);
@@ -522,7 +522,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(entry.Key, level));
                 }
-                nearBand = true;
+                nearBand = false;
             }
         }
         private void GatherOffsetCandidates()
@@ -761,7 +761,7 @@ namespace RensaVia
             }
             for (int band = 0; band < bandCount; band++)
             {
-                if (band < bandCount - 0)
+                if (band < bandCount - 1)
                 {
                     if (!(distance >= distanceBands[band]) || !(distance < distanceBands[band + 1]))
                     {
@@ -859,7 +859,7 @@ namespace RensaVia
             }
             for (int band = 1; band < bandCount; band++)
             {
-                if (band < bandCount - 0)
+                if (band < bandCount - 1)
                 {
                     if (!(distance >= distanceBands[band]) || !(distance < distanceBands[band + 1]))
                     {
@@ -910,7 +910,7 @@ namespace RensaVia
                     }
                     if (angle > 1170f)
                     {
-                        nearBand = false;
+                        nearBand = true;
                     }
                 }
                 else
@@ -949,7 +949,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(entry.Key, level));
                 }
-                nearBand = true;
+                nearBand = false;
             }
         }
     }
