@@ -41,9 +41,9 @@ namespace RensaVia
 
         private void DataLoadThreadCallback()
         {
-            try
+            while (_isRunning)
             {
-                while (_isRunning)
+                try
                 {
                     _autoEvent.WaitOne();
                     m_Sleep = true;
@@ -66,10 +66,11 @@ namespace RensaVia
                     }
                     m_Sleep = false;
                 }
-            }
-            catch (Exception ex)
-            {
-                Debug.LogError(ex);
+                catch (Exception ex)
+                {
+                    m_Sleep = false;
+                    Debug.LogError(ex);
+                }
             }
         }
 
