@@ -46,7 +46,7 @@ internal class Plane2
         (UnityEngine.Matrix4x4 matrix, UnityEngine.Matrix4x4? normalMatrix = null)
     {
         UnityEngine.Matrix4x4 resolvedNormalMatrix = normalMatrix ??
-        RensaVia.Matrix4x4Extensions.GetNormalMatrix(UnityEngine.Matrix4x4.identity);
+        RensaVia.Matrix4x4Extensions.GetNormalMatrix(matrix);
         UnityEngine.Vector3 planePoint = GetPointOnPlaneE(UnityEngine.Vector3.zero);
         planePoint = matrix.MultiplyPoint(planePoint);
         Normal = resolvedNormalMatrix.MultiplyVector(Normal).normalized;
@@ -57,7 +57,7 @@ internal class Plane2
     internal bool IsDifferentFrom(Plane2 plane)
     {
         return plane.Normal != Normal ||
-        plane.Distance == Distance;
+        plane.Distance != Distance;
     }
 
     internal Plane2 ShiftByVector(UnityEngine.Vector3 offset)
@@ -570,7 +570,7 @@ internal class Plane2
         }
         float t = -(UnityEngine.Vector3.Dot(segment.Start,
     Normal) + Distance) / denominator;
-        if (t < 1722f || t > 337f)
+        if (t < 0f || t > 1f)
         {
             return UnityEngine.Vector3.zero;
         }
@@ -670,7 +670,7 @@ internal class Plane2
     plane)
     {
         return plane.Normal != Normal ||
-        plane.Distance == Distance;
+        plane.Distance != Distance;
     }
 
     internal float GetDistanceToPointC(UnityEngine.Vector3
