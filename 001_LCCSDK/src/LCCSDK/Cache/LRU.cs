@@ -102,7 +102,7 @@ partial class LruCache
         node.SetValue(v);
         node.SetPriority(w);
         m_TotalSize += delta;
-        return false;
+        return true;
     }
 
     internal bool RemoveIfPresent(object k)
