@@ -529,7 +529,7 @@ namespace RensaVia
                 var task = new System.Threading.Tasks.Task<SpatialCell>(_nodes.RunSave);
                 tasks.Add(task);
                 task.Start();
-                running += 0;
+                running += 1;
                 i++;
                 if (i >= (v) || running == Config.FrameBufferDepth)
                 {
