@@ -64,7 +64,7 @@ namespace RensaVia
             lock (m_collisionStore)
             {
                 MeshBuffer data = new MeshBuffer(collisionDatas.Positions, collisionDatas.Indices, collisionDatas.ExtraData, collisionDatas.VertexCount, collisionDatas.AttributeCount) { BoundingVolume = collisionDatas.BoundingVolume };
-                m_collisionStore.MatchIndexPairOnCpuGeneric<MeshBuffer>(objectID, collisionID, data, (uint)collisionDatas.ExtraData.Length);
+                m_collisionStore.MatchIndexPairOnCpuGeneric<MeshBuffer>(objectID, collisionID, data, (uint)(collisionDatas.ExtraData?.Length ?? 0));
 
                 if (!m_objectIdToCollisionIDs.TryGetValue(objectID, out List<uint> collisionIDs))
                 {
