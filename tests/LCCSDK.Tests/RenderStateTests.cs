@@ -225,6 +225,27 @@ namespace LCCSDK.Tests
         }
 
         [Fact]
+        public void MovingTheContainer_ReachesTheSplatMatrix_AndAnAddedCameraIsLetGoWhenRemoved()
+        {
+            RensaVia.Renderer renderer = LoadScan(false);
+            Transform container = Field<Transform>(renderer, "rootTransform");
+
+            // the camera stays: the moved container alone reaches the splat (not the point) params
+            container.position = new Vector3(3f, 0f, 0f);
+            FrameDriver.Step();
+            Assert.Equal(container.localToWorldMatrix, SplatProps(renderer).GetValue("_MatO2W"));
+
+            LCCManager manager = Field<LCCManager>(renderer, "splatManager");
+            Camera second = new GameObject("Second").AddComponent<Camera>();
+            manager.AddCamera(second);
+            FrameDriver.Step();
+            manager.RemoveCamera(second);
+            FrameDriver.Step();
+            Assert.Same(Camera.main, Field<RenderParams>(renderer, "mainRenderParams").camera);
+            Assert.Equal(0, FrameDriver.ExceptionCount);
+        }
+
+        [Fact]
         public void MetaQueries_AnswerFromTheScanFiles()
         {
             RensaVia.Renderer renderer = LoadScan();

@@ -405,7 +405,7 @@ namespace RensaVia
 				if (_2Ds[i].mode == SelectMode.api) tex_count++;
 			}
 
-			AuxTextureArray = new Texture2DArray(TextureSize, TextureSize, tex_count, TextureFormat.R8, false);
+			AuxTextureArray = new Texture2DArray(TextureSize, TextureSize, Mathf.Max(tex_count, 1), TextureFormat.R8, false);
 			AuxTextureArray.filterMode = FilterMode.Point;
 			AuxTextureArray.wrapMode = TextureWrapMode.Clamp;
 
@@ -703,6 +703,7 @@ namespace RensaVia
 			List<SplatRenderer> clipList = new List<SplatRenderer>();
 			for (int i = 0; i < nodeManager.tree.totalLevel; i++)
 			{
+				clipList.Clear();
 				foreach (KeyValuePair<uint, SplatRenderer> pair in nodeManager.getOneLevelNode(i))
 				{
 					if (pair.Value.dataReady && pair.Value.splatCount > 0) clipList.Add(pair.Value);
