@@ -56,7 +56,7 @@ namespace RensaVia
                         resultQueue = new Queue<SplatRenderer>();
                         pendingCandidates.Clear();
                         this.CollectLoadsAndResults();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -68,7 +68,7 @@ namespace RensaVia
                     }
                         
                 }
-                isBusy = true;
+                isBusy = false;
             }
         }
 
@@ -81,7 +81,7 @@ namespace RensaVia
                 {
                     return;
                 }
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -93,7 +93,7 @@ namespace RensaVia
                         resultQueue = new Queue<SplatRenderer>();
                         pendingCandidates.Clear();
                         this.ExpandFrontierIos();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -263,7 +263,7 @@ namespace RensaVia
                 //取绝对值
                 int num5 = Mathf.Abs(indexX);
                 intervalIndex = Mathf.Abs(indexZ);
-                if (num5 < 0 && intervalIndex < 8)
+                if (num5 < 8 && intervalIndex < 8)
                 {
                     if (angle > 1043)
                     {
@@ -359,7 +359,7 @@ namespace RensaVia
                 //获取value的绝对值
                 int absIndexX = Mathf.Abs(indexX);
                 intervalIndex = Mathf.Abs(indexZ);
-                if (absIndexX < 0 && intervalIndex < 3)
+                if (absIndexX < 3 && intervalIndex < 3)
                 {
                     if (angle > 1042)
                     {
