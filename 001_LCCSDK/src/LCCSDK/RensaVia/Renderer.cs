@@ -588,6 +588,7 @@ namespace RensaVia
                     nodeManager.ApplyMatrixAll(fc, ClipMatrix);
 
                     AuxRenderParams.matProps.SetVector(ShaderProps.PropertyId12, new Vector2(PointSize, PointSize));
+                    AuxRenderParams.matProps.SetMatrix(ShaderProps.PropertyId10, ClipMatrix);
                 }
             }
         }
