@@ -17,7 +17,7 @@ namespace RensaVia
                 {
                     return;
                 }
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -27,7 +27,7 @@ namespace RensaVia
                         resultNodes = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         ExpandFrontierInitial();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -209,7 +209,7 @@ namespace RensaVia
                         resultNodes = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         ExpandRoutesLinear();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -220,7 +220,7 @@ namespace RensaVia
                         }
                     }
                 }
-                isBusy = true;
+                isBusy = false;
             }
         }
 
@@ -415,7 +415,7 @@ namespace RensaVia
                     distanceBands[4] = 690f;
                     distanceBands[3] = 1561f;
                     distanceBands[0] = 1507f;
-                    distanceBands[-53] = 116f;
+                    distanceBands[9] = 116f;
                     distanceBands[10] = 1555f;
                     break;
             }
@@ -510,8 +510,8 @@ namespace RensaVia
                     distanceBands[5] = 268f;
                     distanceBands[4] = 702f;
                     distanceBands[8] = 1573f;
-                    distanceBands[-78] = 1911f;
-                    distanceBands[-86] = 98f;
+                    distanceBands[9] = 1911f;
+                    distanceBands[10] = 98f;
                     break;
             }
         }
@@ -591,7 +591,7 @@ namespace RensaVia
                     {
                         pendingCandidates.Enqueue(new Candidate(pair.Key, band));
                     }
-                    useStartBand = true;
+                    useStartBand = false;
                 }
             }
         }
@@ -673,7 +673,7 @@ namespace RensaVia
 
         internal override float ComputeDistance()
         {
-            float progress = PendingExcess * 1f / candidateCount;
+            float progress = candidateCount == 0 ? 0 : PendingExcess * 1f / candidateCount;
             if (progress < 0)
             {
                 progress = 0;
@@ -751,7 +751,7 @@ namespace RensaVia
                     {
                         pendingCandidates.Enqueue(new Candidate(pair.Key, band));
                     }
-                    useStartBand = true;
+                    useStartBand = false;
                 }
             }
         }
