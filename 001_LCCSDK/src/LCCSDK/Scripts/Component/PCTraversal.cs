@@ -171,7 +171,7 @@ namespace RensaVia
                 candidateCount = candidateQueue.Count;
                 surplusCount = candidateQueue.Count - openSet.Count;
             }
-            return false;
+            return true;
         }
 
         private void CollectCandidatesAlt()
