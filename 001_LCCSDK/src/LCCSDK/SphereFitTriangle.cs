@@ -67,6 +67,23 @@ internal class SphereFitTriangle : Triangle
 
         UnityEngine.Vector3 closestPointOnTriangle;
 
+        // Case 0: Check whether the segment crosses the triangle face.
+        var faceNormal = UnityEngine.Vector3.Cross(vertices[1] - vertices[0], vertices[2] - vertices[0]);
+        var startSide = UnityEngine.Vector3.Dot(faceNormal, start - vertices[0]);
+        var endSide = UnityEngine.Vector3.Dot(faceNormal, end - vertices[0]);
+        if (startSide * endSide <= 0f && startSide != endSide)
+        {
+            var crossing = start + (end - start) * (startSide / (startSide - endSide));
+            if (UnityEngine.Vector3.Dot(faceNormal, UnityEngine.Vector3.Cross(vertices[1] - vertices[0], crossing - vertices[0])) >= 0f &&
+                UnityEngine.Vector3.Dot(faceNormal, UnityEngine.Vector3.Cross(vertices[2] - vertices[1], crossing - vertices[1])) >= 0f &&
+                UnityEngine.Vector3.Dot(faceNormal, UnityEngine.Vector3.Cross(vertices[0] - vertices[2], crossing - vertices[2])) >= 0f)
+            {
+                closestOnTriangle = crossing;
+                closestOnSegment = crossing;
+                return 0f;
+            }
+        }
+
         // Case 1: Check each triangle edge against the segment.
         for (int i = 0; i < 3; i++)
         {
