@@ -103,7 +103,7 @@ namespace RensaVia
                 NativeSlice<byte> temp1;
                 if (render.EnableShcoef && render.Nodes.EnableShcoef)
                 {
-                    if (dataLength < cacheLength)
+                    if (!allSetExCache.IsCreated || allSetExCache.Length < num * Config.TileSize)
                     {
                         allSetExCache.Dispose();
                         allSetExCache = new NativeArray<byte>(num * Config.TileSize, Allocator.Persistent, NativeArrayOptions.ClearMemory);
