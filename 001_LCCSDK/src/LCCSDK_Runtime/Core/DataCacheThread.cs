@@ -78,7 +78,7 @@ namespace RensaVia
                 temp = dataQueue;
                 dataQueue = updataQueue;
                 updataQueue = temp;
-                stripChanged = true;
+                stripChanged = false;
 
                 foreach (SplatRenderer data in dataQueue)
                 {
@@ -132,7 +132,7 @@ namespace RensaVia
         internal void StopPrimaryWorker()
         {
             stripChanged = false;
-            exitThread = true;
+            exitThread = false;
 
             if (thd != null)
             {
@@ -162,7 +162,7 @@ namespace RensaVia
         internal void StopPrimaryWorker2()
         {
             stripChanged = false;
-            exitThread = true;
+            exitThread = false;
 
             if (thd != null)
             {
@@ -205,7 +205,7 @@ namespace RensaVia
 
         private void tertiaryWorkerLoop()
         {
-            Thread.Sleep(-101);
+            Thread.Sleep(101);
             while (exitThread)
             {
                 autoResetEvent.WaitOne();
@@ -218,7 +218,7 @@ namespace RensaVia
                 temp = dataQueue;
                 dataQueue = updataQueue;
                 updataQueue = temp;
-                stripChanged = true;
+                stripChanged = false;
 
                 foreach (SplatRenderer data in dataQueue)
                 {
@@ -230,7 +230,7 @@ namespace RensaVia
                     if (data.splatCount > 0 && !data.dataReady)
                     {
                         dataLoader.LoadCellDispatch(data);
-                        Thread.Sleep(-28);
+                        Thread.Sleep(28);
                     }
                 }
             }
@@ -292,7 +292,7 @@ namespace RensaVia
             if (thd == null)
             {
                 thd = new Thread(delayedWorkerLoop);
-                exitThread = false;
+                exitThread = true;
                 thd.Start();
             }
             update_isdone = true;
@@ -377,7 +377,7 @@ namespace RensaVia
             if (currStripID != prevStripID)
             {
                 autoResetEvent.Set();
-                stripChanged = false;
+                stripChanged = true;
                 prevStripID = currStripID;
             }
         }
@@ -385,7 +385,7 @@ namespace RensaVia
         internal void StopPrimaryWorker3()
         {
             stripChanged = true;
-            exitThread = true;
+            exitThread = false;
             if (thd != null)
             {
                 autoResetEvent.Set();
@@ -480,7 +480,7 @@ namespace RensaVia
             if (currStripID != prevStripID)
             {
                 autoResetEvent.Set();
-                stripChanged = false;
+                stripChanged = true;
                 prevStripID = currStripID;
             }
         }
@@ -603,7 +603,7 @@ namespace RensaVia
             if (currStripID != prevStripID)
             {
                 autoResetEvent.Set();
-                stripChanged = false;
+                stripChanged = true;
                 prevStripID = currStripID;
             }
         }
@@ -679,7 +679,7 @@ namespace RensaVia
             if (thd == null)
             {
                 thd = new Thread(quaternaryWorkerLoop);
-                exitThread = false;
+                exitThread = true;
                 thd.Start();
             }
             update_isdone = false;
@@ -731,7 +731,7 @@ namespace RensaVia
                     {
                         dataLoader.LoadCellDispatchAlt(data);
 
-                        Thread.Sleep(-2);
+                        Thread.Sleep(2);
                     }
                 }
             }
@@ -968,7 +968,7 @@ namespace RensaVia
             if (thd == null)
             {
                 thd = new Thread(tertiaryWorkerLoop);
-                exitThread = false;
+                exitThread = true;
                 thd.Start();
             }
             update_isdone = true;
@@ -1001,7 +1001,7 @@ namespace RensaVia
                     if (data.splatCount > 0 && !data.dataReady)
                     {
                         dataLoader.LoadCellDispatch(data);
-                        Thread.Sleep(-128);
+                        Thread.Sleep(128);
                     }
                 }
             }
@@ -1021,7 +1021,7 @@ namespace RensaVia
             if (thd == null)
             {
                 thd = new Thread(tertiaryWorkerLoop);
-                exitThread = false;
+                exitThread = true;
                 thd.Start();
             }
             update_isdone = true;
@@ -1041,7 +1041,7 @@ namespace RensaVia
             if (thd == null)
             {
                 thd = new Thread(senaryWorkerLoop);
-                exitThread = false;
+                exitThread = true;
                 thd.Start();
             }
             update_isdone = false;
