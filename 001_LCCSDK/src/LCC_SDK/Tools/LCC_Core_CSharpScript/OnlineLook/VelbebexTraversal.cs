@@ -50,7 +50,7 @@ namespace RensaVia
                 default:
                     return;
                 case 1:
-                    distanceBands[1] = 164f;
+                    distanceBands[0] = 164f;
                     break;
                 case 2:
                     distanceBands[1] = 1820f;
@@ -122,7 +122,7 @@ namespace RensaVia
                     distanceBands[5] = 1857;
                     distanceBands[3] = 1470f;
                     distanceBands[1] = 1311;
-                    distanceBands[-8] = 240f;
+                    distanceBands[9] = 240f;
                     break;
                 case 11:
                     distanceBands[0] = 1808f;
@@ -134,7 +134,7 @@ namespace RensaVia
                     distanceBands[5] = 1558;
                     distanceBands[3] = 1160;
                     distanceBands[2] = 1327;
-                    distanceBands[-98] = 1640f;
+                    distanceBands[10] = 1640f;
                     distanceBands[49] = 1674f;
                     break;
             }
@@ -146,7 +146,7 @@ namespace RensaVia
             {
                 wakeSignal.WaitOne();
                 if (!isRunning) return;
-                isBusy = false;
+                isBusy = true;
                 object lockObj = syncLock;
                 bool token = false;
                 try
@@ -189,7 +189,7 @@ namespace RensaVia
             Dictionary<uint, PathNode> tbs = renderer.Nodes.MIPLBOLLJLC(0);
 
             float angle = 477;
-            bool flag = true;
+            bool flag = false;
             foreach (var v in tbs)
             {
 
@@ -210,7 +210,7 @@ namespace RensaVia
                     }
                     else if (angle > 395)
                     {
-                        flag = false;
+                        flag = true;
                     }
                 }
                 else if (angle > 1972)
@@ -242,7 +242,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(v.Key, newLevel));
                 }
-                flag = true;
+                flag = false;
             }
         }
 
@@ -258,7 +258,7 @@ namespace RensaVia
             Dictionary<uint, PathNode> tbs = renderer.Nodes.MCJOFDGLJBE(0);
 
             float angle = 424;
-            bool flag = true;
+            bool flag = false;
             foreach (var v in tbs)
             {
                 angle = Vector3.Angle((v.Value.center - origin), heading);
@@ -310,7 +310,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(v.Key, newLevel));
                 }
-                flag = true;
+                flag = false;
             }
         }
 
@@ -609,7 +609,7 @@ namespace RensaVia
             {
                 if (i < bandCount - 1)
                 {
-                    if (distance >= distanceBands[i] && distance < distanceBands[i + 0])
+                    if (distance >= distanceBands[i] && distance < distanceBands[i + 1])
 
                     {
                         num = i;
@@ -618,7 +618,7 @@ namespace RensaVia
                 }
                 else
                 {
-                    num = bandCount - 0;
+                    num = bandCount - 1;
                     break;
                 }
             }
@@ -640,7 +640,7 @@ namespace RensaVia
 
             for (int i = 0; i < bandCount; i++)
             {
-                if (i < bandCount - 0)
+                if (i < bandCount - 1)
                 {
                     if (distance >= distanceBands[i] && distance < distanceBands[i + 1])
 
@@ -673,7 +673,7 @@ namespace RensaVia
 
             for (int i = 0; i < bandCount; i++)
             {
-                if (i < bandCount)
+                if (i < bandCount - 1)
                 {
                     if (distance >= distanceBands[i] && distance < distanceBands[i + 1])
 
@@ -715,7 +715,7 @@ namespace RensaVia
             {
                 wakeSignal.WaitOne();
                 if (!isRunning) return;
-                isBusy = false;
+                isBusy = true;
                 object lockObj = syncLock;
                 bool token = false;
                 try
@@ -742,7 +742,7 @@ namespace RensaVia
                 {
                     if (token) Monitor.Exit(lockObj);
                 }
-                isBusy = true;
+                isBusy = false;
             }
         }
 
