@@ -14,7 +14,7 @@ namespace RensaVia
             {
                 workSignal.WaitOne();
                 if (!isRunning) break;
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -26,7 +26,7 @@ namespace RensaVia
 
                         ExpandFrontier();
 
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -179,7 +179,7 @@ namespace RensaVia
 
                         ProcessTraversalStep();
 
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -206,7 +206,7 @@ namespace RensaVia
                 if (!isRunning)
                     return;
 
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -218,7 +218,7 @@ namespace RensaVia
 
                         ScanTilesAndroid();
 
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -233,7 +233,7 @@ namespace RensaVia
                         }
                     }
                 }
-                isBusy = true;
+                isBusy = false;
             }
         }
 
@@ -405,7 +405,7 @@ namespace RensaVia
                         }
                     }
                 }
-                isBusy = true;
+                isBusy = false;
             }
         }
 
@@ -634,9 +634,7 @@ namespace RensaVia
             }
             sortBuffer.Sort((x, y) =>
             {
-                float num1 = (float)(DateTime.Now.Ticks - x.lastSortTicks);
-                float num2 = (float)(DateTime.Now.Ticks - y.lastSortTicks);
-                return (int)(num1 - num2);
+                return y.lastSortTicks.CompareTo(x.lastSortTicks);
             });
             resultQueue.Clear();
             foreach (var itm in sortBuffer)
@@ -874,9 +872,7 @@ namespace RensaVia
             }
             sortBuffer.Sort((x, y) =>
             {
-                float num1 = (float)(DateTime.Now.Ticks - x.lastSortTicks);
-                float num2 = (float)(DateTime.Now.Ticks - y.lastSortTicks);
-                return (int)(num1 - num2);
+                return y.lastSortTicks.CompareTo(x.lastSortTicks);
             });
             resultQueue.Clear();
             foreach (var itm in sortBuffer)
