@@ -51,9 +51,9 @@ namespace RensaVia
         /// </summary>
         private void ThreadMethod()
         {
-            try
+            while (isRunning)
             {
-                while (isRunning)
+                try
                 {
                     workSignal.WaitOne();
                     isBusy = true;
@@ -78,8 +78,8 @@ namespace RensaVia
                     }
                     isBusy = false;
                 }
+                catch (Exception exc) { isBusy = false; Debug.LogError(exc); }
             }
-            catch (Exception exc) { Debug.LogError(exc); }
         }
 
         /// <summary>

@@ -96,9 +96,9 @@ namespace RensaVia
 
         private void LoadThreadFunc()
         {
-            try
+            while (Thread_StartSwitch)
             {
-                while (Thread_StartSwitch)
+                try
                 {
                     auto.WaitOne();
                     mIsLoading = true;
@@ -128,10 +128,11 @@ namespace RensaVia
 
                     mIsLoading = false;
                 }
-            }
-            catch (Exception err)
-            {
-                Debug.LogError(err);
+                catch (Exception err)
+                {
+                    mIsLoading = false;
+                    Debug.LogError(err);
+                }
             }
         }
     }

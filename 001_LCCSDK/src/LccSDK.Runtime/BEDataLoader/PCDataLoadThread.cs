@@ -76,9 +76,9 @@ namespace RensaVia
         /// </summary>
         private void WaitEventThreadRun_Lock()
         {
-            try
+            while (run)
             {
-                while (run)
+                try
                 {
                     reset.WaitOne();
                     threadRunning = true;
@@ -105,10 +105,12 @@ namespace RensaVia
                     }
                     threadRunning = false; // also after a second signal found no queue: else it stays busy and refuses every batch
                 }
-            }
-            catch (Exception e)
-            {
-                Debug.LogError(e);
+                catch (Exception e)
+                {
+                    Debug.LogError(e);
+                    threadQueue = null;
+                    threadRunning = false;
+                }
             }
         }
     }

@@ -70,9 +70,9 @@ namespace RensaVia
 
         private void LoadLoop()
         {
-            try
+            while (isRunning)
             {
-                while (isRunning)
+                try
                 {
                     signal.WaitOne();
                     isBusy = true;
@@ -96,10 +96,11 @@ namespace RensaVia
                     }
                     isBusy = false;
                 }
-            }
-            catch (System.Exception e)
-            {
-                Debug.LogError(e);
+                catch (System.Exception e)
+                {
+                    isBusy = false;
+                    Debug.LogError(e);
+                }
             }
         }
         #endregion
