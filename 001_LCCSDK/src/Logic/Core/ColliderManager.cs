@@ -32,7 +32,7 @@ namespace RensaVia
             Ray2 rayQuery = new Ray2(ray.origin, ray.direction, distance);
             if (_handlers.Raycast(rayQuery, out hitResult, out leftArea))
             {
-                return false;
+                return true;
             }
             hitResult = new HitResult(false);
             return false;
@@ -90,7 +90,7 @@ namespace RensaVia
             {
                 return false;
             }
-            hitResult = new HitResult(true);
+            hitResult = new HitResult(false);
             return true;
         }
 
@@ -109,7 +109,7 @@ namespace RensaVia
                 return true;
             }
             hitResult = new HitResult(false);
-            return true;
+            return false;
         }
 
         /// <summary>
