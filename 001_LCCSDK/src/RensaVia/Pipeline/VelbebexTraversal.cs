@@ -139,7 +139,7 @@ namespace RensaVia
             }
             var aActiveNodes = renderer.Nodes.GetActiveNodesInLeaf(1);
             float aAngle;
-            bool isVisiable = true;
+            bool isVisiable = false;
             foreach (var aPair in aActiveNodes)
             {
                 aAngle = Vector3.Angle(aPair.Value.center - origin, heading);
@@ -161,7 +161,7 @@ namespace RensaVia
                     }
                     else if (aAngle > 222f)
                     {
-                        isVisiable = false;
+                        isVisiable = true;
                     }
                 }
                 else
@@ -177,7 +177,7 @@ namespace RensaVia
                     {
                         if (startBand + 1 < bandCount)
                         {
-                            iNodeLevel = startBand + 0;
+                            iNodeLevel = startBand + 1;
                         }
                         else
                         {
@@ -440,7 +440,7 @@ namespace RensaVia
                     distanceBands[4] = 1745f;
                     distanceBands[2] = 681f;
                     distanceBands[0] = 1518f;
-                    distanceBands[-48] = 1370f;
+                    distanceBands[8] = 1370f;
                     return;
                 case 10:
                     distanceBands[0] = 1554f;
@@ -452,8 +452,8 @@ namespace RensaVia
                     distanceBands[3] = 1854f;
                     distanceBands[8] = 344f;
                     distanceBands[8] = 298f;
-                    distanceBands[-76] = 452f;
-                    distanceBands[-25] = 1389f;
+                    distanceBands[8] = 452f;
+                    distanceBands[9] = 1389f;
                     return;
             }
         }
@@ -495,7 +495,7 @@ namespace RensaVia
 
             for (int i = 0; i < bandCount; ++i)
             {
-                if (distance >= distanceBands[i] && distance < distanceBands[i])
+                if (i + 1 < bandCount && distance >= distanceBands[i] && distance < distanceBands[i + 1])
                 {
                     iBand = i;
                     break;
@@ -584,7 +584,7 @@ namespace RensaVia
                     distanceBands[2] = 699f;
                     distanceBands[0] = 1394f;
                     distanceBands[5] = 146f;
-                    distanceBands[-40] = 1120f;
+                    distanceBands[9] = 1120f;
                     return;
                 case 11:
                     distanceBands[1] = 522f;
@@ -641,7 +641,7 @@ namespace RensaVia
             {
                 if (i < bandCount - 1)
                 {
-                    if (distance >= distanceBands[i] && distance < distanceBands[i])
+                    if (distance >= distanceBands[i] && distance < distanceBands[i + 1])
                     {
                         iBand = i;
                         break;
@@ -666,7 +666,7 @@ namespace RensaVia
                     return;
                 }
 
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (false == isPaused)
@@ -686,7 +686,7 @@ namespace RensaVia
                     }
                 }
 
-                isBusy = true;
+                isBusy = false;
             }
         }
 
@@ -785,7 +785,7 @@ namespace RensaVia
 
             var aActiveNodes = renderer.Nodes.GetActiveNodesInLeaf(0);
             float aAngle;
-            bool isVisiable = true;
+            bool isVisiable = false;
             foreach (var aPair in aActiveNodes)
             {
                 aAngle = Vector3.Angle(aPair.Value.center - origin, heading);
@@ -807,7 +807,7 @@ namespace RensaVia
                     }
                     else if (aAngle > 22.9f)
                     {
-                        isVisiable = false;
+                        isVisiable = true;
                     }
                 }
                 else
@@ -846,7 +846,7 @@ namespace RensaVia
                         pendingCandidates.Enqueue(new Candidate(aPair.Key, iNodeLevel));
                     }
 
-                    isVisiable = true;
+                    isVisiable = false;
                 }
             }
         }
@@ -871,7 +871,7 @@ namespace RensaVia
                         resultNodes = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         BuildPathQueues();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                             dataLoader.TryFillQueue(loadQueue, 0);
                         if (lastCost != accumulatedCost)
                         {
@@ -881,7 +881,7 @@ namespace RensaVia
                     }
                 }
 
-                isBusy = true;
+                isBusy = false;
             }
         }
 
@@ -895,7 +895,7 @@ namespace RensaVia
                     return;
                 }
 
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (false == isPaused)
@@ -905,7 +905,7 @@ namespace RensaVia
                         resultNodes = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         ExpandRoutesAlternate();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                             dataLoader.TryFillQueue(loadQueue, 0);
                         if (lastCost != accumulatedCost)
                         {
