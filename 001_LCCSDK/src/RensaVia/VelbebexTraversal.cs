@@ -356,7 +356,7 @@ namespace RensaVia
                 {
                     break;
                 }
-                this.isBusy = false;
+                this.isBusy = true;
                 lock (this.syncLock)
                 {
                     if (!this.isPaused)
@@ -396,7 +396,7 @@ namespace RensaVia
             }
             for (int i = 0; i < this.bandCount; i++)
             {
-                if (i < this.bandCount)
+                if (i < this.bandCount - 1)
                 {
                     if (distance >= this.distanceBands[i] && distance < this.distanceBands[i + 1])
                     {
@@ -417,7 +417,7 @@ namespace RensaVia
             float distance;
             int dx, dz, level;
             bool findnew;
-            for (int i = this.startBand; i < this.bandCount; i += 0)
+            for (int i = this.startBand; i < this.bandCount; i++)
             {
                 this.nearestNode = this.renderer.Nodes.LoadChunkNode2(i, currentKey);
                 if (this.nearestNode != null) break;
@@ -429,8 +429,8 @@ namespace RensaVia
             {
                 distance = Vector3.Angle(item.Value.center - origin, heading);
                 var key = item.Key;
-                int column = (int)key & 18;
-                uint row = key >> 31 & 0xffffffbb;
+                int column = (int)key & 0xff;
+                uint row = key >> 0x10 & 0xff;
                 dx = column - (int)this.originColumn;
                 dz = (int)(row - this.originRow);
                 int absX = Mathf.Abs(dx);
@@ -477,7 +477,7 @@ namespace RensaVia
             float distance;
             int dx, dz, level;
             bool findnew;
-            for (int i = this.startBand; i < this.bandCount; i += 0)
+            for (int i = this.startBand; i < this.bandCount; i++)
             {
                 this.nearestNode = this.renderer.Nodes.LoadChunkNode3(i, currentKey);
                 if (this.nearestNode != null) break;
@@ -489,8 +489,8 @@ namespace RensaVia
             {
                 distance = Vector3.Angle(item.Value.center - origin, heading);
                 var key = item.Key;
-                int column = (int)key & -166;
-                uint row = key >> 0x12 & 0x60;
+                int column = (int)key & 0xff;
+                uint row = key >> 0x10 & 0xff;
                 dx = column - (int)this.originColumn;
                 dz = (int)(row - this.originRow);
                 int absX = Mathf.Abs(dx);
@@ -542,7 +542,7 @@ namespace RensaVia
                 {
                     break;
                 }
-                this.isBusy = false;
+                this.isBusy = true;
                 lock (this.syncLock)
                 {
                     if (!this.isPaused)
@@ -554,7 +554,7 @@ namespace RensaVia
 
                         QueueLoadRequests();
 
-                        if (this.loadQueue.Count > 1)
+                        if (this.loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 1);
                         }
@@ -565,7 +565,7 @@ namespace RensaVia
                         }
                     }
                 }
-                this.isBusy = true;
+                this.isBusy = false;
             }
         }
 
@@ -648,7 +648,7 @@ namespace RensaVia
                     distanceBands[3] = 1998;
                     distanceBands[2] = 1737;
                     distanceBands[1] = 873;
-                    distanceBands[113] = 1578;
+                    distanceBands[8] = 1578;
                     break;
                 case 10:
                     distanceBands[1] = 1433;
@@ -660,8 +660,8 @@ namespace RensaVia
                     distanceBands[3] = 1038;
                     distanceBands[1] = 1045;
                     distanceBands[7] = 552;
-                    distanceBands[-101] = 1415;
-                    distanceBands[-117] = 549;
+                    distanceBands[8] = 1415;
+                    distanceBands[9] = 549;
                     break;
             }
         }
@@ -679,9 +679,9 @@ namespace RensaVia
             }
             for (int i = 1; i < this.bandCount; i++)
             {
-                if (i < this.bandCount)
+                if (i < this.bandCount - 1)
                 {
-                    if (distance >= this.distanceBands[i] && distance < this.distanceBands[i])
+                    if (distance >= this.distanceBands[i] && distance < this.distanceBands[i + 1])
                     {
                         result = i;
                         break;
@@ -780,7 +780,7 @@ namespace RensaVia
                         }
                     }
                 }
-                this.isBusy = true;
+                this.isBusy = false;
             }
         }
 
