@@ -398,7 +398,20 @@ internal partial class SplatRenderer
 				renderStatus = RenderStatus.DataProcessing;
 				Task.Run(delegate
 				{
-					SortOnCpu(_camPosL);
+					try
+					{
+						if (dataReady && rawSplatData != null)
+						{
+							SortOnCpu(_camPosL);
+						}
+					}
+					finally
+					{
+						if (renderStatus == RenderStatus.DataProcessing)
+						{
+							renderStatus = RenderStatus.None;
+						}
+					}
 				});
 			}
 			else if (renderStatus == RenderStatus.Sorted)
