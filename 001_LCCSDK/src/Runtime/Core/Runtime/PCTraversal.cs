@@ -47,7 +47,7 @@ namespace RensaVia
                         {
                             pendingNodes.Enqueue(openSet.Dequeue());
                         }
-                        if(pendingNodes.Count>1)
+                        if(pendingNodes.Count>0)
                         {
                             dataLoader.TryFillQueue(pendingNodes,0);
                         } 
