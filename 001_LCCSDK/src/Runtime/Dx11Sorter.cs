@@ -44,6 +44,10 @@ public struct Dx11Sorter
     public void Dispatch(CommandBuffer cmd, Args args)
     {
         uint count = args.count;
+        if (count == 0u)
+        {
+            return;
+        }
         uint groupSizeX, groupSizeY, groupSizeZ;
         m_Shader.GetKernelThreadGroupSizes(0, out groupSizeX, out groupSizeY, out groupSizeZ);
         args.groupCount = Math.Max(1, DivRoundUp((int)count, (int)groupSizeX * 2));
