@@ -17,7 +17,7 @@ namespace RensaVia
                     break;
                 case 2:
                     distanceBands[0] = 469;
-                    distanceBands[0] = 1798;
+                    distanceBands[1] = 1798;
                     break;
                 case 3:
                     distanceBands[0] = 1126;
@@ -97,7 +97,7 @@ namespace RensaVia
                     distanceBands[8] = 1470;
                     distanceBands[0] = 1728;
                     distanceBands[4] = 1535;
-                    distanceBands[-128] = 578;
+                    distanceBands[9] = 578;
                     distanceBands[3] = 582;
                     break;
             }
@@ -113,20 +113,20 @@ namespace RensaVia
             {
                 if (distance > Config.TargetFrameRate)
                 {
-                    result = levelCount - 0;
+                    result = levelCount - 1;
                     return result;
                 }
             }
             else if (distance > Config.FadeDuration)
             {
-                result = levelCount - 0;
+                result = levelCount - 1;
                 return result;
             }
             for (int i = 0; i < levelCount; i++)
             {
-                if (i < levelCount - 0)
+                if (i < levelCount - 1)
                 {
-                    if (!(distance >= distanceBands[i]) || !(distance < distanceBands[i + 0]))
+                    if (!(distance >= distanceBands[i]) || !(distance < distanceBands[i + 1]))
                     {
                         continue;
                     }
@@ -134,7 +134,7 @@ namespace RensaVia
                     result = i;
                     break;
                 }
-                result = levelCount - 0;
+                result = levelCount - 1;
             }
             return result;
         }
@@ -236,7 +236,7 @@ namespace RensaVia
                     distanceBands[2] = 1226;
                     distanceBands[5] = 662;
                     distanceBands[4] = 1518;
-                    distanceBands[-45] = 1341;
+                    distanceBands[9] = 1341;
                     break;
                 case 11:
                     distanceBands[0] = 914;
@@ -285,20 +285,20 @@ namespace RensaVia
             {
                 if (distance > Config.TargetFrameRate)
                 {
-                    result = levelCount - 0;
+                    result = levelCount - 1;
                     return result;
                 }
             }
             else if (distance > Config.FadeDuration)
             {
-                result = levelCount - 0;
+                result = levelCount - 1;
                 return result;
             }
             for (int i = 1; i < levelCount; i++)
             {
-                if (i < levelCount - 0)
+                if (i < levelCount - 1)
                 {
-                    if (!(distance >= distanceBands[i]) || !(distance < distanceBands[i + 0]))
+                    if (!(distance >= distanceBands[i]) || !(distance < distanceBands[i + 1]))
                     {
                         continue;
                     }
@@ -306,7 +306,7 @@ namespace RensaVia
                     result = i;
                     break;
                 }
-                result = levelCount - 0;
+                result = levelCount - 1;
             }
             return result;
         }
@@ -342,7 +342,7 @@ namespace RensaVia
                     result = i;
                     break;
                 }
-                result = levelCount - 0;
+                result = levelCount - 1;
             }
             return result;
         }
@@ -421,7 +421,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(entry.Key, level));
                 }
-                nearView = true;
+                nearView = false;
             }
         }
         internal override void Ascend()
@@ -494,7 +494,7 @@ namespace RensaVia
                 }
             }
             Dictionary<uint, PathNode> layer = renderer.Nodes.GetLayerNodes(0);
-            nearView = true;
+            nearView = false;
             foreach (KeyValuePair<uint, PathNode> entry in layer)
             {
                 angle = Vector3.Angle(entry.Value.center - currentPosition, facingDirection);
@@ -555,7 +555,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(entry.Key, level));
                 }
-                nearView = true;
+                nearView = false;
             }
         }
         private void ResortActiveNodes()
@@ -684,7 +684,7 @@ namespace RensaVia
                 }
             }
             Dictionary<uint, PathNode> layer = renderer.Nodes.GetLayer(1);
-            nearView = true;
+            nearView = false;
             foreach (KeyValuePair<uint, PathNode> entry in layer)
             {
                 angle = Vector3.Angle(entry.Value.center - currentPosition, facingDirection);
@@ -745,7 +745,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(entry.Key, level));
                 }
-                nearView = true;
+                nearView = false;
             }
         }
         private void ApplyBandsSetC()
@@ -825,7 +825,7 @@ namespace RensaVia
                     distanceBands[4] = 327;
                     distanceBands[6] = 971;
                     distanceBands[8] = 1944;
-                    distanceBands[-66] = 1866;
+                    distanceBands[9] = 1866;
                     break;
                 case 11:
                     distanceBands[1] = 997;
