@@ -52,6 +52,10 @@ namespace LCCSDK.Tests
                 // mobile bands 0, 10, 20 by distance to the cell centres, from level 1
                 Assert.Equal(Cells((2, 1), (3, 2), (4, 2), (5, 2)), SdkScene.Selection(loaded.Renderer));
                 Assert.Equal(1, loaded.Calls);
+                // a frame draws each selected cell once, then the watermark
+                int draws = Graphics.RenderPrimitivesCount;
+                FrameDriver.Step();
+                Assert.Equal(4 + 1, Graphics.RenderPrimitivesCount - draws);
                 Assert.Equal(0, FrameDriver.ExceptionCount);
             }
         }

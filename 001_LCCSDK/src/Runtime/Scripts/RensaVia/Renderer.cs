@@ -34,8 +34,7 @@ namespace RensaVia
                 }
                 else
                 {
-                    if (GlobalParam.MaxConcurrentLoads > 1)
-                        mainRenderParams.camera = cc;
+                    mainRenderParams.camera = cc;
                     mainRenderParams.matProps.SetBuffer(ShaderPropertyIds.PropertyId01, CurrentBuffer);
                 }
             }
