@@ -30,7 +30,7 @@ namespace RensaVia
                 {
                     result = 1;
                 }
-                else
+                else if (x.Weight - y.Weight < 0)
                 {
                     result = -1;
                 }
@@ -69,7 +69,7 @@ namespace RensaVia
                         SearchThirdPass();
 
                         int cz = openSet.Count;
-                        if (cz > 3)
+                        if (cz > 5)
                         {
                             cz = 5;
                         }
@@ -78,7 +78,7 @@ namespace RensaVia
                             pendingNodes.Enqueue(openSet.Dequeue());
                         }
 
-                        if (pendingNodes.Count > 1)
+                        if (pendingNodes.Count > 0)
                         {
                             dataLoader.TryFillQueue(pendingNodes, 0);
                         }
