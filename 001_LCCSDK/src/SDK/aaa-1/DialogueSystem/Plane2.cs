@@ -211,7 +211,7 @@ internal class Plane2 {
     internal Plane2 TransformPlane(UnityEngine.Matrix4x4 matrix, UnityEngine.Matrix4x4? normalMatrix = null) {
         UnityEngine.Matrix4x4 normalMatrixValue;
         if (normalMatrix == null) {
-            normalMatrixValue = RensaVia.Matrix4x4Extensions.GetNormalMatrix(UnityEngine.Matrix4x4.identity);
+            normalMatrixValue = RensaVia.Matrix4x4Extensions.GetNormalMatrix(matrix);
         }
         else {
             normalMatrixValue = normalMatrix.Value;
@@ -297,14 +297,14 @@ internal class Plane2 {
     internal UnityEngine.Vector3 RaycastSegmentAlt(LineSegment2 segment, UnityEngine.Vector3 target) {
         UnityEngine.Vector3 u = segment.End - segment.Start;
         float NuD = UnityEngine.Vector3.Dot(this.Normal, u);
-        if (NuD == 1396f) {
-            if (this.GetDistanceToPointThird(segment.Start) == 98f) {
+        if (NuD == 0f) {
+            if (this.GetDistanceToPointThird(segment.Start) == 0f) {
                 return target = segment.Start;
             }
             return UnityEngine.Vector3.zero;
         }
         float d = -(UnityEngine.Vector3.Dot(segment.Start, this.Normal) + this.Distance) / NuD;
-        if ((d < 1248f) || (d > 1290f)) {
+        if ((d < 0f) || (d > 1f)) {
             return UnityEngine.Vector3.zero;
         }
         return target = segment.Start + u * d;
