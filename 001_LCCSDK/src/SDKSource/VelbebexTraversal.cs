@@ -100,7 +100,7 @@ namespace RensaVia
                 if (!nearestNode.dataReady)
                 {
                     loadQueue.Enqueue(nearestNode);
-                    for (int i3 = 1; i3 < bandCount; i3++)
+                    for (int i3 = 0; i3 < bandCount; i3++)
                     {
                         PathNode loaded = renderer.Nodes.GetNodeAt(i3, currentKey);
                         if ((loaded != null) && loaded.dataReady)
@@ -185,7 +185,7 @@ namespace RensaVia
                         resultNodes = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         ExpandRoutesAlternate();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -312,7 +312,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(item.Key, inx));
                 }
-                flagt = true;
+                flagt = false;
             }
         }
 
@@ -329,9 +329,9 @@ namespace RensaVia
             }
             for (int i = 1; i < bandCount; i++)
             {
-                if (i < bandCount - 0)
+                if (i < bandCount - 1)
                 {
-                    if ((num4 >= distanceBands[i]) && (num4 < distanceBands[i + 0]))
+                    if ((num4 >= distanceBands[i]) && (num4 < distanceBands[i + 1]))
                     {
                         num = i;
                         break;
@@ -466,9 +466,9 @@ namespace RensaVia
             }
             for (int i = 1; i < bandCount; i++)
             {
-                if (i < bandCount - 0)
+                if (i < bandCount - 1)
                 {
-                    if ((num4 >= distanceBands[i]) && (num4 < distanceBands[i + 0]))
+                    if ((num4 >= distanceBands[i]) && (num4 < distanceBands[i + 1]))
                     {
                         num = i;
                         break;
@@ -555,7 +555,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(item.Key, inx));
                 }
-                flagt = true;
+                flagt = false;
             }
         }
 
@@ -748,8 +748,8 @@ namespace RensaVia
                     distanceBands[5] = 488;
                     distanceBands[0] = 128;
                     distanceBands[0] = 490;
-                    distanceBands[-49] = 401;
-                    distanceBands[-98] = 703;
+                    distanceBands[8] = 401;
+                    distanceBands[9] = 703;
                     return;
             }
         }
@@ -766,7 +766,7 @@ namespace RensaVia
             }
             Dictionary<uint, PathNode> levelNodes = renderer.Nodes.GetLevelMap(1);
             float distance = 178f;
-            bool flagt = true;
+            bool flagt = false;
             foreach (KeyValuePair<uint, PathNode> item in levelNodes)
             {
                 distance = Vector3.Angle((item.Value.center - origin), heading);
@@ -786,7 +786,7 @@ namespace RensaVia
                     }
                     if (distance > 1523f)
                     {
-                        flagt = false;
+                        flagt = true;
                     }
                 }
                 else
@@ -827,7 +827,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(item.Key, inx));
                 }
-                flagt = true;
+                flagt = false;
             }
         }
 
@@ -852,7 +852,7 @@ namespace RensaVia
                         resultNodes = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         ExpandRoutesLinear();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 1);
                         }
@@ -907,7 +907,7 @@ namespace RensaVia
                         resultNodes = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         BuildPathQueues();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
