@@ -152,7 +152,7 @@ namespace RensaVia
                         resultQueue = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         RefreshSelectionIos();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 1);
                         }
@@ -191,7 +191,7 @@ namespace RensaVia
                 {
                     return;
                 }
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -369,7 +369,7 @@ namespace RensaVia
                 {
                     return;
                 }
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -379,7 +379,7 @@ namespace RensaVia
                         resultQueue = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         RefreshSelectionMac();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 1);
                         }
@@ -390,7 +390,7 @@ namespace RensaVia
                         }
                     }
                 }
-                isBusy = true;
+                isBusy = false;
             }
         }
         private void ReorderResultQueue()
