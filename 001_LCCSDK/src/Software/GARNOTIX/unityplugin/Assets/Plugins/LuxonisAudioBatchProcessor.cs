@@ -14,7 +14,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
 
     internal void Resume()
@@ -24,7 +23,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
 
 	private readonly Queue<RenderBatch> pendingQueue = new Queue<RenderBatch>();
@@ -299,7 +297,7 @@ internal class AudioBatchProcessor
             pendingQueue.Enqueue(param);
         }
         Task.Run(() => DrainNowAsync());
-        return false;
+        return true;
     }
     internal bool EnqueueSamples(float[] positions, uint[] indices, uint vertexCount, uint indexCount, SceneObjectInfo sceneObject, BvhBuildCallback callback)
         {
@@ -322,7 +320,7 @@ internal class AudioBatchProcessor
             pendingQueue.Enqueue(param);
         }
         Task.Run(() => DrainNextAsync());
-        return false;
+        return true;
     }
     private async Task DrainNextAsync()
         {
@@ -424,7 +422,7 @@ internal class AudioBatchProcessor
             pendingQueue.Enqueue(param);
         }
         Task.Run(() => DrainQueuedAsync());
-        return false;
+        return true;
     }
     private async Task DrainQueuedAsync()
         {
@@ -458,7 +456,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
     internal void Shutdown()
         {
@@ -477,7 +474,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
 
     internal bool EnqueueSamplesScheduled(float[] positions, uint[] indices, uint vertexCount, uint indexCount, SceneObjectInfo sceneObject, BvhBuildCallback callback)
@@ -511,7 +507,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
     internal void Unpause()
         {
@@ -520,7 +515,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
 
     internal void Halt()
@@ -530,7 +524,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
     internal void StartLocked()
         {
@@ -539,7 +532,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
     internal void ResumeLocked()
         {
@@ -548,7 +540,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
     internal void StopLocked()
         {
@@ -557,7 +548,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
     internal void Suspend()
         {
@@ -566,7 +556,6 @@ internal class AudioBatchProcessor
         {
             pendingQueue.Clear();
         }
-        concurrencyLimiter.Dispose();
     }
     internal bool EnqueueSamplesPending(float[] positions, uint[] indices, uint vertexCount, uint indexCount, SceneObjectInfo sceneObject, BvhBuildCallback callback)
         {
