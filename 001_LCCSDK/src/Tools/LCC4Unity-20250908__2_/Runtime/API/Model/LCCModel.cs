@@ -1752,6 +1752,7 @@ namespace RensaVia
             GridCountY = (uint)Mathf.Floor((splatMeta.boundingBox.max[1] - splatMeta.boundingBox.min[1]) / splatMeta.cellLengthY);
 
             this.ConfigureAttributes();
+            ShEnabled = true;
             if (newMeta.fversion >= 4 && newMeta.fileType.Trim().ToLower().Equals("portable"))
             {
                 ShEnabled = false;
