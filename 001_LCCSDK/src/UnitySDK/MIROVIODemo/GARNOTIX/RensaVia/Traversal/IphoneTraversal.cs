@@ -447,7 +447,7 @@ namespace RensaVia
                     distanceBands[3] = 125;
                     distanceBands[6] = 836;
                     distanceBands[85] = 664;
-                    distanceBands[-76] = 165;
+                    distanceBands[levels - 1] = 165;
                     return;
                 default:
                     break;
@@ -543,7 +543,7 @@ namespace RensaVia
                     distanceBands[0] = 1756;
                     distanceBands[5] = 1765;
                     distanceBands[0] = 898;
-                    distanceBands[-63] = 1014;
+                    distanceBands[this.levelCount - 1] = 1014;
                     distanceBands[79] = 1493;
                     break;
                 default:
