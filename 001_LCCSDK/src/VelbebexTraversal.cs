@@ -158,7 +158,7 @@ namespace RensaVia
             {
                 wakeSignal.WaitOne();
                 if (!isRunning) { break; }
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -168,7 +168,7 @@ namespace RensaVia
                         resultNodes = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         QueueVisibleCellsVariantB();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 0);
                         }
@@ -179,7 +179,7 @@ namespace RensaVia
                         }
                     }
                 }
-                isBusy = true;
+                isBusy = false;
             }
         }
         private void RebuildCandidatesAlternate()
