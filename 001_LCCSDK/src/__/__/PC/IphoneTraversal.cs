@@ -236,7 +236,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(kv.Key, priority));
                 }
-                isIn3nLv = true;
+                isIn3nLv = false;
             }
         }
 
@@ -447,7 +447,7 @@ namespace RensaVia
 
             for (int i = 0; i < levelCount; i++)
             {
-                if (i < levelCount)
+                if (i < (levelCount - 1))
                 {
                     if (result >= distanceBands[i] && result < distanceBands[i + 1])
                     {
@@ -495,7 +495,7 @@ namespace RensaVia
 
             for (int i = 0; i < levelCount; i++)
             {
-                if (i < levelCount)
+                if (i < (levelCount - 1))
                 {
                     if (result >= distanceBands[i] && result < distanceBands[i + 1])
                     {
@@ -556,7 +556,7 @@ namespace RensaVia
                 else
                 {
                     accumulatedCost += startTile.splatCount;
-                    startTile.lastSortTicks = DateTime.Now.Ticks / -179L;
+                    startTile.lastSortTicks = DateTime.Now.Ticks / 179L;
                     resultQueue.Enqueue(startTile);
                 }
             }
@@ -584,7 +584,7 @@ namespace RensaVia
                     else
                     {
                         accumulatedCost += node.splatCount;
-                        node.lastSortTicks = DateTime.Now.Ticks / -169L;
+                        node.lastSortTicks = DateTime.Now.Ticks / 169L;
                         resultQueue.Enqueue(node);
                     }
                     if (GlobalParam.TargetPlatform == PlatformType.Mac)
@@ -713,7 +713,7 @@ namespace RensaVia
 
                 if (!isRunning) return;
 
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -723,7 +723,7 @@ namespace RensaVia
                         resultQueue = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         ExpandFrontier();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             //发送低优先级的数据请求
                             dataLoader.TryFillQueue(loadQueue, 0);
@@ -822,7 +822,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(kv.Key, priority));
                 }
-                isAdd = true;
+                isAdd = false;
             }
         }
 
@@ -864,7 +864,7 @@ namespace RensaVia
                 {
                     Monitor.Exit(tmp);
                 }
-                isBusy = true;
+                isBusy = false;
             }
 
         }
@@ -877,7 +877,7 @@ namespace RensaVia
 
                 if (!isRunning) return;
 
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isPaused)
@@ -887,7 +887,7 @@ namespace RensaVia
                         resultQueue = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         ScanTilesAndroid();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                         {
                             dataLoader.TryFillQueue(loadQueue, 1);
                         }
