@@ -39,7 +39,7 @@ namespace RensaVia
 
         internal override float ComputeDistance()
         {
-            float ratio = surplusCount * 1f / candidateCount;
+            float ratio = surplusCount * 1f / Math.Max(candidateCount, 1);
             if (ratio < 0f)
             {
                 ratio = 0f;

@@ -332,7 +332,7 @@ namespace RensaVia
 
         internal override float ComputeDistance()
         {
-            float num = (float)this.pendingCount * 1f / (float)this.candidateCount;
+            float num = (float)this.pendingCount * 1f / (float)Math.Max(this.candidateCount, 1);
             bool flag = num < 0f;
             if (flag)
             {
