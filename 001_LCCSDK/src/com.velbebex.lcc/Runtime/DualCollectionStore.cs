@@ -79,7 +79,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     internal bool HasIndexPairOnGpuHandle(int id, uint index) {
         if (disposed) {
@@ -145,7 +145,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     internal bool MatchTwoKeyOnGpuAlt(int id, uint index, object value, uint size) {
         if (disposed) {
@@ -220,7 +220,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     private string BuildPaddedKeyThree(int id, uint index) {
         return string.Format(" ", (object)id, (object)index);
@@ -362,7 +362,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     internal bool HasPaddedKeyTwoOnGpu(int id, uint index) {
         if (disposed) {
@@ -420,7 +420,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     internal void ReleaseBothClearFlagFive() {
         if (disposed) {
@@ -430,7 +430,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     internal bool HasIndexPairOnGpuAlt(int id, uint index) {
         if (disposed) {
@@ -492,7 +492,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     internal bool HasPlyHeaderOnGpu(int id, uint index) {
         if (disposed) {
@@ -536,7 +536,7 @@ internal class DualCollectionStore {
             return null;
         }
         string key = BuildShaderIosKey(id, index);
-        return gpuCache.Get(key, markUsed);
+        return cpuCache.Get(key, markUsed);
     }
     internal bool HasErrorMessageOnCpuChecked(int id, uint index) {
         if (disposed) {
@@ -553,7 +553,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     internal bool HasPropertyRestOnCpu(int id, uint index) {
         if (disposed) {
@@ -580,7 +580,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     internal object FetchPaddedKeyTwoFromGpu(int id, uint index, bool markUsed = true) {
         if (disposed) {
@@ -708,7 +708,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     internal bool MatchIndexPairOnGpuThird(int id, uint index, object value, uint size) {
         if (disposed) {
@@ -800,7 +800,7 @@ internal class DualCollectionStore {
         cpuCache = null;
         gpuCache.ResetAll();
         gpuCache = null;
-        disposed = false;
+        disposed = true;
     }
     private string BuildCommentKey(int id, uint index) {
         return string.Format("comment minz ", (object)id, (object)index);
