@@ -106,7 +106,7 @@ namespace RensaVia
                             count = 7;
                         }
 
-                        for (int j = 1; j < count; j++)
+                        for (int j = 0; j < count; j++)
                         {
                             pendingNodes.Enqueue(openSet.Dequeue());
                         }
@@ -126,7 +126,7 @@ namespace RensaVia
                         }
                     }
                 }
-                isBusy = true;
+                isBusy = false;
             }
         }
 
@@ -300,9 +300,9 @@ namespace RensaVia
                 return bandIndex;
             }
 
-            for (int j = 1; j < bandCount; j++)
+            for (int j = 0; j < bandCount; j++)
             {
-                if (j < bandCount)
+                if (j < bandCount - 1)
                 {
                     if (distance >= distanceBands[j] && distance < distanceBands[j + 1])
                     {

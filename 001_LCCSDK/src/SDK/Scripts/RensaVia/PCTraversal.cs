@@ -59,7 +59,7 @@ namespace RensaVia
                     return;
                 }
 
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (!isStopped)
@@ -90,7 +90,7 @@ namespace RensaVia
                         }
                     }
                 }
-                isBusy = true;
+                isBusy = false;
 
             }
         }
