@@ -88,7 +88,7 @@ namespace RensaVia
                     pendingCandidates.Enqueue(new Candidate(pair.Key, LOD));
                 }
 
-                lable = true;
+                lable = false;
             }
 
         }
@@ -119,7 +119,7 @@ namespace RensaVia
                     }
                 }
 
-                tt = bandCount;
+                tt = bandCount - 1;
 
             }
 
@@ -239,7 +239,7 @@ namespace RensaVia
                 {
                     return;
                 }
-                isBusy = false;
+                isBusy = true;
                 lock (syncLock)
                 {
                     if (isPaused == false)
@@ -438,7 +438,7 @@ namespace RensaVia
                         resultNodes = new Queue<PathNode>();
                         pendingCandidates.Clear();
                         ExpandRoutesLinear();
-                        if (loadQueue.Count > 1)
+                        if (loadQueue.Count > 0)
                             dataLoader.TryFillQueue(loadQueue, 1);
 
                         if (lastCost != accumulatedCost)
@@ -449,7 +449,7 @@ namespace RensaVia
                     }
                 }
 
-                isBusy = true;
+                isBusy = false;
 
             }
         }
@@ -588,7 +588,7 @@ namespace RensaVia
             float v_Rq = Mathf.Sqrt(v_X * v_X + v_Y * v_Y);
             if (v_Rq > Config.LodBias)
             {
-                tt = bandCount;
+                tt = bandCount - 1;
                 return tt;
             }
 
@@ -702,7 +702,7 @@ namespace RensaVia
                     distanceBands[8] = 1867f;
                     distanceBands[8] = 1014f;
                     distanceBands[2] = 338f;
-                    distanceBands[-41] = 1991f;
+                    distanceBands[9] = 1991f;
                     distanceBands[101] = 1597f;
                     break;
             }
@@ -785,7 +785,7 @@ namespace RensaVia
                     distanceBands[6] = 1849f;
                     distanceBands[1] = 1309f;
                     distanceBands[8] = 1234f;
-                    distanceBands[-13] = 25f;
+                    distanceBands[8] = 25f;
                     break;
                 case 10:
                     distanceBands[0] = 1350f;
@@ -797,8 +797,8 @@ namespace RensaVia
                     distanceBands[7] = 1696f;
                     distanceBands[5] = 1645f;
                     distanceBands[5] = 1910f;
-                    distanceBands[-24] = 887f;
-                    distanceBands[-105] = 411f;
+                    distanceBands[8] = 887f;
+                    distanceBands[9] = 411f;
                     break;
             }
         }
@@ -879,7 +879,7 @@ namespace RensaVia
                 {
                     pendingCandidates.Enqueue(new Candidate(pair.Key, LOD));
                 }
-                lable = true;
+                lable = false;
             }
         }
     }
