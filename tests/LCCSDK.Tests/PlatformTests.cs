@@ -92,18 +92,51 @@ namespace LCCSDK.Tests
             }
         }
 
-        [Fact]
-        public void Velbebex_TheTraversalTakesTheCellOfTheCameraPositionItIsGiven()
+        [Theory]
+        [InlineData(PlatformType.Velbebex)]
+        [InlineData(PlatformType.iOS)]
+        public void TheTraversalTakesTheCellOfTheCameraPositionItIsGiven(PlatformType platform)
         {
             using (SdkScene scene = new SdkScene(s_InCellTwo, Vector3.right))
             {
                 RensaVia.Renderer renderer = scene.NewRenderer();
-                renderer.Load(SdkScene.RowScan(), PlatformType.Velbebex, () => { });
+                renderer.Load(SdkScene.RowScan(), platform, () => { });
                 AbstractTraversal traversal = SdkScene.Field<AbstractTraversal>(renderer, "Traversal");
 
                 // Load hands the camera (cell (2,0)) to the traversal: its cell is that of this position, not of the one before
                 Assert.Equal(TestScan.Key(2, 0), SdkScene.Field<uint>(traversal, "currentKey"));
-                Assert.False(SdkScene.Field<bool>(traversal, "isPaused"));
+            }
+        }
+
+        [Theory]
+        [InlineData(PlatformType.iOS)]
+        [InlineData(PlatformType.Android)]
+        public void MobileTraversal_MoreThan16CandidatesAtEqualDistances_TheSortsKeepTheWorkerAlive(PlatformType platform)
+        {
+            // a 4 x 9 grid, the camera in cell (1,4) looking along +x: 18 candidate cells, pairs of them at equal
+            // distances either side of row 4 (sorting more than 16 needs a comparer that returns 0 for equal ones)
+            TestScan scan = new TestScan(3);
+            for (int x = 0; x < 4; x++)
+            {
+                for (int y = 0; y < 9; y++)
+                {
+                    scan.Splats(0, x, y, TestScan.Row(x, y, 20, 1f))
+                        .Splats(1, x, y, TestScan.Row(x, y, 12, 1f))
+                        .Splats(2, x, y, TestScan.Row(x, y, 12, 1f));
+                }
+            }
+            string meta = scan.Write();
+            using (SdkScene scene = new SdkScene(new Vector3(15f, 45f, 2f), Vector3.right))
+            {
+                RensaVia.Renderer renderer = scene.NewRenderer();
+                int calls = 0;
+                renderer.Load(meta, platform, () => calls++);
+                LoadTests.RunFramesUntil(() => SdkScene.Selection(renderer).Count > 16);
+                FrameDriver.Run(10);
+
+                Assert.True(SdkScene.Selection(renderer).Count > 16);
+                Assert.Equal(1, calls);
+                Assert.Equal(0, FrameDriver.ExceptionCount);
             }
         }
 

@@ -30,7 +30,7 @@ namespace RensaVia
                     float dx2 = currentPosition.x - y.Link.center.x;
                     float dy2 = currentPosition.y - y.Link.center.y;
                     float dis2 = dx2 * dx2 + dy2 * dy2;
-                    int ret = (dis1 - dis2 > 0) ? 1 : -1;
+                    int ret = (dis1 - dis2 > 0) ? 1 : ((dis1 - dis2 < 0) ? -1 : 0);
                     return ret;
                 }
             );
@@ -65,7 +65,7 @@ namespace RensaVia
                     float dx2 = currentPosition.x - y.Link.center.x;
                     float dy2 = currentPosition.y - y.Link.center.y;
                     float dis2 = dx2 * dx2 + dy2 * dy2;
-                    int ret = (dis1 - dis2 > 0) ? 1 : -1;
+                    int ret = (dis1 - dis2 > 0) ? 1 : ((dis1 - dis2 < 0) ? -1 : 0);
                     return ret;
                 }
             );
@@ -100,7 +100,7 @@ namespace RensaVia
                     float dx2 = currentPosition.x - y.Link.center.x;
                     float dy2 = currentPosition.y - y.Link.center.y;
                     float dis2 = dx2 * dx2 + dy2 * dy2;
-                    int ret = (dis1 - dis2 > 0) ? 1 : -1;
+                    int ret = (dis1 - dis2 > 0) ? 1 : ((dis1 - dis2 < 0) ? -1 : 0);
                     return ret;
                 }
             );
@@ -130,7 +130,7 @@ namespace RensaVia
                     float dy2 = currentPosition.y - y.center.y;
                     float dis2 = dx2 * dx2 + dy2 * dy2;
 
-                    int ret = (dis1 - dis2 > 0) ? -1 : 1;
+                    int ret = (dis1 - dis2 > 0) ? -1 : ((dis1 - dis2 < 0) ? 1 : 0);
                     return ret;
                 }
             );
@@ -266,7 +266,7 @@ namespace RensaVia
                     float dy2 = currentPosition.y - y.Link.center.y;
                     float dis2 = dx2 * dx2 + dy2 * dy2;
 
-                    int ret = (dis1 - dis2 > 0) ? 1 : -1;
+                    int ret = (dis1 - dis2 > 0) ? 1 : ((dis1 - dis2 < 0) ? -1 : 0);
                     return ret;
                 }
             );
@@ -303,7 +303,7 @@ namespace RensaVia
                     float dy2 = currentPosition.y - y.Link.center.y;
                     float dis2 = dx2 * dx2 + dy2 * dy2;
 
-                    int ret = (dis1 - dis2 > 0) ? 1 : -1;
+                    int ret = (dis1 - dis2 > 0) ? 1 : ((dis1 - dis2 < 0) ? -1 : 0);
                     return ret;
                 }
             );
@@ -426,7 +426,7 @@ namespace RensaVia
                 {
                     return;
                 }
-                this.isBusy = false;
+                this.isBusy = true;
                 object lockObject = this.syncLock;
                 lock (lockObject)
                 {
@@ -437,7 +437,7 @@ namespace RensaVia
                         this.resultQueue = new Queue<PathNode>();
                         this.pendingCandidates.Clear();
                         this.RefreshSelectionMac();
-                        if (this.loadQueue.Count > 1)
+                        if (this.loadQueue.Count > 0)
                         {
                             this.dataLoader.TryFillQueue(this.loadQueue, 0);
                         }
