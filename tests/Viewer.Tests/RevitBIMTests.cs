@@ -68,6 +68,23 @@ namespace Viewer.Tests
             Assert.Equal(0, FrameDriver.ExceptionCount);
         }
 
+        [Fact]
+        public void ExportedViewThatFailsToLoad_DoesNotBlockTheNextView()
+        {
+            using var session = new ViewerSession();
+            session.LoadScan();
+            var data = session.PluginData();
+            data.ExportedViewPath = Path.Combine(session.Folder, "view.temp.0.obj");
+            File.WriteAllText(data.ExportedViewPath, "v 1 2\n");
+            session.AddIn.Send(data);
+            Assert.True(session.RunUntil(() => session.Log.Contains("load view:" + data.ExportedViewPath)), session.Log);
+            session.Frames(2);
+
+            var view = ShowView(session, session.PluginData());
+            Assert.Same(Main.LCCContainer, view.transform.parent);
+            Assert.Equal(0, FrameDriver.ExceptionCount);
+        }
+
         /// <summary>
         /// The add-in's exported view: an OBJ (with its .mtl) of a wall with a door and a window in it, in Revit's
         /// coordinates (those of the scan, metres), and the material names of its walls, doors and windows; the data is

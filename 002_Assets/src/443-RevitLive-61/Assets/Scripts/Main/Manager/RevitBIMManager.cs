@@ -59,7 +59,7 @@ namespace DordaTra
                 {
                     foreach (var obj in GameObjects)
                     {
-                        obj?.SetActive(Visible);
+                        if (obj != null) obj.SetActive(Visible);
                     }
                 }
             }
@@ -261,6 +261,8 @@ namespace DordaTra
 
         private void OnError(IContextualizedError error)
         {
+            Debug.LogError(error);
+            m_loading = false;
         }
 
         private void OnProgress(AssetLoaderContext context, float arg2)
