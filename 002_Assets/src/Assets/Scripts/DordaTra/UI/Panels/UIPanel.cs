@@ -40,9 +40,9 @@ namespace DordaTra
         protected virtual void Awake()
         {
              m_canvasGroup = GetComponent<CanvasGroup>();
-             if (!m_panels.ContainsKey(GetType()))
+             if (!m_panels.TryGetValue(GetType(), out var existing) || existing == null)
              {
-                 m_panels.Add(GetType(), this);
+                 m_panels[GetType()] = this;
              }
              else
              {
@@ -50,6 +50,14 @@ namespace DordaTra
              }
         }
       
+        protected virtual void OnDestroy()
+        {
+            if (m_panels.TryGetValue(GetType(), out var panel) && panel == this)
+            {
+                m_panels.Remove(GetType());
+            }
+        }
+
         public static T GetPanel<T>() where T: UIPanel
         {
             m_panels.TryGetValue(typeof(T), out var panel);
