@@ -678,6 +678,7 @@ namespace DordaTra
             {
                 var node = new IndexNode(lccId, x, y, points, offset, size);
                 m_nodes.Add(node.NodeID, node);
+                m_allNodeReady = false;
             }
 
             public static int GetNodeSplatCount(int id)
@@ -700,8 +701,33 @@ namespace DordaTra
                 return -1;
             }
 
+            private static void RemoveDestroyedNodes()
+            {
+                List<int> removed = null;
+                foreach (var keyValue in m_nodes)
+                {
+                    if (LCCPointCloud.GetLCCObject(keyValue.Value.LCCID) == null && keyValue.Value.TryClearData())
+                    {
+                        if (removed == null)
+                        {
+                            removed = new List<int>();
+                        }
+                        removed.Add(keyValue.Key);
+                    }
+                }
+
+                if (removed != null)
+                {
+                    foreach (int id in removed)
+                    {
+                        m_nodes.Remove(id);
+                    }
+                }
+            }
+
             public static void Update()
             {
+                RemoveDestroyedNodes();
                 if(m_nodes.Count == 0)
                 {
                     return;
