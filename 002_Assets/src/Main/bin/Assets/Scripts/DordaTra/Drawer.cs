@@ -72,7 +72,7 @@ namespace DordaTra
 
         private static void DrawPolylineInternal(LineRenderer render, Vector3[] points, bool loop)
         {
-            GetCenterOfPoints(points);
+            if (points.Length > 0) GetCenterOfPoints(points);
             render.positionCount = points.Length;
             render.SetPositions(points);
             render.useWorldSpace = true;
