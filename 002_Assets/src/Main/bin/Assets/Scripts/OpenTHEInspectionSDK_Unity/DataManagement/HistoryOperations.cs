@@ -82,8 +82,8 @@ namespace DordaTra
             {
                 m_records.RemoveAt(0);
             }
-            //Current is record 0
-            m_currentIdx = 0;
+            //Current is record 0, or none when history is empty
+            m_currentIdx = m_records.Count - 1;
         }
         public bool CanUndo()
         {
