@@ -86,7 +86,7 @@ namespace RevitPlugin.Tests
         }
 
         // A manual polyline: a wall per segment and the closing one, of the chosen type on the bottom level with the
-        // bottom offset, as high as the levels are apart plus the top offset (mm).
+        // bottom offset, as high as the levels are apart plus the top offset less the bottom offset (mm).
         [Fact]
         public void ManualPolylineMakesAWallPerSegmentAndTheClosingOne()
         {
@@ -108,7 +108,7 @@ namespace RevitPlugin.Tests
             {
                 Assert.Equal(m_session.InteriorWall.Id, wall.GetTypeId());
                 Assert.Equal(m_session.Level.Id, wall.LevelId);
-                Assert.Equal(AddinSession.Feet(2.8), wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 9);
+                Assert.Equal(AddinSession.Feet(2.7), wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 9);
                 Assert.Equal(AddinSession.Feet(0.1), wall.BaseOffset, 9);
             });
             Assert.Null(RevitNetworking.LocalData.GetEvents());

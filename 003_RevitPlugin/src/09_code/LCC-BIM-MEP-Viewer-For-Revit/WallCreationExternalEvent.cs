@@ -108,7 +108,7 @@ namespace DordaTra
                     hasError = true;
                 }
 
-                double height = hasError ? 0 : TopLevel.Elevation - BottomLevel.Elevation + UnitUtils.ConvertToInternalUnits(TopOffset, UnitTypeId.Millimeters);
+                double height = hasError ? 0 : TopLevel.Elevation - BottomLevel.Elevation + UnitUtils.ConvertToInternalUnits(TopOffset, UnitTypeId.Millimeters) - UnitUtils.ConvertToInternalUnits(BottomOffset, UnitTypeId.Millimeters);
                 double bottomOffset = UnitUtils.ConvertToInternalUnits(BottomOffset, UnitTypeId.Millimeters);
 
 
