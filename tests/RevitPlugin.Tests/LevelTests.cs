@@ -114,22 +114,23 @@ namespace RevitPlugin.Tests
             Assert.Equal((RevitEvent.ERevitCommandType.Level, -1, Strings.tip_oneclick_respond_level_failed), (reply.Module, reply.Status, reply.Message));
         }
 
-        // Two new levels given the same name: Revit refuses the second name inside the handler, its transaction rolls
-        // back (neither level stays) and the packet is dropped, so the viewer's next level is made.
+        // Two new levels given the same name: Revit refuses the second name inside the handler, so the second level is
+        // taken out again while the first stays with its plan, and the packet is dropped, so the viewer's next level is made.
         [Fact]
-        public void TwoLevelsGivenTheSameNameAreRefusedAndNotRetried()
+        public void OfTwoLevelsGivenTheSameNameTheSecondIsRefusedAndNotRetried()
         {
             int levels = m_session.All<Level>().Count;
             int plans = m_session.All<ViewPlan>().Count;
 
             m_session.ViewerSends(new LevelData { Id = -1, Name = "Twin", y = 4 }, new LevelData { Id = -1, Name = "Twin", y = 5 });
 
-            Assert.Equal(levels, m_session.All<Level>().Count);
-            Assert.Equal(plans, m_session.All<ViewPlan>().Count);
+            Assert.Equal(levels + 1, m_session.All<Level>().Count);
+            Assert.Equal(plans + 1, m_session.All<ViewPlan>().Count);
+            Assert.Equal(AddinSession.Feet(4), Named("Twin").Elevation, 9);
 
             m_session.ViewerSends(new LevelData { Id = -1, Name = "After the twins", y = 5 });
 
-            Assert.Equal(levels + 1, m_session.All<Level>().Count);
+            Assert.Equal(levels + 2, m_session.All<Level>().Count);
             Assert.NotNull(Named("After the twins"));
         }
 

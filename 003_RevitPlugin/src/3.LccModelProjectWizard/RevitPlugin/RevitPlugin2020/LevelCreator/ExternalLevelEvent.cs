@@ -65,6 +65,9 @@ namespace DordaTra
                         LevelDatas.Clear();
                         foreach (var levelData in levelDatas)
                         {
+                            try
+                            {
+                            level = null;
                             LevelId = levelData.Id;
                             LevelName = levelData.Name;
                             Origin = Util.UnityToInternalCoordinate(levelData.x, levelData.y, levelData.z);
@@ -99,6 +102,15 @@ namespace DordaTra
                             else
                             {
                                 Logger.Debug("level " + LevelName + " create failed or not found.");
+                            }
+                            }
+                            catch (System.Exception ex)
+                            {
+                                Logger.Error("UpdateLevel Error: " + ex.Message);
+                                if (LevelId == -1 && level != null)
+                                {
+                                    this.m_doc.Delete(level.Id);
+                                }
                             }
                         }
                     }
