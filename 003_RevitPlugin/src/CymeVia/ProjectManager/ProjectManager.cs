@@ -43,7 +43,7 @@ namespace DordaTra
             string dataPath = "";
             if (!string.IsNullOrEmpty(MainApplication.Document?.PathName))
             {
-                dataPath = MainApplication.Document.PathName + "\\tmp_data";
+                dataPath = Path.GetDirectoryName(MainApplication.Document.PathName) + "\\tmp_data";
                 if (!Directory.Exists(dataPath))
                 {
                     Directory.CreateDirectory(dataPath);
