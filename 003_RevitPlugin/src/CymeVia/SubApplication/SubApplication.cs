@@ -29,7 +29,7 @@ namespace DordaTra
 
         public virtual void OnDocumentOpenOrCreate(object sender, RevitAPIPostDocEventArgs e)
         {
-            if(Document == null)
+            if(e.Document != null)
             {
                 Document = e.Document;
             }
