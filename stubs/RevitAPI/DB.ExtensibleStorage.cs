@@ -48,6 +48,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public class Schema
     {
+        // the schemas built in this session, by GUID
+        private static readonly ConcurrentDictionary<Guid, Schema> s_schemas = new ConcurrentDictionary<Guid, Schema>();
         private readonly Dictionary<string, Field> m_fields;
 
         internal Schema(Guid guid, string name, string vendorId, AccessLevel readAccess, AccessLevel writeAccess, Dictionary<string, Field> fields)
@@ -65,6 +67,17 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public string VendorId { get; }
         public AccessLevel ReadAccessLevel { get; }
         public AccessLevel WriteAccessLevel { get; }
+
+        public static Schema Lookup(Guid guid)
+        {
+            return s_schemas.TryGetValue(guid, out Schema schema) ? schema : null;
+        }
+
+        internal static Schema Register(Schema schema)
+        {
+            s_schemas[schema.GUID] = schema;
+            return schema;
+        }
 
         public Field GetField(string fieldName)
         {
@@ -139,7 +152,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
                     throw new InvalidOperationException("A vendor schema needs a vendor id.");
                 }
             }
-            return new Schema(m_guid, m_name, m_vendorId, m_readAccess, m_writeAccess, new Dictionary<string, Field>(m_fields));
+            return Schema.Register(new Schema(m_guid, m_name, m_vendorId, m_readAccess, m_writeAccess, new Dictionary<string, Field>(m_fields)));
         }
     }
 
