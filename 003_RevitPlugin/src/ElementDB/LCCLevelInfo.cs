@@ -26,7 +26,7 @@ public static partial class ElementDB
                 schemaBuilder.SetVendorId(Constants.VendorId);
                 schemaBuilder.SetSchemaName(m_schemaName);
                 schemaBuilder.AddSimpleField("LCCSymbolPosition", typeof(XYZ)).SetSpec(SpecTypeId.Length);
-                m_schema = schemaBuilder.Finish();
+                m_schema = Schema.Lookup(new Guid(m_schamaId)) ?? schemaBuilder.Finish();
                 m_symbolPositionField = m_schema.GetField("LCCSymbolPosition");
             }
         }
