@@ -22,6 +22,10 @@ public static partial class ElementDB
         {
             if (m_schema == null)
             {
+                m_schema = Schema.Lookup(new Guid(m_schamaId));
+            }
+            if (m_schema == null)
+            {
                 SchemaBuilder schemaBuilder = new SchemaBuilder(new Guid(m_schamaId));
                 schemaBuilder.SetReadAccessLevel(AccessLevel.Vendor);
                 schemaBuilder.SetWriteAccessLevel(AccessLevel.Vendor);
@@ -30,6 +34,9 @@ public static partial class ElementDB
                 schemaBuilder.AddSimpleField(m_lccProjectInfoFieldId, typeof(string));
                 schemaBuilder.AddSimpleField(m_lccProjectInfoSeqFieldId, typeof(int));
                 m_schema = schemaBuilder.Finish();
+            }
+            if (m_lccProjectInfoField == null || m_lccProjectInfoSeqField == null)
+            {
                 m_lccProjectInfoField = m_schema.GetField(m_lccProjectInfoFieldId);
                 m_lccProjectInfoSeqField = m_schema.GetField(m_lccProjectInfoSeqFieldId);
             }
