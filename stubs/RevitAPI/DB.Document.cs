@@ -343,6 +343,7 @@ namespace Autodesk.Revit.DB
         public DisplayUnit DisplayUnitSystem { get; set; } = DisplayUnit.METRIC;
 
         internal Transaction OpenTransaction { get; set; }
+        public bool IsModifiable => OpenTransaction != null;
         // what is selected in the document, shared by the Selection of every UIDocument of it
         internal HashSet<ElementId> SelectedIds { get; } = new HashSet<ElementId>();
 

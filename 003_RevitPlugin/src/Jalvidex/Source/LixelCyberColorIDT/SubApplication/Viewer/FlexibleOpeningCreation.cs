@@ -66,7 +66,7 @@ namespace DordaTra
 							ElementDB.FlexibleOpening.Get(doc, opening, out var wall, out var geo, out var type);
 							if (type == CustomOpeningType && wall != null)
 							{
-								if (geo != null)
+								if (geo != null && doc.IsModifiable)
 								{
 									geo.Pinned = false;
 								}
