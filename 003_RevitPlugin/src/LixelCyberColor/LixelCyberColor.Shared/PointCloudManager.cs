@@ -241,7 +241,7 @@ namespace DordaTra {
 
     private void ShowPointsByRectangle(IEnumerable<PointCloudInstance> pointClouds) {
       var view = UIDocument.ActiveView;
-      var firstUiView = UIDocument.GetOpenUIViews().FirstOrDefault();
+      var firstUiView = UIDocument.GetOpenUIViews().FirstOrDefault(v => v.ViewId == view.Id);
 
       if (firstUiView == null) {
         Logger.Error("ShowPointsByRectangle active view must be a 3d view.");
@@ -583,7 +583,7 @@ namespace DordaTra {
 
         if (ids != null && ids.Count > 0) {
           var pointClouds = ids.Select((ElementId id) => Document.GetElement(id));
-          var transaction = new Transaction(Document, "Hide All Point Cloud instance");
+          using var transaction = new Transaction(Document, "Hide All Point Cloud instance");
           transaction.Start();
 
           foreach (var item in pointClouds) {
