@@ -211,7 +211,7 @@ namespace DordaTra
                     var delta = pJ - pI;
                     var p = delta.Normalize().CrossProduct(XYZ.BasisZ);
                     var dist = delta.GetLength();
-                    if (dist < minWidth || Math.Abs(delta.Normalize().DotProduct(alignDir)) < 0.99)
+                    if (dist < minWidth || dist > maxWidth || Math.Abs(delta.Normalize().DotProduct(alignDir)) < 0.99)
                         continue;
                     var offset = Util.ProjectOnPlane(point - pI, XYZ.BasisZ).GetLength() + Util.ProjectOnPlane(point - pJ, XYZ.BasisZ).GetLength() - dist;
                     if (offset > maxOffset)
