@@ -251,7 +251,7 @@ namespace DordaTra
 
             if (references != null)
             {
-                foreach (var refWithContext in references)
+                foreach (var refWithContext in references.OrderBy(r => r.Proximity))
                 {
                     var elementId = refWithContext.GetReference()?.ElementId;
                     if (elementId != null)
