@@ -190,7 +190,7 @@ namespace DordaTra
             {
                 v = SubApplication.Document.ActiveView;
             }
-            else if (m_lastActiveView != null && m_lastActiveView.IsValidObject)
+            else if (m_lastActiveView != null && m_lastActiveView.IsValidObject && m_lastActiveView.Document.Equals(SubApplication.Document))
             {
                 v = m_lastActiveView;
             }
