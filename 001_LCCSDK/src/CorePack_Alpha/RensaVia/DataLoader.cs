@@ -647,7 +647,7 @@ namespace RensaVia
                         }
                         FileBuffer = null;
 
-                        _nNodeMgr.NeedsRebuild = true;
+                        _nNodeMgr.HasColliders = true;
                         _colliderManager.InitializeWithMeshCache(_colliderData, this);
                     }
                     else
@@ -764,7 +764,7 @@ namespace RensaVia
                                     }
                                     buf = null;
 
-                                    _nNodeMgr.NeedsRebuild = true;
+                                    _nNodeMgr.HasColliders = true;
                                     _colliderManager.InitializeWithMeshCache(_colliderData, this);
                                 }
                             }
@@ -886,7 +886,7 @@ namespace RensaVia
 
                             buf = null;
 
-                            _nNodeMgr.NeedsRebuild = true;
+                            _nNodeMgr.HasColliders = true;
                             _colliderManager.InitializeWithMeshCache(_colliderData, this);
                         }
                         else

@@ -208,7 +208,7 @@ namespace RensaVia
 
         public bool CullSphere(Sphere _sphereW)
         {
-            if (!nodeManager.NeedsRebuild)
+            if (!nodeManager.HasColliders)
             {
                 return false;
             }

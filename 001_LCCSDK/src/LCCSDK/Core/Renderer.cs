@@ -363,7 +363,7 @@ namespace RensaVia
                 CullPlanes[i].RedefineNormalAndPoint(LocalPlaneNormal, LocalPlanePoint);
             }
             }
-            if (ColliderCullingEnabled&& nodeManager.NeedsRebuild)
+            if (ColliderCullingEnabled&& nodeManager.HasColliders)
             {
              Colliders.UpdateCellAndPrefetch(cameraPosition);
             }

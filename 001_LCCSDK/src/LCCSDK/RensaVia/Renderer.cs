@@ -328,7 +328,7 @@ namespace RensaVia
 
         public bool CullSphere2(Sphere _sphereW)
         {
-            if (!nodeManager.NeedsRebuild)
+            if (!nodeManager.HasColliders)
                 return false;
 
 
@@ -368,7 +368,7 @@ namespace RensaVia
 
         public bool IntersectsSphere(Sphere _sphereW)
         {
-            if (!nodeManager.NeedsRebuild)
+            if (!nodeManager.HasColliders)
                 return false;
 
 

@@ -17,7 +17,7 @@ namespace RensaVia
             Ray _rayL = new Ray();
             _result = new HitResult(false);
             _hitBounds = new Bounds();
-            if (!this.nodeManager.NeedsRebuild)
+            if (!this.nodeManager.HasColliders)
             {
                 return false;
             }

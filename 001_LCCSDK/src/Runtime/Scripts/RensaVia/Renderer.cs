@@ -106,7 +106,7 @@ namespace RensaVia
                 }
             }
 
-            if(ColliderCullingEnabled && nodeManager.NeedsRebuild)
+            if(ColliderCullingEnabled && nodeManager.HasColliders)
                 Colliders.UpdateCellAndFlush(cameraPosition);
 
             if (GlobalParam.IsTelemetryEnabled)

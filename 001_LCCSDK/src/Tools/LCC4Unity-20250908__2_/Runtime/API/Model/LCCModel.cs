@@ -34,7 +34,7 @@ namespace RensaVia
         /// This list is used to store multi-level structures
         /// </summary>
         private List<NodeLevel> levels = new List<NodeLevel>();
-        internal bool NeedsRebuild;
+        internal bool HasColliders;
         /// <summary>
         /// List containing vector data for attribute configuration.
         /// </summary>

@@ -98,9 +98,8 @@ namespace RensaVia
         internal SplatMeta GetLccInf() => PrimaryMeta;
         internal SplatMeta GetMeta() => PrimaryMeta;
 
-        // collision.lci loaded (NeedsRebuild), SH on (ShEnabled)
-        internal bool isLoadingCollider => NeedsRebuild;
-        internal bool HasColliders => NeedsRebuild;
+        // collision.lci loaded (HasColliders), SH on (ShEnabled)
+        internal bool isLoadingCollider => HasColliders;
         internal bool HasShcoef => ShEnabled;
         internal bool EnableShcoef => ShEnabled;
 
