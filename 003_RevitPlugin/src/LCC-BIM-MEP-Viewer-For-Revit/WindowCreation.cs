@@ -95,20 +95,20 @@ namespace DordaTra
                 Logger.Error(ex.Message);
             }
 
-            if (Util.GetWallInfo(wall, out XYZ wallNormal, out XYZ _, out XYZ wallPoint0, out XYZ wallPoint1, out double wallWidth))
+            if (Util.GetWallInfo(wall, out XYZ wallDirection, out XYZ _, out XYZ wallPoint0, out XYZ wallPoint1, out double wallLength))
             {
-                if (Math.Abs(wallNormal.DotProduct((item.Item2 - item.Item1).Normalize())) < 0.99)
+                if (Math.Abs(wallDirection.DotProduct((item.Item2 - item.Item1).Normalize())) < 0.99)
                     return null;
 
-                if (wallWidth - openingWidth < minMargin)
+                if (wallLength - openingWidth < minMargin)
                 {
-                    openingWidth = wallWidth - minMargin;
+                    openingWidth = wallLength - minMargin;
                     var wallCenter = (wallPoint1 + wallPoint0) / 2;
                     windowCenter = new XYZ(wallCenter.X, wallCenter.Y, windowCenter.Z);
                 }
                 else
                 {
-                    double remainingSpace = wallWidth / 2 - (Util.Project(windowCenter - (wallPoint1 + wallPoint0) / 2, wallNormal).GetLength() + openingWidth / 2);
+                    double remainingSpace = wallLength / 2 - (Util.Project(windowCenter - (wallPoint1 + wallPoint0) / 2, wallDirection).GetLength() + openingWidth / 2);
                     if (remainingSpace < minMargin / 2)
                         return null;
                 }

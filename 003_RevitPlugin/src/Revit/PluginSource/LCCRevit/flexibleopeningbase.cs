@@ -180,7 +180,7 @@ namespace DordaTra
                 var wI = list[i];
                 if (!inLine(wI, out var iH, out var iV))
                     continue;
-                Util.GetWallInfo(wI, out var dI, out var dIP, out var pI0, out var pI1, out var wIWidth);
+                Util.GetWallInfo(wI, out var dI, out var dIP, out var pI0, out var pI1, out var wILength);
                 XYZ? pI = null;
                 XYZ? pJ = null;
                 for (int j = i + 1; j < list.Count; ++j)
@@ -188,7 +188,7 @@ namespace DordaTra
                     var wJ = list[j];
                     if (!inLine(wJ, out var jH, out var jV))
                         continue;
-                    Util.GetWallInfo(wJ, out var dJ, out var dJP, out var pJ0, out var pJ1, out var wJWidth);
+                    Util.GetWallInfo(wJ, out var dJ, out var dJP, out var pJ0, out var pJ1, out var wJLength);
                     if (iH)
                     {
                         pI = (point - pI0).GetLength() < (point - pI1).GetLength() ? pI0 : pI1;
@@ -258,7 +258,7 @@ namespace DordaTra
             var dir = delta.Normalize();
             var dir1 = dir.CrossProduct(XYZ.BasisZ);
             var defaultWallWidth = UnitUtils.ConvertToInternalUnits(0.1, UnitTypeId.Meters);
-            var minWallHeight = UnitUtils.ConvertToInternalUnits(1.5, UnitTypeId.Meters);
+            var minWallLength = UnitUtils.ConvertToInternalUnits(1.5, UnitTypeId.Meters);
 
             doorCenter = pointC;
             try
@@ -271,7 +271,7 @@ namespace DordaTra
             }
             if (hostWall != null)
             {
-                if (!Util.GetWallInfo(hostWall, out var p0, out var p1, out var p2, out var p3, out var hostWallWidth) || hostWallWidth < minWallHeight)
+                if (!Util.GetWallInfo(hostWall, out var p0, out var p1, out var p2, out var p3, out var hostWallLength) || hostWallLength < minWallLength)
                 {
                     return null;
                 }
