@@ -10,7 +10,7 @@ using static RevitPlugin.Tests.WallTests;
 
 namespace RevitPlugin.Tests
 {
-    // Issue 17: doors and windows from the viewer through DoorCreation, WindowCreation and FlexibleOpeningCreation.
+    // Doors and windows from the viewer through DoorCreation, WindowCreation and FlexibleOpeningCreation.
     [Collection(AddinSession.Name)]
     public class DoorWindowTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RevitPlugin.Tests
 {
-    // Issue 15: levels from the viewer through LevelCreator and its external events.
+    // Levels from the viewer through LevelCreator and its external events.
     [Collection(AddinSession.Name)]
     public class LevelTests
     {

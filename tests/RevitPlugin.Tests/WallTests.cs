@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RevitPlugin.Tests
 {
-    // Issue 16: walls from the viewer through WallCreation and WallCreationExternalEvent.
+    // Walls from the viewer through WallCreation and WallCreationExternalEvent.
     [Collection(AddinSession.Name)]
     public class WallTests
     {

@@ -68,7 +68,7 @@ namespace Viewer.Tests
             {
                 session.Click(ViewerSession.Find<Button>("Canvas/m_toolBar/ModelingToolsToggleCommand/m_button"));
             }
-            // the panels' buttons are laid out with the panels' contents (issue 11): the handler runs as a click runs it
+            // the panels' buttons are laid out with the panels' contents: the handler runs as a click runs it
             ViewerSession.Find<Button>("Canvas/ModelingTools/" + panel + "/m_canvasButton").onClick.Invoke();
             session.Frames(2);
         }
