@@ -60,6 +60,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             ReadAccessLevel = readAccess;
             WriteAccessLevel = writeAccess;
             m_fields = fields;
+            s_schemas[guid] = this;
         }
 
         public Guid GUID { get; }
@@ -71,12 +72,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public static Schema Lookup(Guid guid)
         {
             return s_schemas.TryGetValue(guid, out Schema schema) ? schema : null;
-        }
-
-        internal static Schema Register(Schema schema)
-        {
-            s_schemas[schema.GUID] = schema;
-            return schema;
         }
 
         public Field GetField(string fieldName)
@@ -152,7 +147,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
                     throw new InvalidOperationException("A vendor schema needs a vendor id.");
                 }
             }
-            return Schema.Register(new Schema(m_guid, m_name, m_vendorId, m_readAccess, m_writeAccess, new Dictionary<string, Field>(m_fields)));
+            return new Schema(m_guid, m_name, m_vendorId, m_readAccess, m_writeAccess, new Dictionary<string, Field>(m_fields));
         }
     }
 

@@ -23,19 +23,15 @@ public static partial class ElementDB
         {
             if (m_schema == null)
             {
-                m_schema = Schema.Lookup(new Guid(m_schamaId));
-                if (m_schema == null)
-                {
-                    SchemaBuilder schemaBuilder = new SchemaBuilder(new Guid(m_schamaId));
-                    schemaBuilder.SetReadAccessLevel(AccessLevel.Vendor);
-                    schemaBuilder.SetWriteAccessLevel(AccessLevel.Vendor);
-                    schemaBuilder.SetVendorId(Constants.VendorId);
-                    schemaBuilder.SetSchemaName(m_schemaName);
-                    schemaBuilder.AddSimpleField(m_geometryFieldId, typeof(ElementId));
-                    schemaBuilder.AddSimpleField(m_hostWallFieldId, typeof(ElementId));
-                    schemaBuilder.AddSimpleField(m_customOpeningTypeFieldId, typeof(int));
-                    m_schema = schemaBuilder.Finish();
-                }
+                SchemaBuilder schemaBuilder = new SchemaBuilder(new Guid(m_schamaId));
+                schemaBuilder.SetReadAccessLevel(AccessLevel.Vendor);
+                schemaBuilder.SetWriteAccessLevel(AccessLevel.Vendor);
+                schemaBuilder.SetVendorId(Constants.VendorId);
+                schemaBuilder.SetSchemaName(m_schemaName);
+                schemaBuilder.AddSimpleField(m_geometryFieldId, typeof(ElementId));
+                schemaBuilder.AddSimpleField(m_hostWallFieldId, typeof(ElementId));
+                schemaBuilder.AddSimpleField(m_customOpeningTypeFieldId, typeof(int));
+                m_schema = Schema.Lookup(new Guid(m_schamaId)) ?? schemaBuilder.Finish();
                 m_hostWallField = m_schema.GetField(m_hostWallFieldId);
                 m_geometryField = m_schema.GetField(m_geometryFieldId);
                 m_customOpeningTypeField = m_schema.GetField(m_customOpeningTypeFieldId);

@@ -22,10 +22,6 @@ public static partial class ElementDB
         {
             if (m_schema == null)
             {
-                m_schema = Schema.Lookup(new Guid(m_schamaId));
-            }
-            if (m_schema == null)
-            {
                 SchemaBuilder schemaBuilder = new SchemaBuilder(new Guid(m_schamaId));
                 schemaBuilder.SetReadAccessLevel(AccessLevel.Vendor);
                 schemaBuilder.SetWriteAccessLevel(AccessLevel.Vendor);
@@ -33,10 +29,7 @@ public static partial class ElementDB
                 schemaBuilder.SetSchemaName(m_schemaName);
                 schemaBuilder.AddSimpleField(m_lccProjectInfoFieldId, typeof(string));
                 schemaBuilder.AddSimpleField(m_lccProjectInfoSeqFieldId, typeof(int));
-                m_schema = schemaBuilder.Finish();
-            }
-            if (m_lccProjectInfoField == null || m_lccProjectInfoSeqField == null)
-            {
+                m_schema = Schema.Lookup(new Guid(m_schamaId)) ?? schemaBuilder.Finish();
                 m_lccProjectInfoField = m_schema.GetField(m_lccProjectInfoFieldId);
                 m_lccProjectInfoSeqField = m_schema.GetField(m_lccProjectInfoSeqFieldId);
             }
