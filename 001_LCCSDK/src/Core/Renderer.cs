@@ -83,10 +83,7 @@ namespace RensaVia
                 {
                     Directory.Delete(fol, true);
                 }
-                else
-                {
-                    Directory.CreateDirectory(fol);
-                }
+                Directory.CreateDirectory(fol);
                 if (ClipConvert(_binPath, fol) == 0)
                 {
                     foreach (string f in Directory.GetFiles(fol))
