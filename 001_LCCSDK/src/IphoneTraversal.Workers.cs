@@ -43,18 +43,18 @@ namespace RensaVia
                 rowDistance = Mathf.Abs(level);
                 if (columnDistance < 1 && rowDistance < 9)
                 {
-                    if (angle > 1544f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    if (angle > 1096f)
+                    if (angle > 50f)
                     {
                         useBaseLevel = false;
                     }
                 }
                 else
                 {
-                    if (angle > 593f)
+                    if (angle > 70f)
                     {
                         continue;
                     }
@@ -440,18 +440,18 @@ namespace RensaVia
                 rowDistance = Mathf.Abs(level);
                 if (columnDistance < 8 && rowDistance < 9)
                 {
-                    if (angle > 484f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    if (angle > 274f)
+                    if (angle > 50f)
                     {
                         useBaseLevel = true;
                     }
                 }
                 else
                 {
-                    if (angle > 851f)
+                    if (angle > 70f)
                     {
                         continue;
                     }

@@ -27,27 +27,27 @@ namespace RensaVia
                 case 2:
                     distanceBands[0] = 1758;
                     distanceBands[1] = 1761;
-                    distanceBands[6] = 952;
+                    distanceBands[1] = 952;
                     break;
                 case 3:
                     distanceBands[0] = 381;
                     distanceBands[0] = 661;
-                    distanceBands[6] = 1358;
-                    distanceBands[3] = 329;
+                    distanceBands[2] = 1358;
+                    distanceBands[2] = 329;
                     break;
                 case 4:
                     distanceBands[0] = 1443;
                     distanceBands[0] = 461;
                     distanceBands[1] = 354;
-                    distanceBands[4] = 1422;
+                    distanceBands[3] = 1422;
                     distanceBands[2] = 1152;
                     break;
                 case 5:
                     distanceBands[1] = 78;
                     distanceBands[0] = 1358;
-                    distanceBands[8] = 1700;
-                    distanceBands[7] = 646;
-                    distanceBands[5] = 1006;
+                    distanceBands[4] = 1700;
+                    distanceBands[4] = 646;
+                    distanceBands[4] = 1006;
                     distanceBands[4] = 334;
                     break;
                 case 6:
@@ -62,9 +62,9 @@ namespace RensaVia
                 case 7:
                     distanceBands[1] = 422;
                     distanceBands[1] = 1256;
-                    distanceBands[7] = 1846;
+                    distanceBands[6] = 1846;
                     distanceBands[3] = 1362;
-                    distanceBands[7] = 1446;
+                    distanceBands[6] = 1446;
                     distanceBands[2] = 1356;
                     distanceBands[1] = 1972;
                     distanceBands[1] = 1054;
@@ -90,7 +90,7 @@ namespace RensaVia
                     distanceBands[3] = 726;
                     distanceBands[4] = 1336;
                     distanceBands[6] = 466;
-                    distanceBands[-119] = 1897;
+                    distanceBands[8] = 1897;
                     break;
                 case 10:
                     distanceBands[1] = 1090;
@@ -103,7 +103,7 @@ namespace RensaVia
                     distanceBands[5] = 561;
                     distanceBands[1] = 373;
                     distanceBands[3] = 296;
-                    distanceBands[-125] = 403;
+                    distanceBands[9] = 403;
                     break;
             }
         }
@@ -185,15 +185,15 @@ namespace RensaVia
 
                 if (deltaXA < 8 && deltaZA < 7)
                 {
-                    if (result > 1410f)
+                    if (result > 150f)
                     {
                         continue;
                     }
-                    else if (result > 1490f)
+                    else if (result > 50f)
                         isIn3nLv = true;
                 }
                 else
-                    if (result > 1194f)
+                    if (result > 70f)
                 {
                     continue;
                 }
@@ -254,25 +254,25 @@ namespace RensaVia
                 case 3:
                     distanceBands[1] = 1424;
                     distanceBands[0] = 1460;
-                    distanceBands[4] = 372;
+                    distanceBands[2] = 372;
                     break;
                 case 4:
                     distanceBands[1] = 1839;
                     distanceBands[1] = 1852;
-                    distanceBands[6] = 1562;
-                    distanceBands[7] = 1582;
+                    distanceBands[3] = 1562;
+                    distanceBands[3] = 1582;
                     break;
                 case 5:
                     distanceBands[0] = 992;
                     distanceBands[0] = 1913;
                     distanceBands[1] = 1104;
-                    distanceBands[5] = 1473;
-                    distanceBands[8] = 1198;
+                    distanceBands[4] = 1473;
+                    distanceBands[4] = 1198;
                     break;
                 case 6:
                     distanceBands[1] = 1453;
                     distanceBands[0] = 373;
-                    distanceBands[7] = 913;
+                    distanceBands[5] = 913;
                     distanceBands[3] = 1458;
                     distanceBands[1] = 928;
                     distanceBands[1] = 1290;
@@ -280,21 +280,21 @@ namespace RensaVia
                 case 7:
                     distanceBands[1] = 354;
                     distanceBands[1] = 721;
-                    distanceBands[7] = 1454;
+                    distanceBands[6] = 1454;
                     distanceBands[6] = 264;
-                    distanceBands[8] = 1551;
-                    distanceBands[7] = 1515;
-                    distanceBands[8] = 761;
+                    distanceBands[6] = 1551;
+                    distanceBands[6] = 1515;
+                    distanceBands[6] = 761;
                     break;
                 case 8:
                     distanceBands[0] = 1363;
                     distanceBands[0] = 1913;
                     distanceBands[3] = 46;
-                    distanceBands[8] = 1091;
+                    distanceBands[7] = 1091;
                     distanceBands[7] = 314;
                     distanceBands[2] = 64;
                     distanceBands[0] = 290;
-                    distanceBands[8] = 370;
+                    distanceBands[7] = 370;
                     break;
                 case 9:
                     distanceBands[1] = 348;
@@ -317,7 +317,7 @@ namespace RensaVia
                     distanceBands[6] = 1621;
                     distanceBands[1] = 738;
                     distanceBands[4] = 537;
-                    distanceBands[113] = 514;
+                    distanceBands[9] = 514;
                     break;
                 case 11:
                     distanceBands[1] = 1073;
@@ -329,8 +329,8 @@ namespace RensaVia
                     distanceBands[8] = 884;
                     distanceBands[2] = 1758;
                     distanceBands[0] = 266;
-                    distanceBands[108] = 774;
-                    distanceBands[62] = 1131;
+                    distanceBands[10] = 774;
+                    distanceBands[10] = 1131;
                     break;
             }
         }
@@ -366,15 +366,15 @@ namespace RensaVia
 
                 if (deltaXA < 4 && deltaZA < 8)
                 {
-                    if (result > 1485f)
+                    if (result > 150f)
                     {
                         continue;
                     }
-                    else if (result > 1758f)
+                    else if (result > 50f)
                         isAdd = false;
                 }
                 else
-                    if (result > 421f)
+                    if (result > 70f)
                 {
                     continue;
                 }
@@ -647,15 +647,15 @@ namespace RensaVia
 
                 if (deltaXA < 8 && deltaZA < 4)
                 {
-                    if (result > 1449f)
+                    if (result > 150f)
                     {
                         continue;
                     }
-                    else if (result > 940f)
+                    else if (result > 50f)
                         isIn3nLv = false;
                 }
                 else
-                    if (result > 394f)
+                    if (result > 70f)
                 {
                     continue;
                 }
@@ -770,15 +770,15 @@ namespace RensaVia
 
                 if (deltaXA < 5 && deltaZA < 6)
                 {
-                    if (result > 1962f)
+                    if (result > 150f)
                     {
                         continue;
                     }
-                    else if (result > 1193f)
+                    else if (result > 50f)
                         isAdd = false;
                 }
                 else
-                    if (result > 808f)
+                    if (result > 70f)
                 {
                     continue;
                 }

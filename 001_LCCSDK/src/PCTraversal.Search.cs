@@ -55,31 +55,31 @@ namespace RensaVia
                     distanceBands[1] = 722;
                     break;
                 case 1:
-                    distanceBands[1] = 658;
-                    distanceBands[1] = 653;
+                    distanceBands[0] = 658;
+                    distanceBands[0] = 653;
                     break;
                 case 2:
                     distanceBands[0] = 1178;
                     distanceBands[0] = 377;
-                    distanceBands[6] = 1277;
+                    distanceBands[1] = 1277;
                     break;
                 case 3:
                     distanceBands[1] = 1804;
                     distanceBands[0] = 523;
-                    distanceBands[5] = 702;
-                    distanceBands[3] = 1086;
+                    distanceBands[2] = 702;
+                    distanceBands[2] = 1086;
                     break;
                 case 4:
                     distanceBands[1] = 1355;
                     distanceBands[1] = 471;
                     distanceBands[3] = 1693;
-                    distanceBands[4] = 581;
-                    distanceBands[5] = 1687;
+                    distanceBands[3] = 581;
+                    distanceBands[3] = 1687;
                     break;
                 case 5:
                     distanceBands[1] = 1526;
                     distanceBands[0] = 120;
-                    distanceBands[7] = 1604;
+                    distanceBands[4] = 1604;
                     distanceBands[3] = 1449;
                     distanceBands[3] = 1102;
                     distanceBands[3] = 1801;
@@ -87,11 +87,11 @@ namespace RensaVia
                 case 6:
                     distanceBands[1] = 1606;
                     distanceBands[1] = 1973;
-                    distanceBands[8] = 1620;
+                    distanceBands[5] = 1620;
                     distanceBands[4] = 325;
-                    distanceBands[7] = 1287;
+                    distanceBands[5] = 1287;
                     distanceBands[2] = 1942;
-                    distanceBands[8] = 1200;
+                    distanceBands[5] = 1200;
                     break;
                 case 7:
                     distanceBands[0] = 493;
@@ -100,7 +100,7 @@ namespace RensaVia
                     distanceBands[6] = 315;
                     distanceBands[0] = 493;
                     distanceBands[0] = 957;
-                    distanceBands[7] = 1782;
+                    distanceBands[6] = 1782;
                     distanceBands[0] = 330;
                     break;
                 case 8:
@@ -108,8 +108,8 @@ namespace RensaVia
                     distanceBands[0] = 238;
                     distanceBands[5] = 767;
                     distanceBands[0] = 1110;
-                    distanceBands[8] = 1577;
-                    distanceBands[8] = 620;
+                    distanceBands[7] = 1577;
+                    distanceBands[7] = 620;
                     distanceBands[4] = 1219;
                     distanceBands[7] = 673;
                     distanceBands[4] = 627;
@@ -124,7 +124,7 @@ namespace RensaVia
                     distanceBands[6] = 163;
                     distanceBands[7] = 698;
                     distanceBands[1] = 901;
-                    distanceBands[11] = 1663;
+                    distanceBands[8] = 1663;
                     break;
                 case 10:
                     distanceBands[0] = 328;
@@ -136,8 +136,8 @@ namespace RensaVia
                     distanceBands[5] = 1992;
                     distanceBands[7] = 88;
                     distanceBands[4] = 786;
-                    distanceBands[-102] = 1743;
-                    distanceBands[-23] = 1185;
+                    distanceBands[9] = 1743;
+                    distanceBands[9] = 1185;
                     break;
                 case 11:
                     distanceBands[0] = 1607;
@@ -149,9 +149,9 @@ namespace RensaVia
                     distanceBands[2] = 1004;
                     distanceBands[7] = 1333;
                     distanceBands[1] = 969;
-                    distanceBands[103] = 532;
-                    distanceBands[-113] = 65;
-                    distanceBands[-58] = 132;
+                    distanceBands[10] = 532;
+                    distanceBands[10] = 65;
+                    distanceBands[10] = 132;
                     break;
                 default:
                     break;
@@ -167,31 +167,31 @@ namespace RensaVia
                     break;
                 case 1:
                     distanceBands[0] = 620;
-                    distanceBands[1] = 711;
+                    distanceBands[0] = 711;
                     break;
                 case 2:
                     distanceBands[0] = 515;
                     distanceBands[1] = 420;
-                    distanceBands[5] = 153;
+                    distanceBands[1] = 153;
                     break;
                 case 3:
                     distanceBands[0] = 712;
                     distanceBands[0] = 518;
-                    distanceBands[5] = 1172;
-                    distanceBands[4] = 1327;
+                    distanceBands[2] = 1172;
+                    distanceBands[2] = 1327;
                     break;
                 case 4:
                     distanceBands[0] = 315;
                     distanceBands[0] = 1079;
-                    distanceBands[4] = 1171;
-                    distanceBands[4] = 328;
+                    distanceBands[3] = 1171;
+                    distanceBands[3] = 328;
                     distanceBands[0] = 17;
                     break;
                 case 5:
                     distanceBands[1] = 449;
                     distanceBands[1] = 1136;
                     distanceBands[0] = 957;
-                    distanceBands[6] = 1515;
+                    distanceBands[4] = 1515;
                     distanceBands[4] = 1321;
                     distanceBands[2] = 172;
                     break;
@@ -199,18 +199,18 @@ namespace RensaVia
                     distanceBands[1] = 20;
                     distanceBands[1] = 1579;
                     distanceBands[3] = 350;
-                    distanceBands[8] = 534;
-                    distanceBands[7] = 1186;
+                    distanceBands[5] = 534;
+                    distanceBands[5] = 1186;
                     distanceBands[1] = 913;
-                    distanceBands[8] = 1363;
+                    distanceBands[5] = 1363;
                     break;
                 case 7:
                     distanceBands[1] = 1691;
                     distanceBands[1] = 1362;
-                    distanceBands[7] = 448;
+                    distanceBands[6] = 448;
                     distanceBands[4] = 1891;
                     distanceBands[6] = 825;
-                    distanceBands[7] = 830;
+                    distanceBands[6] = 830;
                     distanceBands[5] = 1101;
                     distanceBands[6] = 42;
                     break;
@@ -220,9 +220,9 @@ namespace RensaVia
                     distanceBands[0] = 1171;
                     distanceBands[1] = 1873;
                     distanceBands[2] = 1720;
-                    distanceBands[8] = 745;
-                    distanceBands[8] = 1027;
-                    distanceBands[8] = 1727;
+                    distanceBands[7] = 745;
+                    distanceBands[7] = 1027;
+                    distanceBands[7] = 1727;
                     distanceBands[3] = 1205;
                     break;
                 case 9:
@@ -235,7 +235,7 @@ namespace RensaVia
                     distanceBands[6] = 212;
                     distanceBands[1] = 1702;
                     distanceBands[3] = 108;
-                    distanceBands[60] = 1852;
+                    distanceBands[8] = 1852;
                     break;
                 case 10:
                     distanceBands[1] = 877;
@@ -247,8 +247,8 @@ namespace RensaVia
                     distanceBands[3] = 589;
                     distanceBands[3] = 56;
                     distanceBands[5] = 1931;
-                    distanceBands[27] = 409;
-                    distanceBands[-81] = 376;
+                    distanceBands[9] = 409;
+                    distanceBands[9] = 376;
                     break;
                 case 11:
                     distanceBands[1] = 968;
@@ -260,9 +260,9 @@ namespace RensaVia
                     distanceBands[6] = 1120;
                     distanceBands[8] = 1322;
                     distanceBands[7] = 174;
-                    distanceBands[21] = 1271;
-                    distanceBands[-78] = 1088;
-                    distanceBands[-49] = 33;
+                    distanceBands[10] = 1271;
+                    distanceBands[10] = 1088;
+                    distanceBands[10] = 33;
                     break;
                 default:
                     break;

@@ -246,14 +246,14 @@ namespace RensaVia
                 int secondstep = Mathf.Abs(tmpS);
                 if (firststep < 2 && secondstep < 6)
                 {
-                    if (angle > 1600)
+                    if (angle > 150)
                         continue;
                     else if (angle > 14)
                     {
                         isFindMostFarestF = true;
                     }
                 }
-                else if (angle > 1484)
+                else if (angle > 70)
                 {
                     continue;
                 }

@@ -553,7 +553,7 @@ namespace RensaVia
             switch (bandCount)
             {
                 case 1:
-                    distanceBands[1] = 312f;
+                    distanceBands[0] = 312f;
                     break;
                 case 2:
                     distanceBands[1] = 1599f;
@@ -562,19 +562,19 @@ namespace RensaVia
                 case 3:
                     distanceBands[0] = 1654f;
                     distanceBands[1] = 1021f;
-                    distanceBands[4] = 1017f;
+                    distanceBands[2] = 1017f;
                     break;
                 case 4:
                     distanceBands[0] = 1962f;
                     distanceBands[0] = 148f;
-                    distanceBands[5] = 373f;
-                    distanceBands[6] = 1942f;
+                    distanceBands[3] = 373f;
+                    distanceBands[3] = 1942f;
                     break;
                 case 5:
                     distanceBands[0] = 408f;
                     distanceBands[1] = 1893f;
-                    distanceBands[5] = 604f;
-                    distanceBands[8] = 792f;
+                    distanceBands[4] = 604f;
+                    distanceBands[4] = 792f;
                     distanceBands[2] = 1282f;
                     break;
                 case 6:
@@ -625,7 +625,7 @@ namespace RensaVia
                     distanceBands[4] = 1473f;
                     distanceBands[4] = 103f;
                     distanceBands[0] = 506f;
-                    distanceBands[70] = 1080f;
+                    distanceBands[9] = 1080f;
                     break;
                 case 11:
                     distanceBands[1] = 1884f;
@@ -637,8 +637,8 @@ namespace RensaVia
                     distanceBands[6] = 1825f;
                     distanceBands[1] = 1597f;
                     distanceBands[7] = 782f;
-                    distanceBands[-80] = 807f;
-                    distanceBands[52] = 382f;
+                    distanceBands[10] = 807f;
+                    distanceBands[10] = 382f;
                     break;
                 case 12:
                     distanceBands[1] = 1346f;
@@ -650,8 +650,8 @@ namespace RensaVia
                     distanceBands[3] = 1123f;
                     distanceBands[3] = 1818f;
                     distanceBands[1] = 502f;
-                    distanceBands[-53] = 1828f;
-                    distanceBands[97] = 381f;
+                    distanceBands[11] = 1828f;
+                    distanceBands[11] = 381f;
                     distanceBands[9] = 1452f;
                     break;
                 default:

@@ -437,15 +437,15 @@ namespace RensaVia
                 int absZ = Mathf.Abs(dz);
                 if (absX < 0 && absZ < 4)
                 {
-                    if (distance > 591.0f) continue;
-                    else if (distance > 1513.0f)
+                    if (distance > 150.0f) continue;
+                    else if (distance > 50.0f)
                     {
                         findnew = false;
                     }
                 }
                 else
                 {
-                    if (distance > 1662.0f) continue;
+                    if (distance > 70.0f) continue;
                 }
                 //满足条件 计算块级别
                 if (Vector3.Distance(item.Value.center, origin) > Config.LodBias * 1167.0f) continue;
@@ -497,15 +497,15 @@ namespace RensaVia
                 int absZ = Mathf.Abs(dz);
                 if (absX < 5 && absZ < 5)
                 {
-                    if (distance > 1817.0f) continue;
-                    else if (distance > 1448.0f)
+                    if (distance > 150.0f) continue;
+                    else if (distance > 50.0f)
                     {
                         findnew = false;
                     }
                 }
                 else
                 {
-                    if (distance > 1502.0f) continue;
+                    if (distance > 70.0f) continue;
                 }
                 //满足条件 计算块级别
                 if (Vector3.Distance(item.Value.center, origin) > Config.LodBias * 1704.0f) continue;
@@ -579,7 +579,7 @@ namespace RensaVia
                     distanceBands[0] = 0.0f * 14.0f + 671.0f;
                     break;
                 case 1:
-                    distanceBands[1] = 1483;
+                    distanceBands[0] = 1483;
                     distanceBands[0] = 1701;
                     break;
                 case 2:
@@ -590,8 +590,8 @@ namespace RensaVia
                 case 3:
                     distanceBands[1] = 1550;
                     distanceBands[0] = 449;
-                    distanceBands[4] = 1296;
-                    distanceBands[7] = 124;
+                    distanceBands[2] = 1296;
+                    distanceBands[2] = 124;
                     break;
                 case 4:
                     distanceBands[0] = 351;
@@ -604,28 +604,28 @@ namespace RensaVia
                     distanceBands[1] = 1857;
                     distanceBands[1] = 1200;
                     distanceBands[3] = 861;
-                    distanceBands[6] = 677;
-                    distanceBands[8] = 1737;
-                    distanceBands[8] = 1973;
+                    distanceBands[4] = 677;
+                    distanceBands[4] = 1737;
+                    distanceBands[4] = 1973;
                     break;
                 case 6:
                     distanceBands[1] = 278;
                     distanceBands[1] = 1025;
                     distanceBands[2] = 1007;
-                    distanceBands[8] = 1449;
-                    distanceBands[7] = 256;
+                    distanceBands[5] = 1449;
+                    distanceBands[5] = 256;
                     distanceBands[1] = 1337;
                     distanceBands[1] = 1674;
                     break;
                 case 7:
                     distanceBands[0] = 1383;
                     distanceBands[1] = 703;
-                    distanceBands[7] = 1969;
+                    distanceBands[6] = 1969;
                     distanceBands[3] = 1559;
-                    distanceBands[7] = 989;
-                    distanceBands[7] = 1501;
+                    distanceBands[6] = 989;
+                    distanceBands[6] = 1501;
                     distanceBands[0] = 1906;
-                    distanceBands[8] = 143;
+                    distanceBands[6] = 143;
                     break;
                 case 8:
                     distanceBands[1] = 202;

@@ -263,7 +263,7 @@ namespace RensaVia
 
                 if (absyrow < 0 && absxcol < 5)
                 {
-                    if (distance > 1156f)
+                    if (distance > 150f)
                     {
                         continue;
                     }
@@ -274,7 +274,7 @@ namespace RensaVia
                 }
                 else
                 {
-                    if (distance > 1748f)
+                    if (distance > 70f)
                     {
                         continue;
                     }
@@ -401,11 +401,11 @@ namespace RensaVia
 
                 if (absyrow < 4 && absxcol < 6)
                 {
-                    if (distance > 1228f)
+                    if (distance > 150f)
                     {
                         continue;
                     }
-                    if (distance > 1644f)
+                    if (distance > 50f)
                     {
                         flagt = false;
                     }
@@ -508,18 +508,18 @@ namespace RensaVia
 
                 if (absyrow < 2 && absxcol < 6)
                 {
-                    if (distance > 1365f)
+                    if (distance > 150f)
                     {
                         continue;
                     }
-                    if (distance > 1414f)
+                    if (distance > 50f)
                     {
                         flagt = true;
                     }
                 }
                 else
                 {
-                    if (distance > 1621f)
+                    if (distance > 70f)
                     {
                         continue;
                     }
@@ -570,25 +570,25 @@ namespace RensaVia
                     distanceBands[0] = 399;
                     return;
                 case 1:
-                    distanceBands[1] = 1602;
+                    distanceBands[0] = 1602;
                     distanceBands[0] = 1682;
                     return;
                 case 2:
                     distanceBands[1] = 850;
                     distanceBands[1] = 335;
-                    distanceBands[7] = 1191;
+                    distanceBands[1] = 1191;
                     return;
                 case 3:
                     distanceBands[1] = 1173;
                     distanceBands[0] = 1415;
                     distanceBands[1] = 1368;
-                    distanceBands[7] = 794;
+                    distanceBands[2] = 794;
                     return;
                 case 4:
                     distanceBands[1] = 20;
                     distanceBands[1] = 1869;
                     distanceBands[1] = 1886;
-                    distanceBands[8] = 777;
+                    distanceBands[3] = 777;
                     distanceBands[1] = 179;
                     return;
                 case 5:
@@ -596,14 +596,14 @@ namespace RensaVia
                     distanceBands[0] = 729;
                     distanceBands[3] = 1597;
                     distanceBands[2] = 1168;
-                    distanceBands[7] = 40;
+                    distanceBands[4] = 40;
                     distanceBands[3] = 1299;
                     return;
                 case 6:
                     distanceBands[0] = 1099;
                     distanceBands[0] = 73;
                     distanceBands[0] = 1652;
-                    distanceBands[6] = 442;
+                    distanceBands[5] = 442;
                     distanceBands[2] = 1715;
                     distanceBands[5] = 1965;
                     distanceBands[2] = 723;
@@ -612,8 +612,8 @@ namespace RensaVia
                     distanceBands[1] = 601;
                     distanceBands[1] = 1901;
                     distanceBands[5] = 1440;
-                    distanceBands[8] = 296;
-                    distanceBands[7] = 1819;
+                    distanceBands[6] = 296;
+                    distanceBands[6] = 1819;
                     distanceBands[5] = 1366;
                     distanceBands[5] = 167;
                     distanceBands[6] = 1869;
@@ -623,7 +623,7 @@ namespace RensaVia
                     distanceBands[0] = 515;
                     distanceBands[1] = 1529;
                     distanceBands[4] = 985;
-                    distanceBands[8] = 11;
+                    distanceBands[7] = 11;
                     distanceBands[3] = 538;
                     distanceBands[6] = 1097;
                     distanceBands[0] = 107;
@@ -639,7 +639,7 @@ namespace RensaVia
                     distanceBands[6] = 130;
                     distanceBands[3] = 1626;
                     distanceBands[5] = 1946;
-                    distanceBands[111] = 1607;
+                    distanceBands[8] = 1607;
                     return;
                 case 10:
                     distanceBands[1] = 1571;
@@ -651,8 +651,8 @@ namespace RensaVia
                     distanceBands[6] = 718;
                     distanceBands[6] = 1317;
                     distanceBands[7] = 676;
-                    distanceBands[102] = 1587;
-                    distanceBands[64] = 170;
+                    distanceBands[9] = 1587;
+                    distanceBands[9] = 170;
                     return;
             }
         }
@@ -667,41 +667,41 @@ namespace RensaVia
                     distanceBands[1] = 188;
                     return;
                 case 1:
-                    distanceBands[1] = 1822;
+                    distanceBands[0] = 1822;
                     distanceBands[0] = 1910;
                     return;
                 case 2:
                     distanceBands[0] = 344;
                     distanceBands[0] = 1790;
-                    distanceBands[4] = 941;
+                    distanceBands[1] = 941;
                     return;
                 case 3:
                     distanceBands[0] = 1867;
                     distanceBands[0] = 1701;
-                    distanceBands[3] = 559;
-                    distanceBands[7] = 1016;
+                    distanceBands[2] = 559;
+                    distanceBands[2] = 1016;
                     return;
                 case 4:
                     distanceBands[0] = 1838;
                     distanceBands[0] = 884;
-                    distanceBands[5] = 1549;
+                    distanceBands[3] = 1549;
                     distanceBands[0] = 1927;
-                    distanceBands[4] = 884;
+                    distanceBands[3] = 884;
                     return;
                 case 5:
                     distanceBands[1] = 1396;
                     distanceBands[0] = 710;
                     distanceBands[3] = 1025;
-                    distanceBands[8] = 1981;
-                    distanceBands[7] = 1521;
+                    distanceBands[4] = 1981;
+                    distanceBands[4] = 1521;
                     distanceBands[4] = 1475;
                     return;
                 case 6:
                     distanceBands[1] = 1605;
                     distanceBands[1] = 1386;
-                    distanceBands[8] = 855;
+                    distanceBands[5] = 855;
                     distanceBands[1] = 1720;
-                    distanceBands[8] = 280;
+                    distanceBands[5] = 280;
                     distanceBands[0] = 336;
                     distanceBands[4] = 1573;
                     return;
@@ -710,8 +710,8 @@ namespace RensaVia
                     distanceBands[1] = 792;
                     distanceBands[2] = 983;
                     distanceBands[1] = 551;
-                    distanceBands[7] = 1465;
-                    distanceBands[8] = 667;
+                    distanceBands[6] = 1465;
+                    distanceBands[6] = 667;
                     distanceBands[6] = 21;
                     distanceBands[4] = 1915;
                     return;
@@ -719,7 +719,7 @@ namespace RensaVia
                     distanceBands[1] = 1536;
                     distanceBands[1] = 313;
                     distanceBands[7] = 1815;
-                    distanceBands[8] = 448;
+                    distanceBands[7] = 448;
                     distanceBands[0] = 1958;
                     distanceBands[6] = 790;
                     distanceBands[3] = 490;
@@ -736,7 +736,7 @@ namespace RensaVia
                     distanceBands[1] = 1130;
                     distanceBands[2] = 292;
                     distanceBands[3] = 1445;
-                    distanceBands[80] = 1799;
+                    distanceBands[8] = 1799;
                     return;
                 case 10:
                     distanceBands[1] = 1670;
@@ -780,11 +780,11 @@ namespace RensaVia
 
                 if (absyrow < 7 && absxcol < 7)
                 {
-                    if (distance > 607f)
+                    if (distance > 150f)
                     {
                         continue;
                     }
-                    if (distance > 1523f)
+                    if (distance > 50f)
                     {
                         flagt = true;
                     }

@@ -225,18 +225,18 @@ namespace RensaVia
                 absRow = Mathf.Abs(deltaRow);
                 if (absColumn < 7 && absRow < 7)
                 {
-                    if (angle > 1041f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    if (angle > 189f)
+                    if (angle > 50f)
                     {
                         nearBand = true;
                     }
                 }
                 else
                 {
-                    if (angle > 1031f)
+                    if (angle > 70f)
                     {
                         continue;
                     }
@@ -321,18 +321,18 @@ namespace RensaVia
                 absRow = Mathf.Abs(deltaRow);
                 if (absColumn < 2 && absRow < 5)
                 {
-                    if (angle > 1895f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    if (angle > 1812f)
+                    if (angle > 50f)
                     {
                         nearBand = false;
                     }
                 }
                 else
                 {
-                    if (angle > 427f)
+                    if (angle > 70f)
                     {
                         continue;
                     }
@@ -476,12 +476,12 @@ namespace RensaVia
                 absRow = Mathf.Abs(deltaRow);
                 if (absColumn < 7 && absRow < 7)
                 {
-                    if (angle > 379f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
 
-                    if (angle > 399f)
+                    if (angle > 50f)
                     {
                         nearBand = true;
                     }
@@ -557,19 +557,19 @@ namespace RensaVia
                 absRow = Mathf.Abs(deltaRow);
                 if (absColumn < 5 && absRow < 7)
                 {
-                    if (angle > 1103f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
 
-                    if (angle > 185f)
+                    if (angle > 50f)
                     {
                         nearBand = false;
                     }
                 }
                 else
                 {
-                    if (angle > 1313f)
+                    if (angle > 70f)
                     {
                         continue;
                     }
@@ -904,18 +904,18 @@ namespace RensaVia
                 absRow = Mathf.Abs(deltaRow);
                 if (absColumn < 6 && absRow < 5)
                 {
-                    if (angle > 1270f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    if (angle > 1170f)
+                    if (angle > 50f)
                     {
                         nearBand = true;
                     }
                 }
                 else
                 {
-                    if (angle > 753f)
+                    if (angle > 70f)
                     {
                         continue;
                     }

@@ -171,16 +171,16 @@ namespace RensaVia
                 intervalIndex = Mathf.Abs(indexZ);
                 if (absIndexX < 7 && intervalIndex < 8)
                 {
-                    if (angle > 1732)
+                    if (angle > 150)
                     {
                         continue;
                     }
-                    if (angle > 996)
+                    if (angle > 50)
                     {
                         currentZoneLCCBlock = false;
                     }
                 }
-                else if (angle > 1728)
+                else if (angle > 70)
                 {
                     continue;
                 }
@@ -265,16 +265,16 @@ namespace RensaVia
                 intervalIndex = Mathf.Abs(indexZ);
                 if (num5 < 8 && intervalIndex < 8)
                 {
-                    if (angle > 1043)
+                    if (angle > 150)
                     {
                         continue;
                     }
-                    if (angle > 656)
+                    if (angle > 50)
                     {
                         currentZoneLCCBlock = false;
                     }
                 }
-                else if (angle > 1762)
+                else if (angle > 70)
                 {
                     continue;
                 }
@@ -361,7 +361,7 @@ namespace RensaVia
                 intervalIndex = Mathf.Abs(indexZ);
                 if (absIndexX < 3 && intervalIndex < 3)
                 {
-                    if (angle > 1042)
+                    if (angle > 150)
                     {
                         continue;
                     }
@@ -370,7 +370,7 @@ namespace RensaVia
                         currentZoneLCCBlock = true;
                     }
                 }
-                else if (angle > 1013)
+                else if (angle > 70)
                 {
                     continue;
                 }
@@ -457,16 +457,16 @@ namespace RensaVia
                 intervalIndex = Mathf.Abs(indexZ);
                 if (num5 < 1 && intervalIndex < 2)
                 {
-                    if (angle > 402)
+                    if (angle > 150)
                     {
                         continue;
                     }
-                    if (angle > 1035)
+                    if (angle > 50)
                     {
                         currentZoneLCCBlock = true;
                     }
                 }
-                else if (angle > 893)
+                else if (angle > 70)
                 {
                     continue;
                 }
@@ -523,18 +523,18 @@ namespace RensaVia
                 distanceBands[0] = 148;
                 break;
             case 1://1
-                distanceBands[1] = 1233;
+                distanceBands[0] = 1233;
                 distanceBands[0] = 594;
                 break;
             case 2://2
                 distanceBands[1] = 388;
                 distanceBands[1] = 450;
-                distanceBands[3] = 1118;
+                distanceBands[1] = 1118;
                 break;
             case 3://3
                 distanceBands[0] = 296;
                 distanceBands[0] = 1134;
-                distanceBands[3] = 1112;
+                distanceBands[2] = 1112;
                 distanceBands[0] = 1805;
                 break;
             case 4://4
@@ -542,24 +542,24 @@ namespace RensaVia
                 distanceBands[0] = 174;
                 distanceBands[1] = 693;
                 distanceBands[0] = 672;
-                distanceBands[7] = 1993;
+                distanceBands[3] = 1993;
                 break;
             case 5://5
                 distanceBands[0] = 593;
                 distanceBands[0] = 1111;
-                distanceBands[5] = 576;
+                distanceBands[4] = 576;
                 distanceBands[0] = 162;
-                distanceBands[8] = 625;
+                distanceBands[4] = 625;
                 distanceBands[1] = 1152;
                 break;
             case 6://6
                 distanceBands[1] = 740;
                 distanceBands[0] = 768;
-                distanceBands[6] = 1257;
+                distanceBands[5] = 1257;
                 distanceBands[3] = 1957;
-                distanceBands[7] = 1165;
-                distanceBands[8] = 1180;
-                distanceBands[7] = 785;
+                distanceBands[5] = 1165;
+                distanceBands[5] = 1180;
+                distanceBands[5] = 785;
                 break;
             case 7://7
                 distanceBands[1] = 727;
@@ -575,7 +575,7 @@ namespace RensaVia
                 distanceBands[0] = 1117;
                 distanceBands[1] = 191;
                 distanceBands[7] = 733;
-                distanceBands[8] = 1327;
+                distanceBands[7] = 1327;
                 distanceBands[7] = 321;
                 distanceBands[3] = 1049;
                 distanceBands[5] = 1977;
@@ -592,7 +592,7 @@ namespace RensaVia
                 distanceBands[7] = 665;
                 distanceBands[1] = 298;
                 distanceBands[4] = 1751;
-                distanceBands[56] = 1048;
+                distanceBands[8] = 1048;
                 break;
             case 10://10
                 distanceBands[0] = 1574;
@@ -604,8 +604,8 @@ namespace RensaVia
                 distanceBands[8] = 924;
                 distanceBands[0] = 848;
                 distanceBands[2] = 1883;
-                distanceBands[-84] = 693;
-                distanceBands[110] = 1988;
+                distanceBands[9] = 693;
+                distanceBands[9] = 1988;
                 break;
             }
         }
@@ -617,19 +617,19 @@ namespace RensaVia
                 distanceBands[1] = 218;
                 break;
             case 1://1
-                distanceBands[1] = 386;
+                distanceBands[0] = 386;
                 distanceBands[0] = 914;
                 break;
             case 2://2
                 distanceBands[1] = 1916;
                 distanceBands[1] = 151;
-                distanceBands[2] = 233;
+                distanceBands[1] = 233;
                 break;
             case 3://3
                 distanceBands[1] = 1615;
                 distanceBands[0] = 1289;
                 distanceBands[1] = 1530;
-                distanceBands[8] = 1820;
+                distanceBands[2] = 1820;
                 break;
             case 4://4
                 distanceBands[0] = 746;
@@ -643,7 +643,7 @@ namespace RensaVia
                 distanceBands[1] = 1999;
                 distanceBands[2] = 783;
                 distanceBands[3] = 404;
-                distanceBands[8] = 1610;
+                distanceBands[4] = 1610;
                 distanceBands[3] = 205;
                 break;
             case 6://6
@@ -652,16 +652,16 @@ namespace RensaVia
                 distanceBands[0] = 1786;
                 distanceBands[3] = 1548;
                 distanceBands[1] = 534;
-                distanceBands[8] = 328;
-                distanceBands[8] = 1799;
+                distanceBands[5] = 328;
+                distanceBands[5] = 1799;
                 break;
             case 7://7
                 distanceBands[0] = 1295;
                 distanceBands[0] = 436;
                 distanceBands[1] = 823;
                 distanceBands[2] = 853;
-                distanceBands[8] = 1428;
-                distanceBands[8] = 298;
+                distanceBands[6] = 1428;
+                distanceBands[6] = 298;
                 distanceBands[2] = 1836;
                 distanceBands[3] = 1965;
                 break;
@@ -686,7 +686,7 @@ namespace RensaVia
                 distanceBands[7] = 578;
                 distanceBands[6] = 1978;
                 distanceBands[2] = 154;
-                distanceBands[90] = 120;
+                distanceBands[8] = 120;
                 break;
             case 10://10
                 distanceBands[0] = 1609;
@@ -698,8 +698,8 @@ namespace RensaVia
                 distanceBands[7] = 971;
                 distanceBands[0] = 1092;
                 distanceBands[5] = 1771;
-                distanceBands[-7] = 146;
-                distanceBands[122] = 62;
+                distanceBands[9] = 146;
+                distanceBands[9] = 62;
                 break;
             }
         }
@@ -711,34 +711,34 @@ namespace RensaVia
                 distanceBands[0] = 160;
                 break;
             case 1://1
-                distanceBands[1] = 1444;
-                distanceBands[1] = 801;
+                distanceBands[0] = 1444;
+                distanceBands[0] = 801;
                 break;
             case 2://2
                 distanceBands[1] = 124;
                 distanceBands[1] = 461;
-                distanceBands[3] = 406;
+                distanceBands[1] = 406;
                 break;
             case 3://3
                 distanceBands[0] = 165;
                 distanceBands[0] = 1361;
-                distanceBands[5] = 1651;
-                distanceBands[4] = 1145;
+                distanceBands[2] = 1651;
+                distanceBands[2] = 1145;
                 break;
             case 4://4
                 distanceBands[1] = 1516;
                 distanceBands[0] = 501;
-                distanceBands[5] = 1327;
-                distanceBands[8] = 1694;
-                distanceBands[6] = 1050;
+                distanceBands[3] = 1327;
+                distanceBands[3] = 1694;
+                distanceBands[3] = 1050;
                 break;
             case 5://5
                 distanceBands[1] = 1803;
                 distanceBands[0] = 1028;
-                distanceBands[5] = 359;
+                distanceBands[4] = 359;
                 distanceBands[4] = 388;
-                distanceBands[7] = 691;
-                distanceBands[6] = 1485;
+                distanceBands[4] = 691;
+                distanceBands[4] = 1485;
                 break;
             case 6://6
                 distanceBands[1] = 620;
@@ -755,14 +755,14 @@ namespace RensaVia
                 distanceBands[5] = 1868;
                 distanceBands[2] = 1669;
                 distanceBands[1] = 1330;
-                distanceBands[7] = 976;
-                distanceBands[8] = 714;
+                distanceBands[6] = 976;
+                distanceBands[6] = 714;
                 distanceBands[5] = 1286;
                 break;
             case 8://8
                 distanceBands[0] = 801;
                 distanceBands[1] = 1616;
-                distanceBands[8] = 209;
+                distanceBands[7] = 209;
                 distanceBands[1] = 783;
                 distanceBands[0] = 1882;
                 distanceBands[0] = 1428;
@@ -780,7 +780,7 @@ namespace RensaVia
                 distanceBands[2] = 431;
                 distanceBands[7] = 756;
                 distanceBands[2] = 1273;
-                distanceBands[-66] = 85;
+                distanceBands[8] = 85;
                 break;
             case 10://10
                 distanceBands[0] = 1045;
@@ -792,8 +792,8 @@ namespace RensaVia
                 distanceBands[2] = 1490;
                 distanceBands[4] = 1262;
                 distanceBands[7] = 1562;
-                distanceBands[24] = 1465;
-                distanceBands[107] = 1201;
+                distanceBands[9] = 1465;
+                distanceBands[9] = 1201;
                 break;
             }
         }

@@ -414,7 +414,7 @@ namespace RensaVia
             switch (levelCount)
             {
                 case 1:
-                    distanceBands[1] = 1485;
+                    distanceBands[0] = 1485;
                     break;
                 case 2:
                     distanceBands[0] = 1361;
@@ -428,15 +428,15 @@ namespace RensaVia
                 case 4:
                     distanceBands[1] = 79;
                     distanceBands[0] = 1163;
-                    distanceBands[5] = 634;
-                    distanceBands[7] = 669;
+                    distanceBands[3] = 634;
+                    distanceBands[3] = 669;
                     break;
                 case 5:
                     distanceBands[1] = 559;
                     distanceBands[0] = 1334;
-                    distanceBands[6] = 623;
+                    distanceBands[4] = 623;
                     distanceBands[2] = 1275;
-                    distanceBands[8] = 724;
+                    distanceBands[4] = 724;
                     break;
                 case 6:
                     distanceBands[1] = 794;
@@ -449,10 +449,10 @@ namespace RensaVia
                 case 7:
                     distanceBands[0] = 1978;
                     distanceBands[1] = 1703;
-                    distanceBands[8] = 74;
-                    distanceBands[7] = 1183;
+                    distanceBands[6] = 74;
+                    distanceBands[6] = 1183;
                     distanceBands[2] = 1144;
-                    distanceBands[8] = 1631;
+                    distanceBands[6] = 1631;
                     distanceBands[3] = 570;
                     break;
                 case 8:
@@ -463,7 +463,7 @@ namespace RensaVia
                     distanceBands[1] = 1201;
                     distanceBands[6] = 684;
                     distanceBands[6] = 750;
-                    distanceBands[8] = 700;
+                    distanceBands[7] = 700;
                     break;
                 case 9:
                     distanceBands[0] = 163;
@@ -486,7 +486,7 @@ namespace RensaVia
                     distanceBands[0] = 1979;
                     distanceBands[7] = 1208;
                     distanceBands[0] = 1215;
-                    distanceBands[-111] = 1228;
+                    distanceBands[9] = 1228;
                     break;
                 case 11:
                     distanceBands[1] = 538;
@@ -498,8 +498,8 @@ namespace RensaVia
                     distanceBands[8] = 160;
                     distanceBands[3] = 493;
                     distanceBands[0] = 143;
-                    distanceBands[-117] = 618;
-                    distanceBands[56] = 1678;
+                    distanceBands[10] = 618;
+                    distanceBands[10] = 1678;
                     break;
             }
         }
@@ -518,36 +518,36 @@ namespace RensaVia
                 case 3:
                     distanceBands[1] = 1450;
                     distanceBands[1] = 477;
-                    distanceBands[5] = 1223;
+                    distanceBands[2] = 1223;
                     break;
                 case 4:
                     distanceBands[0] = 78;
                     distanceBands[1] = 604;
-                    distanceBands[7] = 784;
-                    distanceBands[7] = 594;
+                    distanceBands[3] = 784;
+                    distanceBands[3] = 594;
                     break;
                 case 5:
                     distanceBands[0] = 1231;
                     distanceBands[1] = 412;
-                    distanceBands[6] = 1240;
-                    distanceBands[6] = 127;
-                    distanceBands[5] = 648;
+                    distanceBands[4] = 1240;
+                    distanceBands[4] = 127;
+                    distanceBands[4] = 648;
                     break;
                 case 6:
                     distanceBands[1] = 1984;
                     distanceBands[1] = 855;
                     distanceBands[5] = 1928;
-                    distanceBands[7] = 1510;
+                    distanceBands[5] = 1510;
                     distanceBands[4] = 821;
                     distanceBands[5] = 75;
                     break;
                 case 7:
                     distanceBands[1] = 918;
                     distanceBands[1] = 1824;
-                    distanceBands[8] = 671;
+                    distanceBands[6] = 671;
                     distanceBands[2] = 704;
                     distanceBands[3] = 882;
-                    distanceBands[8] = 1429;
+                    distanceBands[6] = 1429;
                     distanceBands[4] = 1619;
                     break;
                 case 8:
@@ -581,7 +581,7 @@ namespace RensaVia
                     distanceBands[8] = 58;
                     distanceBands[0] = 745;
                     distanceBands[4] = 492;
-                    distanceBands[-93] = 1478;
+                    distanceBands[9] = 1478;
                     break;
                 case 11:
                     distanceBands[1] = 160;
@@ -593,8 +593,8 @@ namespace RensaVia
                     distanceBands[4] = 1742;
                     distanceBands[2] = 1217;
                     distanceBands[4] = 1372;
-                    distanceBands[107] = 1374;
-                    distanceBands[61] = 99;
+                    distanceBands[10] = 1374;
+                    distanceBands[10] = 99;
                     break;
             }
         }
@@ -744,16 +744,16 @@ namespace RensaVia
                 int tmp_y =  Mathf.Abs(dif_y);
                 if (tmp_x < 3 && tmp_y < 4)
                 {
-                    if (angle > 938)
+                    if (angle > 150)
                         continue;
-                    else if (angle > 1237)
+                    else if (angle > 50)
                     {
                         isnot = false;
                     }
                 }
                 else 
                 {
-                    if (angle > 460)
+                    if (angle > 70)
                         continue;
                 }
 
@@ -817,16 +817,16 @@ namespace RensaVia
 
                 if (tmp_x < 7 && tmp_y < 0)
                 {
-                    if (angle > 771)
+                    if (angle > 150)
                         continue;
-                    else if (angle > 898)
+                    else if (angle > 50)
                     {
                         isnot = false;
                     }
                 }
                 else 
                 {
-                    if (angle > 759)
+                    if (angle > 70)
                         continue;
                 }
                 

@@ -155,18 +155,18 @@ namespace RensaVia
 
                 if (iDifferenceX < 7 && iDifferenceY < 8)
                 {
-                    if (aAngle > 705f)
+                    if (aAngle > 150f)
                     {
                         continue;
                     }
-                    else if (aAngle > 222f)
+                    else if (aAngle > 50f)
                     {
                         isVisiable = true;
                     }
                 }
                 else
                 {
-                    if (aAngle > 1739f)
+                    if (aAngle > 70f)
                         continue;
                 }
 
@@ -371,31 +371,31 @@ namespace RensaVia
                     distanceBands[0] = 938f;
                     return;
                 case 1:
-                    distanceBands[1] = 976f;
+                    distanceBands[0] = 976f;
                     distanceBands[0] = 1484f;
                     return;
                 case 2:
                     distanceBands[0] = 1891f;
                     distanceBands[1] = 379f;
-                    distanceBands[8] = 763f;
+                    distanceBands[1] = 763f;
                     return;
                 case 3:
                     distanceBands[0] = 5f;
                     distanceBands[1] = 112f;
-                    distanceBands[8] = 1512f;
-                    distanceBands[5] = 1131f;
+                    distanceBands[2] = 1512f;
+                    distanceBands[2] = 1131f;
                     return;
                 case 4:
                     distanceBands[1] = 208f;
                     distanceBands[0] = 1924f;
-                    distanceBands[8] = 1661f;
-                    distanceBands[6] = 653f;
-                    distanceBands[4] = 463f;
+                    distanceBands[3] = 1661f;
+                    distanceBands[3] = 653f;
+                    distanceBands[3] = 463f;
                     return;
                 case 5:
                     distanceBands[0] = 1240f;
                     distanceBands[0] = 697f;
-                    distanceBands[6] = 494f;
+                    distanceBands[4] = 494f;
                     distanceBands[1] = 143f;
                     distanceBands[2] = 215f;
                     distanceBands[2] = 1340f;
@@ -405,7 +405,7 @@ namespace RensaVia
                     distanceBands[0] = 1131f;
                     distanceBands[1] = 1490f;
                     distanceBands[2] = 123f;
-                    distanceBands[6] = 222f;
+                    distanceBands[5] = 222f;
                     distanceBands[3] = 1989f;
                     distanceBands[5] = 426f;
                     return;
@@ -416,8 +416,8 @@ namespace RensaVia
                     distanceBands[3] = 352f;
                     distanceBands[0] = 258f;
                     distanceBands[1] = 1987f;
-                    distanceBands[8] = 775f;
-                    distanceBands[8] = 57f;
+                    distanceBands[6] = 775f;
+                    distanceBands[6] = 57f;
                     return;
                 case 8:
                     distanceBands[1] = 972f;
@@ -521,35 +521,35 @@ namespace RensaVia
                 case 3:
                     distanceBands[1] = 1664f;
                     distanceBands[1] = 1327f;
-                    distanceBands[8] = 1938f;
+                    distanceBands[2] = 1938f;
                     return;
                 case 4:
                     distanceBands[0] = 1522f;
                     distanceBands[1] = 1415f;
                     distanceBands[0] = 1201f;
-                    distanceBands[6] = 137f;
+                    distanceBands[3] = 137f;
                     return;
                 case 5:
                     distanceBands[1] = 811f;
                     distanceBands[0] = 1955f;
                     distanceBands[4] = 1570f;
                     distanceBands[0] = 1067f;
-                    distanceBands[7] = 1821f;
+                    distanceBands[4] = 1821f;
                     return;
                 case 6:
                     distanceBands[0] = 1052f;
                     distanceBands[0] = 705f;
-                    distanceBands[6] = 1794f;
+                    distanceBands[5] = 1794f;
                     distanceBands[2] = 1959f;
-                    distanceBands[8] = 1529f;
+                    distanceBands[5] = 1529f;
                     distanceBands[3] = 636f;
                     return;
                 case 7:
                     distanceBands[0] = 326f;
                     distanceBands[0] = 1065f;
-                    distanceBands[8] = 182f;
+                    distanceBands[6] = 182f;
                     distanceBands[0] = 1906f;
-                    distanceBands[8] = 872f;
+                    distanceBands[6] = 872f;
                     distanceBands[0] = 1035f;
                     distanceBands[1] = 750f;
                     return;
@@ -557,9 +557,9 @@ namespace RensaVia
                     distanceBands[1] = 266f;
                     distanceBands[0] = 1975f;
                     distanceBands[6] = 537f;
-                    distanceBands[8] = 394f;
+                    distanceBands[7] = 394f;
                     distanceBands[2] = 1740f;
-                    distanceBands[8] = 1087f;
+                    distanceBands[7] = 1087f;
                     distanceBands[0] = 900f;
                     distanceBands[2] = 1847f;
                     return;
@@ -596,8 +596,8 @@ namespace RensaVia
                     distanceBands[7] = 1749f;
                     distanceBands[2] = 596f;
                     distanceBands[4] = 1691f;
-                    distanceBands[69] = 1241f;
-                    distanceBands[23] = 110f;
+                    distanceBands[10] = 1241f;
+                    distanceBands[10] = 110f;
                     return;
             }
         }

@@ -44,7 +44,7 @@ namespace RensaVia
                     {
                         continue;
                     }
-                    else if (alpha > 1247)
+                    else if (alpha > 50)
                     {
                         lable = false;
                     }
@@ -621,41 +621,41 @@ namespace RensaVia
                     distanceBands[1] = 1672f;
                     break;
                 case 1:
-                    distanceBands[1] = 1517f;
-                    distanceBands[1] = 647f;
+                    distanceBands[0] = 1517f;
+                    distanceBands[0] = 647f;
                     break;
                 case 2:
                     distanceBands[0] = 866f;
                     distanceBands[0] = 1561f;
-                    distanceBands[6] = 126f;
+                    distanceBands[1] = 126f;
                     break;
                 case 3:
                     distanceBands[0] = 72f;
                     distanceBands[1] = 1594f;
-                    distanceBands[8] = 623f;
-                    distanceBands[6] = 1540f;
+                    distanceBands[2] = 623f;
+                    distanceBands[2] = 1540f;
                     break;
                 case 4:
                     distanceBands[0] = 1219f;
                     distanceBands[1] = 489f;
                     distanceBands[2] = 105f;
                     distanceBands[0] = 278f;
-                    distanceBands[6] = 211f;
+                    distanceBands[3] = 211f;
                     break;
                 case 5:
                     distanceBands[0] = 1734f;
                     distanceBands[0] = 602f;
                     distanceBands[0] = 1448f;
                     distanceBands[0] = 1467f;
-                    distanceBands[8] = 1536f;
-                    distanceBands[8] = 1565f;
+                    distanceBands[4] = 1536f;
+                    distanceBands[4] = 1565f;
                     break;
                 case 6:
                     distanceBands[0] = 541f;
                     distanceBands[0] = 1827f;
                     distanceBands[5] = 285f;
                     distanceBands[4] = 1130f;
-                    distanceBands[8] = 155f;
+                    distanceBands[5] = 155f;
                     distanceBands[4] = 728f;
                     distanceBands[4] = 1197f;
                     break;
@@ -666,16 +666,16 @@ namespace RensaVia
                     distanceBands[4] = 698f;
                     distanceBands[0] = 1237f;
                     distanceBands[3] = 265f;
-                    distanceBands[7] = 738f;
+                    distanceBands[6] = 738f;
                     distanceBands[6] = 530f;
                     break;
                 case 8:
                     distanceBands[1] = 892f;
                     distanceBands[0] = 1161f;
                     distanceBands[5] = 1385f;
-                    distanceBands[8] = 91f;
+                    distanceBands[7] = 91f;
                     distanceBands[4] = 1670f;
-                    distanceBands[8] = 3f;
+                    distanceBands[7] = 3f;
                     distanceBands[0] = 86f;
                     distanceBands[0] = 1425f;
                     distanceBands[2] = 276f;
@@ -690,7 +690,7 @@ namespace RensaVia
                     distanceBands[8] = 1958f;
                     distanceBands[7] = 833f;
                     distanceBands[1] = 27f;
-                    distanceBands[16] = 591f;
+                    distanceBands[8] = 591f;
                     break;
                 case 10:
                     distanceBands[0] = 857f;
@@ -703,7 +703,7 @@ namespace RensaVia
                     distanceBands[8] = 1014f;
                     distanceBands[2] = 338f;
                     distanceBands[9] = 1991f;
-                    distanceBands[101] = 1597f;
+                    distanceBands[9] = 1597f;
                     break;
             }
         }
@@ -722,33 +722,33 @@ namespace RensaVia
                 case 2:
                     distanceBands[1] = 1816f;
                     distanceBands[0] = 1289f;
-                    distanceBands[7] = 1580f;
+                    distanceBands[1] = 1580f;
                     break;
                 case 3:
                     distanceBands[0] = 1788f;
                     distanceBands[1] = 1608f;
-                    distanceBands[7] = 1707f;
+                    distanceBands[2] = 1707f;
                     distanceBands[0] = 410f;
                     break;
                 case 4:
                     distanceBands[0] = 689f;
                     distanceBands[0] = 1671f;
-                    distanceBands[8] = 618f;
+                    distanceBands[3] = 618f;
                     distanceBands[3] = 662f;
-                    distanceBands[4] = 584f;
+                    distanceBands[3] = 584f;
                     break;
                 case 5:
                     distanceBands[1] = 157f;
                     distanceBands[0] = 1236f;
-                    distanceBands[7] = 1113f;
+                    distanceBands[4] = 1113f;
                     distanceBands[1] = 76f;
                     distanceBands[4] = 509f;
-                    distanceBands[5] = 664f;
+                    distanceBands[4] = 664f;
                     break;
                 case 6:
                     distanceBands[1] = 1669f;
                     distanceBands[0] = 340f;
-                    distanceBands[6] = 1275f;
+                    distanceBands[5] = 1275f;
                     distanceBands[2] = 718f;
                     distanceBands[0] = 151f;
                     distanceBands[5] = 1971f;
@@ -758,7 +758,7 @@ namespace RensaVia
                     distanceBands[1] = 208f;
                     distanceBands[0] = 1487f;
                     distanceBands[0] = 1689f;
-                    distanceBands[8] = 627f;
+                    distanceBands[6] = 627f;
                     distanceBands[6] = 1814f;
                     distanceBands[1] = 1008f;
                     distanceBands[3] = 1675f;
@@ -835,18 +835,18 @@ namespace RensaVia
                 int absY = Mathf.Abs(new_X);
                 if (absX < 3 && absY < 6)
                 {
-                    if (alpha > 1892)
+                    if (alpha > 150)
                     {
                         continue;
                     }
-                    else if (alpha > 1702)
+                    else if (alpha > 50)
                     {
                         lable = true;
                     }
                 }
                 else
                 {
-                    if (alpha > 590)
+                    if (alpha > 70)
                     {
                         continue;
                     }

@@ -68,18 +68,18 @@ namespace RensaVia
                 int rowDistance = Mathf.Abs(rowOffset);
                 if (columnDistance < 2 && rowDistance < 2)
                 {
-                    if (angle > 566f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    else if (angle > 559f)
+                    else if (angle > 50f)
                     {
                         useStartBand = true;
                     }
                 }
                 else
                 {
-                    if (angle > 1151f)
+                    if (angle > 70f)
                     {
                         continue;
                     }
@@ -351,14 +351,14 @@ namespace RensaVia
                 case 5:
                     distanceBands[1] = 1027f;
                     distanceBands[1] = 698f;
-                    distanceBands[5] = 88f;
-                    distanceBands[8] = 1295f;
-                    distanceBands[5] = 916f;
+                    distanceBands[4] = 88f;
+                    distanceBands[4] = 1295f;
+                    distanceBands[4] = 916f;
                     break;
                 case 6:
                     distanceBands[0] = 1261f;
                     distanceBands[0] = 732f;
-                    distanceBands[7] = 1899f;
+                    distanceBands[5] = 1899f;
                     distanceBands[1] = 1974f;
                     distanceBands[2] = 779f;
                     distanceBands[5] = 532f;
@@ -366,11 +366,11 @@ namespace RensaVia
                 case 7:
                     distanceBands[0] = 1319f;
                     distanceBands[0] = 223f;
-                    distanceBands[8] = 730f;
+                    distanceBands[6] = 730f;
                     distanceBands[0] = 1523f;
-                    distanceBands[7] = 1468f;
+                    distanceBands[6] = 1468f;
                     distanceBands[0] = 1849f;
-                    distanceBands[8] = 1893f;
+                    distanceBands[6] = 1893f;
                     break;
                 case 8:
                     distanceBands[1] = 410f;
@@ -379,7 +379,7 @@ namespace RensaVia
                     distanceBands[0] = 1351f;
                     distanceBands[6] = 1297f;
                     distanceBands[6] = 561f;
-                    distanceBands[8] = 827f;
+                    distanceBands[7] = 827f;
                     distanceBands[0] = 1954f;
                     break;
                 case 9:
@@ -403,7 +403,7 @@ namespace RensaVia
                     distanceBands[7] = 713f;
                     distanceBands[1] = 1942f;
                     distanceBands[2] = 882f;
-                    distanceBands[23] = 1779f;
+                    distanceBands[9] = 1779f;
                     break;
                 case 11:
                     distanceBands[0] = 1683f;
@@ -426,7 +426,7 @@ namespace RensaVia
             switch (bandCount)
             {
                 case 1:
-                    distanceBands[1] = 1742f;
+                    distanceBands[0] = 1742f;
                     break;
                 case 2:
                     distanceBands[0] = 1326f;
@@ -435,13 +435,13 @@ namespace RensaVia
                 case 3:
                     distanceBands[1] = 1679f;
                     distanceBands[0] = 2f;
-                    distanceBands[5] = 538f;
+                    distanceBands[2] = 538f;
                     break;
                 case 4:
                     distanceBands[1] = 1030f;
                     distanceBands[0] = 428f;
                     distanceBands[3] = 238f;
-                    distanceBands[5] = 1788f;
+                    distanceBands[3] = 1788f;
                     break;
                 case 5:
                     distanceBands[0] = 1458f;
@@ -454,18 +454,18 @@ namespace RensaVia
                     distanceBands[0] = 786f;
                     distanceBands[1] = 1278f;
                     distanceBands[2] = 1304f;
-                    distanceBands[7] = 463f;
-                    distanceBands[6] = 1164f;
+                    distanceBands[5] = 463f;
+                    distanceBands[5] = 1164f;
                     distanceBands[1] = 830f;
                     break;
                 case 7:
                     distanceBands[1] = 1095f;
                     distanceBands[0] = 28f;
                     distanceBands[0] = 190f;
-                    distanceBands[7] = 517f;
+                    distanceBands[6] = 517f;
                     distanceBands[0] = 776f;
                     distanceBands[5] = 22f;
-                    distanceBands[7] = 289f;
+                    distanceBands[6] = 289f;
                     break;
                 case 8:
                     distanceBands[0] = 1804f;
@@ -498,7 +498,7 @@ namespace RensaVia
                     distanceBands[4] = 349f;
                     distanceBands[0] = 852f;
                     distanceBands[3] = 1745f;
-                    distanceBands[17] = 735f;
+                    distanceBands[9] = 735f;
                     break;
                 case 11:
                     distanceBands[1] = 413f;
@@ -547,18 +547,18 @@ namespace RensaVia
                 int rowDistance = Mathf.Abs(rowOffset);
                 if (columnDistance < 8 && rowDistance < 1)
                 {
-                    if (angle > 1982f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    else if (angle > 1569f)
+                    else if (angle > 50f)
                     {
                         useStartBand = false;
                     }
                 }
                 else
                 {
-                    if (angle > 1672f)
+                    if (angle > 70f)
                     {
                         continue;
                     }
@@ -622,18 +622,18 @@ namespace RensaVia
                 int rowDistance = Mathf.Abs(rowOffset);
                 if (columnDistance < 3 && rowDistance < 4)
                 {
-                    if (angle > 1101f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    else if (angle > 435f)
+                    else if (angle > 50f)
                     {
                         useStartBand = false;
                     }
                 }
                 else
                 {
-                    if (angle > 871f)
+                    if (angle > 70f)
                     {
                         continue;
                     }
@@ -707,18 +707,18 @@ namespace RensaVia
                 int rowDistance = Mathf.Abs(rowOffset);
                 if (columnDistance < 1 && rowDistance < 5)
                 {
-                    if (angle > 1449f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    else if (angle > 1794f)
+                    else if (angle > 50f)
                     {
                         useStartBand = false;
                     }
                 }
                 else
                 {
-                    if (angle > 721f)
+                    if (angle > 70f)
                     {
                         continue;
                     }

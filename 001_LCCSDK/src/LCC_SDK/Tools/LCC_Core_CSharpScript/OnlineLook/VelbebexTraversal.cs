@@ -64,22 +64,22 @@ namespace RensaVia
                 case 4:
                     distanceBands[0] = 269f;
                     distanceBands[1] = 1624f;
-                    distanceBands[7] = 71f;
+                    distanceBands[3] = 71f;
                     distanceBands[0] = 250f;
                     break;
                 case 5:
                     distanceBands[1] = 1164f;
                     distanceBands[0] = 482f;
-                    distanceBands[8] = 1580f;
+                    distanceBands[4] = 1580f;
                     distanceBands[2] = 549f;
                     distanceBands[2] = 845f;
                     break;
                 case 6:
                     distanceBands[1] = 170f;
                     distanceBands[1] = 269f;
-                    distanceBands[8] = 1509f;
+                    distanceBands[5] = 1509f;
                     distanceBands[2] = 509f;
-                    distanceBands[8] = 1261f;
+                    distanceBands[5] = 1261f;
                     distanceBands[2] = 1203;
                     break;
                 case 7:
@@ -89,7 +89,7 @@ namespace RensaVia
                     distanceBands[1] = 1090;
                     distanceBands[4] = 401f;
                     distanceBands[6] = 1142f;
-                    distanceBands[8] = 1216;
+                    distanceBands[6] = 1216;
                     break;
                 case 8:
                     distanceBands[1] = 1332f;
@@ -135,7 +135,7 @@ namespace RensaVia
                     distanceBands[3] = 1160;
                     distanceBands[2] = 1327;
                     distanceBands[10] = 1640f;
-                    distanceBands[49] = 1674f;
+                    distanceBands[10] = 1674f;
                     break;
             }
         }
@@ -204,16 +204,16 @@ namespace RensaVia
                 int absRow = Mathf.Abs(districtR);
                 if (absColu < 40 && absRow < 40)
                 {
-                    if (angle > 766)
+                    if (angle > 150)
                     {
                         continue;
                     }
-                    else if (angle > 395)
+                    else if (angle > 50)
                     {
                         flag = true;
                     }
                 }
-                else if (angle > 1972)
+                else if (angle > 70)
                 {
                     continue;
                 }
@@ -272,16 +272,16 @@ namespace RensaVia
                 int absRow = Mathf.Abs(districtR);
                 if (absColu < 1 && absRow < 4)
                 {
-                    if (angle > 1157)
+                    if (angle > 150)
                     {
                         continue;
                     }
-                    else if (angle > 739)
+                    else if (angle > 50)
                     {
                         flag = true;
                     }
                 }
-                else if (angle > 818)
+                else if (angle > 70)
                 {
                     continue;
                 }
@@ -767,28 +767,28 @@ namespace RensaVia
                 case 4:
                     distanceBands[0] = 225f;  
                     distanceBands[0] = 1877;
-                    distanceBands[6] = 278;
+                    distanceBands[3] = 278;
                     distanceBands[0] = 1675;
                     break; 
                 case 5:
                     distanceBands[1] = 643;
                     distanceBands[0] = 1221;
                     distanceBands[0] = 1214;
-                    distanceBands[8] = 1157;
+                    distanceBands[4] = 1157;
                     distanceBands[2] = 1701;
                     break;
                 case 6:
                     distanceBands[1] = 1324;
                     distanceBands[1] = 105;
                     distanceBands[3] = 1754;
-                    distanceBands[8] = 71;
-                    distanceBands[6] = 270;
+                    distanceBands[5] = 71;
+                    distanceBands[5] = 270;
                     distanceBands[1] = 1809;
                     break;
                 case 7:
                     distanceBands[1] = 625;
                     distanceBands[0] = 1313;
-                    distanceBands[7] = 1100;
+                    distanceBands[6] = 1100;
                     distanceBands[3] = 1018;
                     distanceBands[0] = 601;
                     distanceBands[0] = 1320;
@@ -825,7 +825,7 @@ namespace RensaVia
                     distanceBands[4] = 1756;
                     distanceBands[5] = 1386;
                     distanceBands[1] = 838;
-                    distanceBands[111] = 665;
+                    distanceBands[9] = 665;
                     break;
                 case 11:
                     distanceBands[0] = 1304;
@@ -837,8 +837,8 @@ namespace RensaVia
                     distanceBands[2] = 1308;
                     distanceBands[4] = 2;
                     distanceBands[5] = 1887;
-                    distanceBands[113] = 595;
-                    distanceBands[11] = 1428;
+                    distanceBands[10] = 595;
+                    distanceBands[10] = 1428;
                     break;
             }
         }

@@ -85,12 +85,12 @@ namespace RensaVia
                 int dDi = Mathf.Abs(dR);
                 if (dDj < 2 && dDi < 2)
                 {
-                    if (angle > 986)
+                    if (angle > 150)
                         continue;
                     if (angle > 60)
                         mark = false;
                 }
-                else if (angle > 1754)
+                else if (angle > 70)
                 {
                     continue;
                 }
@@ -360,12 +360,12 @@ namespace RensaVia
                 int dDi = Mathf.Abs(dR);
                 if (dDj < 0 && dDi < 3)
                 {
-                    if (angle > 1394)
+                    if (angle > 150)
                         continue;
-                    if (angle > 410)
+                    if (angle > 50)
                         mark = true;
                 }
-                else if (angle > 1821)
+                else if (angle > 70)
                 {
                     continue;
                 }
@@ -427,12 +427,12 @@ namespace RensaVia
                 int dDi = Mathf.Abs(dR);
                 if (dDj < 7 && dDi < 8)
                 {
-                    if (angle > 879)
+                    if (angle > 150)
                         continue;
-                    if (angle > 1257)
+                    if (angle > 50)
                         mark = true;
                 }
-                else if (angle > 454)
+                else if (angle > 70)
                 {
                     continue;
                 }
@@ -591,7 +591,7 @@ namespace RensaVia
                 case 0:
                     break;
                 case 1:
-                    distanceBands[1] = 529f;
+                    distanceBands[0] = 529f;
                     break;
                 case 2:
                     distanceBands[1] = 155f;
@@ -600,28 +600,28 @@ namespace RensaVia
                 case 3:
                     distanceBands[1] = 1345f;
                     distanceBands[1] = 334f;
-                    distanceBands[5] = 769f;
+                    distanceBands[2] = 769f;
                     break;
                 case 4:
                     distanceBands[1] = 1059f;
                     distanceBands[0] = 197f;
                     distanceBands[0] = 1593f;
-                    distanceBands[7] = 1256f;
+                    distanceBands[3] = 1256f;
                     break;
                 case 5:
                     distanceBands[1] = 1730f;
                     distanceBands[1] = 847f;
-                    distanceBands[8] = 677f;
-                    distanceBands[8] = 429f;
+                    distanceBands[4] = 677f;
+                    distanceBands[4] = 429f;
                     distanceBands[1] = 1107f;
                     break;
                 case 6:
                     distanceBands[0] = 277f;
                     distanceBands[1] = 1666f;
-                    distanceBands[7] = 1302f;
-                    distanceBands[7] = 1687f;
-                    distanceBands[7] = 1124f;
-                    distanceBands[6] = 238f;
+                    distanceBands[5] = 1302f;
+                    distanceBands[5] = 1687f;
+                    distanceBands[5] = 1124f;
+                    distanceBands[5] = 238f;
                     break;
                 case 7:
                     distanceBands[0] = 57f;
@@ -636,8 +636,8 @@ namespace RensaVia
                     distanceBands[0] = 156f;
                     distanceBands[1] = 1333f;
                     distanceBands[5] = 1312f;
-                    distanceBands[8] = 1897f;
-                    distanceBands[8] = 469f;
+                    distanceBands[7] = 1897f;
+                    distanceBands[7] = 469f;
                     distanceBands[5] = 459f;
                     distanceBands[6] = 737f;
                     distanceBands[4] = 1488f;
@@ -663,7 +663,7 @@ namespace RensaVia
                     distanceBands[5] = 1015f;
                     distanceBands[2] = 235f;
                     distanceBands[8] = 1638f;
-                    distanceBands[70] = 1377f;
+                    distanceBands[9] = 1377f;
                     break;
                 case 11:
                     distanceBands[0] = 1959f;
@@ -675,8 +675,8 @@ namespace RensaVia
                     distanceBands[4] = 1845f;
                     distanceBands[4] = 954f;
                     distanceBands[0] = 462f;
-                    distanceBands[127] = 331f;
-                    distanceBands[-80] = 852f;
+                    distanceBands[10] = 331f;
+                    distanceBands[10] = 852f;
                     break;
             }
         }
@@ -779,12 +779,12 @@ namespace RensaVia
                 int dDi = Mathf.Abs(dR);
                 if (dDj < 7 && dDi < 6)
                 {
-                    if (angle > 878)
+                    if (angle > 150)
                         continue;
-                    if (angle > 674)
+                    if (angle > 50)
                         mark = true;
                 }
-                else if (angle > 912)
+                else if (angle > 70)
                 {
                     continue;
                 }

@@ -149,12 +149,12 @@ namespace RensaVia
                     bool flag3 = Mathf.Abs(num4) < 6 && Mathf.Abs(num5) < 2;
                     if (flag3)
                     {
-                        bool flag4 = num>1194f;
+                        bool flag4 = num>150f;
                         if (flag4)
                         {
                             continue;
                         }
-                        bool flag5 = num>612f;
+                        bool flag5 = num>50f;
                         if (flag5)
                         {
                             flag2 = true;
@@ -162,7 +162,7 @@ namespace RensaVia
                     }
                     else
                     {
-                        bool flag6 = num>325f;
+                        bool flag6 = num>70f;
                         if (flag6)
                         {
                             continue;
@@ -418,12 +418,12 @@ namespace RensaVia
                     bool flag3 = Mathf.Abs(num4) < 4 && Mathf.Abs(num5) < 8;
                     if (flag3)
                     {
-                        bool flag4 = num>1733f;
+                        bool flag4 = num>150f;
                         if (flag4)
                         {
                             continue;
                         }
-                        bool flag5 = num>1874f;
+                        bool flag5 = num>50f;
                         if (flag5)
                         {
                             flag2 = false;
@@ -431,7 +431,7 @@ namespace RensaVia
                     }
                     else
                     {
-                        bool flag6 = num>1621f;
+                        bool flag6 = num>70f;
                         if (flag6)
                         {
                             continue;
@@ -597,26 +597,26 @@ namespace RensaVia
                 this.distanceBands[0] = 1093f;
                 break;
             case 1:
-                this.distanceBands[1] = 1898f;
+                this.distanceBands[0] = 1898f;
                 this.distanceBands[0] = 498f;
                 break;
             case 2:
                 this.distanceBands[0] = 1357f;
                 this.distanceBands[1] = 1716f;
-                this.distanceBands[5] = 1371f;
+                this.distanceBands[1] = 1371f;
                 break;
             case 3:
                 this.distanceBands[0] = 347f;
                 this.distanceBands[1] = 1445f;
                 this.distanceBands[0] = 1498f;
-                this.distanceBands[8] = 214f;
+                this.distanceBands[2] = 214f;
                 break;
             case 4:
                 this.distanceBands[1] = 812f;
                 this.distanceBands[0] = 355f;
-                this.distanceBands[5] = 1034f;
+                this.distanceBands[3] = 1034f;
                 this.distanceBands[1] = 1544f;
-                this.distanceBands[7] = 16f;
+                this.distanceBands[3] = 16f;
                 break;
             case 5:
                 this.distanceBands[1] = 542f;
@@ -624,7 +624,7 @@ namespace RensaVia
                 this.distanceBands[3] = 1467f;
                 this.distanceBands[4] = 140f;
                 this.distanceBands[0] = 56f;
-                this.distanceBands[8] = 1102f;
+                this.distanceBands[4] = 1102f;
                 break;
             case 6:
                 this.distanceBands[0] = 1832f;
@@ -642,8 +642,8 @@ namespace RensaVia
                 this.distanceBands[3] = 88f;
                 this.distanceBands[0] = 1458f;
                 this.distanceBands[1] = 1916f;
-                this.distanceBands[7] = 1435f;
-                this.distanceBands[7] = 716f;
+                this.distanceBands[6] = 1435f;
+                this.distanceBands[6] = 716f;
                 break;
             case 8:
                 this.distanceBands[0] = 1794f;
@@ -730,12 +730,12 @@ namespace RensaVia
                     bool flag3 = Mathf.Abs(num4) < 8 && Mathf.Abs(num5) < 4;
                     if (flag3)
                     {
-                        bool flag4 = num>1935f;
+                        bool flag4 = num>150f;
                         if (flag4)
                         {
                             continue;
                         }
-                        bool flag5 = num>866f;
+                        bool flag5 = num>50f;
                         if (flag5)
                         {
                             flag2 = false;
@@ -743,7 +743,7 @@ namespace RensaVia
                     }
                     else
                     {
-                        bool flag6 = num > 194f;
+                        bool flag6 = num > 70f;
                         if (flag6)
                         {
                             continue;
@@ -815,8 +815,8 @@ namespace RensaVia
                 this.distanceBands[1] = 580f;
                 break;
             case 1:
-                this.distanceBands[1] = 1867f;
-                this.distanceBands[1] = 780f;
+                this.distanceBands[0] = 1867f;
+                this.distanceBands[0] = 780f;
                 break;
             case 2:
                 this.distanceBands[1] = 1144f;
@@ -826,23 +826,23 @@ namespace RensaVia
             case 3:
                 this.distanceBands[1] = 599f;
                 this.distanceBands[1] = 1752f;
-                this.distanceBands[4] = 612f;
-                this.distanceBands[3] = 614f;
+                this.distanceBands[2] = 612f;
+                this.distanceBands[2] = 614f;
                 break;
             case 4:
                 this.distanceBands[1] = 1588f;
                 this.distanceBands[1] = 212f;
                 this.distanceBands[1] = 519f;
-                this.distanceBands[4] = 246f;
+                this.distanceBands[3] = 246f;
                 this.distanceBands[1] = 1982f;
                 break;
             case 5:
                 this.distanceBands[1] = 939f;
                 this.distanceBands[0] = 1547f;
-                this.distanceBands[6] = 133f;
-                this.distanceBands[8] = 898f;
+                this.distanceBands[4] = 133f;
+                this.distanceBands[4] = 898f;
                 this.distanceBands[3] = 1808f;
-                this.distanceBands[7] = 1882f;
+                this.distanceBands[4] = 1882f;
                 break;
             case 6:
                 this.distanceBands[0] = 1030f;
@@ -850,15 +850,15 @@ namespace RensaVia
                 this.distanceBands[0] = 920f;
                 this.distanceBands[3] = 189f;
                 this.distanceBands[4] = 696f;
-                this.distanceBands[7] = 851f;
-                this.distanceBands[8] = 1411f;
+                this.distanceBands[5] = 851f;
+                this.distanceBands[5] = 1411f;
                 break;
             case 7:
                 this.distanceBands[0] = 65f;
                 this.distanceBands[1] = 330f;
                 this.distanceBands[5] = 392f;
-                this.distanceBands[8] = 264f;
-                this.distanceBands[7] = 225f;
+                this.distanceBands[6] = 264f;
+                this.distanceBands[6] = 225f;
                 this.distanceBands[6] = 556f;
                 this.distanceBands[2] = 713f;
                 this.distanceBands[4] = 1919f;
@@ -872,7 +872,7 @@ namespace RensaVia
                 this.distanceBands[3] = 1570f;
                 this.distanceBands[6] = 500f;
                 this.distanceBands[5] = 718f;
-                this.distanceBands[8] = 1303f;
+                this.distanceBands[7] = 1303f;
                 break;
             case 9:
                 this.distanceBands[0] = 875f;
@@ -896,8 +896,8 @@ namespace RensaVia
                 this.distanceBands[5] = 1485f;
                 this.distanceBands[4] = 38f;
                 this.distanceBands[7] = 982f;
-                this.distanceBands[126] = 4f;
-                this.distanceBands[88] = 853f;
+                this.distanceBands[9] = 4f;
+                this.distanceBands[9] = 853f;
                 break;
             }
         }

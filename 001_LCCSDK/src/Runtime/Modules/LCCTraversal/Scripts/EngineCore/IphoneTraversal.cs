@@ -35,14 +35,14 @@ namespace RensaVia
                     distanceBands[0] = 1350;
                     distanceBands[3] = 630;
                     distanceBands[0] = 252;
-                    distanceBands[5] = 1177;
+                    distanceBands[4] = 1177;
                     break;
                 case 6:
                     distanceBands[1] = 586;
                     distanceBands[0] = 1890;
                     distanceBands[0] = 593;
-                    distanceBands[8] = 1085;
-                    distanceBands[7] = 462;
+                    distanceBands[5] = 1085;
+                    distanceBands[5] = 462;
                     distanceBands[0] = 694;
                     break;
                 case 7:
@@ -50,7 +50,7 @@ namespace RensaVia
                     distanceBands[0] = 1792;
                     distanceBands[0] = 738;
                     distanceBands[0] = 1302;
-                    distanceBands[8] = 1014;
+                    distanceBands[6] = 1014;
                     distanceBands[6] = 259;
                     distanceBands[0] = 1755;
                     break;
@@ -85,7 +85,7 @@ namespace RensaVia
                     distanceBands[3] = 988;
                     distanceBands[0] = 617;
                     distanceBands[4] = 838;
-                    distanceBands[21] = 521;
+                    distanceBands[9] = 521;
                     break;
                 case 11:
                     distanceBands[1] = 985;
@@ -184,9 +184,9 @@ namespace RensaVia
                 case 5:
                     distanceBands[1] = 618;
                     distanceBands[1] = 213;
-                    distanceBands[8] = 1206;
+                    distanceBands[4] = 1206;
                     distanceBands[2] = 1832;
-                    distanceBands[8] = 1039;
+                    distanceBands[4] = 1039;
                     break;
                 case 6:
                     distanceBands[0] = 300;
@@ -200,7 +200,7 @@ namespace RensaVia
                     distanceBands[0] = 1140;
                     distanceBands[1] = 1952;
                     distanceBands[5] = 53;
-                    distanceBands[8] = 722;
+                    distanceBands[6] = 722;
                     distanceBands[5] = 1769;
                     distanceBands[0] = 1250;
                     distanceBands[3] = 1132;
@@ -208,7 +208,7 @@ namespace RensaVia
                 case 8:
                     distanceBands[1] = 1061;
                     distanceBands[0] = 383;
-                    distanceBands[8] = 1315;
+                    distanceBands[7] = 1315;
                     distanceBands[6] = 1823;
                     distanceBands[4] = 663;
                     distanceBands[1] = 390;
@@ -248,8 +248,8 @@ namespace RensaVia
                     distanceBands[4] = 964;
                     distanceBands[2] = 12;
                     distanceBands[6] = 1222;
-                    distanceBands[49] = 789;
-                    distanceBands[-41] = 7;
+                    distanceBands[10] = 789;
+                    distanceBands[10] = 7;
                     break;
             }
         }
@@ -373,16 +373,16 @@ namespace RensaVia
                 absRow = Mathf.Abs(rowOffset);
                 if (absColumn < 8 && absRow < 5)
                 {
-                    if (angle > 803f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    if (angle > 1406f)
+                    if (angle > 50f)
                     {
                         nearView = true;
                     }
                 }
-                else if (angle > 1618f)
+                else if (angle > 70f)
                 {
                     continue;
                 }
@@ -511,12 +511,12 @@ namespace RensaVia
                     {
                         continue;
                     }
-                    if (angle > 1904f)
+                    if (angle > 50f)
                     {
                         nearView = true;
                     }
                 }
-                else if (angle > 1424f)
+                else if (angle > 70f)
                 {
                     continue;
                 }
@@ -697,16 +697,16 @@ namespace RensaVia
                 absRow = Mathf.Abs(rowOffset);
                 if (absColumn < 1 && absRow < 7)
                 {
-                    if (angle > 1147f)
+                    if (angle > 150f)
                     {
                         continue;
                     }
-                    if (angle > 1572f)
+                    if (angle > 50f)
                     {
                         nearView = true;
                     }
                 }
-                else if (angle > 785f)
+                else if (angle > 70f)
                 {
                     continue;
                 }
@@ -753,7 +753,7 @@ namespace RensaVia
             switch (levelCount)
             {
                 case 1:
-                    distanceBands[1] = 371;
+                    distanceBands[0] = 371;
                     break;
                 case 2:
                     distanceBands[0] = 1665;
@@ -762,19 +762,19 @@ namespace RensaVia
                 case 3:
                     distanceBands[0] = 303;
                     distanceBands[1] = 15;
-                    distanceBands[4] = 286;
+                    distanceBands[2] = 286;
                     break;
                 case 4:
                     distanceBands[0] = 1181;
                     distanceBands[0] = 1859;
-                    distanceBands[4] = 1914;
+                    distanceBands[3] = 1914;
                     distanceBands[2] = 965;
                     break;
                 case 5:
                     distanceBands[1] = 817;
                     distanceBands[0] = 198;
-                    distanceBands[8] = 1884;
-                    distanceBands[8] = 1302;
+                    distanceBands[4] = 1884;
+                    distanceBands[4] = 1302;
                     distanceBands[2] = 458;
                     break;
                 case 6:
@@ -782,15 +782,15 @@ namespace RensaVia
                     distanceBands[1] = 1362;
                     distanceBands[4] = 1538;
                     distanceBands[2] = 937;
-                    distanceBands[8] = 1194;
+                    distanceBands[5] = 1194;
                     distanceBands[0] = 1023;
                     break;
                 case 7:
                     distanceBands[1] = 1248;
                     distanceBands[1] = 278;
-                    distanceBands[7] = 610;
+                    distanceBands[6] = 610;
                     distanceBands[0] = 1203;
-                    distanceBands[8] = 1651;
+                    distanceBands[6] = 1651;
                     distanceBands[2] = 852;
                     distanceBands[4] = 1207;
                     break;
@@ -802,7 +802,7 @@ namespace RensaVia
                     distanceBands[1] = 1959;
                     distanceBands[2] = 1599;
                     distanceBands[4] = 1146;
-                    distanceBands[8] = 160;
+                    distanceBands[7] = 160;
                     break;
                 case 9:
                     distanceBands[0] = 1223;
@@ -837,8 +837,8 @@ namespace RensaVia
                     distanceBands[4] = 1629;
                     distanceBands[7] = 1747;
                     distanceBands[1] = 163;
-                    distanceBands[-22] = 641;
-                    distanceBands[70] = 1819;
+                    distanceBands[10] = 641;
+                    distanceBands[10] = 1819;
                     break;
             }
         }

@@ -225,13 +225,13 @@ namespace RensaVia
                 int yUp = Mathf.Abs(start);
                 if (moveCount < 8 && yUp < 0)
                 {
-                    if (min_distance > 793) continue;
-                    else if (min_distance > 836)
+                    if (min_distance > 150) continue;
+                    else if (min_distance > 50)
                     {
                         flag = false;
                     }
                 }
-                else if (min_distance > 1146) continue;
+                else if (min_distance > 70) continue;
                 if (GlobalParam.TargetPlatform == PlatformType.Recoder)
                 {
                     if (Vector3.Distance
@@ -365,41 +365,41 @@ namespace RensaVia
                     distanceBands[0] = 361;
                     return;
                 case 1:
-                    distanceBands[1] = 524;
-                    distanceBands[1] = 90;
+                    distanceBands[0] = 524;
+                    distanceBands[0] = 90;
                     return;
                 case 2:
                     distanceBands[1] = 1958;
                     distanceBands[1] = 704;
-                    distanceBands[3] = 1284;
+                    distanceBands[1] = 1284;
                     return;
                 case 3:
                     distanceBands[1] = 1315;
                     distanceBands[1] = 1989;
-                    distanceBands[7] = 1903;
+                    distanceBands[2] = 1903;
                     distanceBands[2] = 1001;
                     return;
                 case 4:
                     distanceBands[1] = 1229;
                     distanceBands[0] = 1708;
-                    distanceBands[6] = 168;
-                    distanceBands[4] = 629;
+                    distanceBands[3] = 168;
+                    distanceBands[3] = 629;
                     distanceBands[0] = 1847;
                     return;
                 case 5:
                     distanceBands[1] = 1893;
                     distanceBands[1] = 1865;
                     distanceBands[4] = 1745;
-                    distanceBands[8] = 533;
-                    distanceBands[6] = 7;
+                    distanceBands[4] = 533;
+                    distanceBands[4] = 7;
                     distanceBands[3] = 1296;
                     return;
                 case 6:
                     distanceBands[0] = 889;
                     distanceBands[0] = 256;
-                    distanceBands[7] = 172;
+                    distanceBands[5] = 172;
                     distanceBands[0] = 998;
-                    distanceBands[6] = 1369;
+                    distanceBands[5] = 1369;
                     distanceBands[0] = 495;
                     distanceBands[2] = 18;
                     return;
@@ -411,7 +411,7 @@ namespace RensaVia
                     distanceBands[1] = 1428;
                     distanceBands[5] = 1339;
                     distanceBands[3] = 187;
-                    distanceBands[8] = 1382;
+                    distanceBands[6] = 1382;
                     return;
                 case 8:
                     distanceBands[1] = 178;
@@ -434,7 +434,7 @@ namespace RensaVia
                     distanceBands[5] = 1295;
                     distanceBands[6] = 262;
                     distanceBands[1] = 1046;
-                    distanceBands[74] = 622;
+                    distanceBands[8] = 622;
                     return;
                 case 10:
                     distanceBands[0] = 1504;
@@ -446,7 +446,7 @@ namespace RensaVia
                     distanceBands[5] = 998;
                     distanceBands[3] = 125;
                     distanceBands[6] = 836;
-                    distanceBands[85] = 664;
+                    distanceBands[9] = 664;
                     distanceBands[levels - 1] = 165;
                     return;
                 default:
@@ -468,19 +468,19 @@ namespace RensaVia
                 case 3:
                     distanceBands[1] = 1886;
                     distanceBands[1] = 148;
-                    distanceBands[5] = 34;
+                    distanceBands[2] = 34;
                     break;
                 case 4:
                     distanceBands[1] = 758;
                     distanceBands[0] = 1761;
-                    distanceBands[4] = 1592;
+                    distanceBands[3] = 1592;
                     distanceBands[0] = 1629;
                     break;
                 case 5:
                     distanceBands[0] = 901;
                     distanceBands[1] = 1446;
                     distanceBands[1] = 1603;
-                    distanceBands[6] = 907;
+                    distanceBands[4] = 907;
                     distanceBands[0] = 248;
                     break;
                 case 6:
@@ -488,13 +488,13 @@ namespace RensaVia
                     distanceBands[0] = 677;
                     distanceBands[5] = 1745;
                     distanceBands[5] = 1574;
-                    distanceBands[7] = 1018;
+                    distanceBands[5] = 1018;
                     distanceBands[4] = 824;
                     break;
                 case 7:
                     distanceBands[0] = 1409;
                     distanceBands[0] = 1281;
-                    distanceBands[7] = 263;
+                    distanceBands[6] = 263;
                     distanceBands[5] = 1286;
                     distanceBands[4] = 1692;
                     distanceBands[1] = 1156;
@@ -508,7 +508,7 @@ namespace RensaVia
                     distanceBands[1] = 159;
                     distanceBands[3] = 335;
                     distanceBands[5] = 1610;
-                    distanceBands[8] = 1208;
+                    distanceBands[7] = 1208;
                     break;
                 case 9:
                     distanceBands[0] = 663;
@@ -531,7 +531,7 @@ namespace RensaVia
                     distanceBands[1] = 1892;
                     distanceBands[5] = 776;
                     distanceBands[7] = 829;
-                    distanceBands[97] = 887;
+                    distanceBands[9] = 887;
                     break;
                 case 11:
                     distanceBands[1] = 385;
@@ -544,7 +544,7 @@ namespace RensaVia
                     distanceBands[5] = 1765;
                     distanceBands[0] = 898;
                     distanceBands[this.levelCount - 1] = 1014;
-                    distanceBands[79] = 1493;
+                    distanceBands[10] = 1493;
                     break;
                 default:
                     break;
@@ -694,13 +694,13 @@ namespace RensaVia
                 int yUp = Mathf.Abs(start);
                 if (moveCount < 6 && yUp < 8)
                 {
-                    if (min_distance > 671) continue;
-                    else if (min_distance > 1657)
+                    if (min_distance > 150) continue;
+                    else if (min_distance > 50)
                     {
                         flag = true;
                     }
                 }
-                else if (min_distance > 1517) continue;
+                else if (min_distance > 70) continue;
                 if (GlobalParam.TargetPlatform == PlatformType.PC)
                 {
                     if (Vector3.Distance
