@@ -89,6 +89,23 @@ namespace Viewer.Tests
         }
 
         [Fact]
+        public void WithoutTheDoorAndWindowFile_AFinishedDrawingLeavesTheSavedFigureAsItIs()
+        {
+            using var session = new ViewerSession();
+            const string saved = "{\"Lines\":[{\"StartX\":-4,\"StartY\":-3,\"EndX\":2,\"EndY\":-3,\"Thiness\":0.2}],\"Accesories\":[]}";
+            session.WriteAIFile("limit_z.json", "{\"z_ground\":0,\"z_ceiling\":3}");
+            session.WriteAIFile("line_result_list.json", "[" + string.Join(",", Room) + "]");
+            session.WriteAIFile("canvas_result.json", saved);
+            session.LoadScan();
+            session.Frames(2);
+
+            // a finished drawing saves the figure, which is empty without the AI's door and window file
+            UIModelingTools.OnEditFinish?.Invoke();
+            Assert.Equal(saved, File.ReadAllText(Path.Combine(session.Folder, "semantic_result", "wall_seg", "canvas_result.json")));
+            Assert.Equal(0, FrameDriver.ExceptionCount);
+        }
+
+        [Fact]
         public void WithoutAIData_TheWallsCanvasButtonDoesNothing_TheLevelsCanvasShowsTheFrontView()
         {
             using var session = new ViewerSession();

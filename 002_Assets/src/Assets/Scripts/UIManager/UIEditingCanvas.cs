@@ -197,7 +197,6 @@ namespace DordaTra
                 m_drawerLoading = false;
                 yield break;
             }
-            m_aiLinePath = lineJsonPath;
 
             var windowdoorPath = Path.Combine(m_aiFolderPath, "wall_seg", "window_door_candidate_list.json");
             if (!File.Exists(windowdoorPath))
@@ -206,6 +205,7 @@ namespace DordaTra
                 m_drawerLoading = false;
                 yield break;
             }
+            m_aiLinePath = lineJsonPath;
             m_aiWinOrDoorPath = windowdoorPath;
 
             // read json and build drawer.
